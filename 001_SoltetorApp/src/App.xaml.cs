@@ -45,6 +45,7 @@ public partial class App : System.Windows.Application
             Environment.SetEnvironmentVariable("SOLTETOR_SERVER", "off");
             Screenshots.Seed(DataDir);
         }
+        else DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soltetor");
         Directory.CreateDirectory(DataDir);
         // The mutex and the event are named from the data directory, so a copy with its own
         // directory, like the screenshot proof, never finds this one and runs on its own.
@@ -260,15 +261,15 @@ public partial class App : System.Windows.Application
             case Toasts.Activation.Accept accept:
                 // From an incoming call's own notification; when the call
                 // window takes the decision, it is not acted on twice.
-                if (!Calls.CallUi.FromToast(accept.CallId, accepting: true))
+                if (!Calls.CallUi.FromToast(accept.CallId, accept: true))
                 {
                     window.Reveal();
-                    window.Shell?.OpenTarget(accept.Peer);
+                    window.Shell?.OpenTarget(accept.Peer, null);
                     chat?.AcceptCall(accept.CallId);
                 }
                 break;
             case Toasts.Activation.Decline drop:
-                if (!Calls.CallUi.FromToast(drop.CallId, accepting: false))
+                if (!Calls.CallUi.FromToast(drop.CallId, accept: false))
                     chat?.DeclineCall(drop.CallId);
                 // The call's toast is removed whether the call window or the chat handled the
                 // decline.

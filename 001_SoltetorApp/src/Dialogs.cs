@@ -127,7 +127,7 @@ public static class Dialogs
         var chat = app.Chat;
         var sheet = new SimpleSheet(owner, 520);
         ContactMessage? result = null;
-        sheet.AddTitle(Attachments.Label(Attachments.Item.Contact));
+        sheet.AddTitle(Attachments.Label(Attachments.Item.Contact, desktop: true));
 
         var search = Ui.Field("Search contacts");
         sheet.AddElement(search);
@@ -224,7 +224,7 @@ public static class Dialogs
         Geolocation.Fix? fix = null;
         string? placeName = null;
         var cancel = new CancellationTokenSource();
-        sheet.AddTitle(Attachments.Label(Attachments.Item.Location));
+        sheet.AddTitle(Attachments.Label(Attachments.Item.Location, desktop: true));
         sheet.AddText($"Share where you are with {target.Name}. Soltetor uses your location only when you open Location in a chat. It's sent only to that chat. Place names and map search go through OpenStreetMap, which sees the place you look up.", "Caption");
 
         // One choice becomes one location message, sent on the tap.
@@ -418,8 +418,8 @@ public static class Dialogs
                 note.Text = ex.Reason switch
                 {
                     ChatService.StartChatError.OwnId => "That's your own Soltetor ID.",
-                    ChatService.StartChatError.NotAnId => "That isn't a Soltetor ID or contact link.",
-                    ChatService.StartChatError.Offline => "Couldn't reach Soltetor to look that ID up. Check the internet connection, or ask them for their invite link.",
+                    ChatService.StartChatError.Invalid => "That isn't a Soltetor ID or contact link.",
+                    ChatService.StartChatError.Unreachable => "Couldn't reach Soltetor to look that ID up. Check the internet connection, or ask them for their invite link.",
                     _ => "Nobody with this Soltetor ID was found. Check it, or scan their QR code."
                 };
             }
@@ -448,7 +448,7 @@ public static class Dialogs
     {
         MessageState.Read => "Read",
         MessageState.Delivered => "Delivered",
-        MessageState.Relayed => "Sent: waiting on Soltetor's server",
+        MessageState.OnServer => "Sent: waiting on Soltetor's server",
         _ => "Sending"
     };
 
@@ -556,7 +556,7 @@ public static class Dialogs
                 rows.Children.Add(Pages.PersonRow(summary.Name, summary.IsGroup ? "Group" : null,
                     summary.GroupId is string g ? chat.GroupPhotoFile(g) : chat.PhotoFile(summary.PeerId),
                     summary.IsGroup, () => box.IsChecked = !box.IsChecked, box,
-                    photoThumb: summary.GroupId is string gt ? chat.GroupPhotoThumb(gt) : null));
+                    thumb: summary.GroupId is string gt ? chat.GroupPhotoThumb(gt) : null));
             }
             sheet.AddElement(new WC.Border
             {
@@ -591,14 +591,14 @@ public static class Dialogs
             var rows = receipts.Count == 0
                 ? new W.UIElement[] { Ui.Row("Nobody else is in this group") }
                 : receipts.OrderByDescending(r => r.State)
-                    .ThenBy(r => chat.MemberName(r.Id, groupId), StringComparer.CurrentCultureIgnoreCase)
-                    .Select(r => (W.UIElement)Pages.PersonRow(chat.MemberName(r.Id, groupId),
+                    .ThenBy(r => chat.MemberName(r.Member, groupId), StringComparer.CurrentCultureIgnoreCase)
+                    .Select(r => (W.UIElement)Pages.PersonRow(chat.MemberName(r.Member, groupId),
                         r.State switch
                         {
-                            MessageState.Failed => "Couldn't be delivered",
-                            MessageState.Queued => "Not delivered yet",
+                            MessageState.GivenUp => "Couldn't be delivered",
+                            MessageState.Pending => "Not delivered yet",
                             _ => MessageStateSummary(r.State)
-                        }, chat.PhotoFile(r.Id)))
+                        }, chat.PhotoFile(r.Member)))
                     .ToArray();
             var list = new WC.StackPanel();
             for (var i = 0; i < rows.Length; i++)
@@ -617,7 +617,7 @@ public static class Dialogs
         {
             // A direct message has one recipient, so its state is one more row.
             when.Add(Ui.Row(MessageStateSummary(message.State),
-                message.State == MessageState.Queued ? "Waiting until " + chatName + " can be reached" : null));
+                message.State == MessageState.Pending ? "Waiting until " + chatName + " can be reached" : null));
             sheet.AddElement(Ui.Section(null, null, when.ToArray()));
         }
         sheet.AddButtons(Ui.Button("Done", sheet.Close, "ProminentButton", true));
@@ -749,7 +749,7 @@ public static class Dialogs
             if (c.IsGroup || c.PublicKey.Length != 32 || SoltetorId.Parse(c.PeerId) is not { } id
                 || !id.Matches(c.PublicKey) || chat.HasLeft(id)
                 || Profile.ValidatedName(c.Name) is not { } name) continue;
-            people[id.Raw] = GroupMember.Of(id, c.PublicKey, name);
+            people[id.Raw] = GroupMember.Of(id, c.PublicKey, name, GroupMember.Member);
         }
         // The nearby service is passed in but not used here.
         return [.. people.Values.OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase)];
@@ -1101,7 +1101,7 @@ public static class Dialogs
             Style = Ui.Res<W.Style>("GlassCard"),
             Child = Ui.Row("Others can add files",
                 "Off: only you add; everyone else can look and download.",
-                @switch: Ui.Switch(true, on => canAdd = on, "Others can add files"))
+                trailing: Ui.Switch(true, on => canAdd = on, "Others can add files"))
         });
         share.Click += async (_, _) =>
         {

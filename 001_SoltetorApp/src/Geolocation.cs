@@ -41,7 +41,7 @@ public static class Geolocation {
             var metres = !double.IsFinite(accuracy) ? null : (int?)Math.Clamp(Math.Round(accuracy), 0, 100000);
             // A fix that LocationMessage wouldn't accept is reported as no position rather than
             // sent on.
-            return Core.Chat.LocationMessage.Valid(point.Latitude, point.Longitude, metres)
+            return Core.Chat.LocationMessage.Valid(point.Latitude, point.Longitude, metres, null)
                 ? (Access.Allowed, new Fix(point.Latitude, point.Longitude, metres))
                 : (Access.Unavailable, null);
         } catch (UnauthorizedAccessException) {

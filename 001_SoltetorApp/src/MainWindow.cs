@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Soltetor.App.Services;
 using Soltetor.App.Views;
 using Soltetor.Core;
 using Soltetor.Core.Identity;

@@ -144,7 +144,7 @@ public static class Screenshots
         // The view is not in a window, so it does not inherit the app font and must be given it
         // directly.
         TextElement.SetFontFamily(box, Ui.Res<System.Windows.Media.FontFamily>("UiFont"));
-        box.Show(state, photo, false);
+        box.Show(state, photo, false, null);
         box.Measure(new System.Windows.Size(440, 620));
         box.Arrange(new Rect(0, 0, 440, 620));
         box.UpdateLayout();
@@ -229,7 +229,7 @@ public static class Screenshots
             var ringing = new CallState(CallPhase.Incoming, new string('a', 32), peer, "Arjun Mehta", true, false, false, null, false, true, false, null);
             await Render(Path.Combine(folder, "10-call-incoming.png"), ringing, chat.PhotoFile(arjun.PeerId));
             // Connected 65 seconds ago, so the timer shows over a minute.
-            var voice = ringing with { Phase = CallPhase.Connected, IsVideo = false, ConnectedAt = Rules.NowMs() - 65_000, IsMuted = true };
+            var voice = ringing with { Phase = CallPhase.Active, IsVideo = false, ConnectedAt = Rules.NowMs() - 65_000, IsMuted = true };
             await Render(Path.Combine(folder, "11-call-voice.png"), voice, chat.PhotoFile(arjun.PeerId));
         }
         catch (Exception e)

@@ -17,7 +17,7 @@ public static class Ui
     public static T Res<T>(string key) => (T)Application.Current.Resources[key];
     public static Brush Brush(string key) => Res<Brush>(key);
 
-    public static TextBlock Text(string text, string style = "Body", Brush? color = null, double? size = null, bool wrap = true)
+    public static TextBlock Text(string text, string style = "Body", Brush? color = null, double? size = null, bool wrap = true, bool trim = false)
     {
         TextBlock t = new() { Text = text, Style = Res<Style>(style) };
         if (color != null) t.Foreground = color;
@@ -25,6 +25,8 @@ public static class Ui
         // Headline and Caption keep whatever wrapping their style gives; wrap only adds wrapping
         // to other styles.
         if (wrap && style != "Headline" && style != "Caption") t.TextWrapping = TextWrapping.Wrap;
+        // trim keeps the text to one line, cut with an ellipsis.
+        if (trim) { t.TextWrapping = TextWrapping.NoWrap; t.TextTrimming = TextTrimming.CharacterEllipsis; }
         return t;
     }
 
@@ -120,7 +122,7 @@ public static class Ui
     }
 
     /// <summary>An inset section: header → rounded grouped card of rows → footer.</summary>
-    public static FrameworkElement Section(string? header, string? footer, params UIElement[] rows)
+    public static FrameworkElement Section(string? header = null, string? footer = null, params UIElement[] children)
     {
         StackPanel stack = new() { Margin = new Thickness(0, 0, 0, 22) };
         if (header != null) stack.Children.Add(new TextBlock
@@ -129,11 +131,11 @@ public static class Ui
         });
 
         StackPanel card = new();
-        for (int i = 0; i < rows.Length; i++)
+        for (int i = 0; i < children.Length; i++)
         {
             // Dividers go only between rows. With no rows the card is an empty bordered box.
             if (i > 0) card.Children.Add(Divider());
-            card.Children.Add(rows[i]);
+            card.Children.Add(children[i]);
         }
         stack.Children.Add(new Border { Style = Res<Style>("GlassCard"), Child = card });
 
@@ -230,8 +232,8 @@ public static class Ui
 
     /// <summary>A navigation-pane page: large title + subtitle + a content column
     /// (max 680 wide), scroll-wrapped.</summary>
-    public static FrameworkElement Page(string title, string subtitle, UIElement? trailing,
-        params UIElement[] content)
+    public static FrameworkElement Page(string title, string? subtitle = null, UIElement? trailing = null,
+        params UIElement[] body)
     {
         StackPanel column = new() { MaxWidth = 680, Margin = new Thickness(28, 0, 28, 28) };
 
@@ -268,7 +270,7 @@ public static class Ui
         else
             column.Children.Add(headerSpacer);
 
-        foreach (UIElement element in content) column.Children.Add(element);
+        foreach (UIElement element in body) column.Children.Add(element);
         // Horizontal scrolling is off so the column is limited by the viewport, up to 680, and
         // text wraps instead of scrolling sideways.
         return new ScrollViewer

@@ -102,7 +102,7 @@ public static class CallUi
             _window.FitTo(state.IsVideo);
             _window.Show();
         }
-        else if (state.Phase is CallPhase.InCall or CallPhase.Ended)
+        else if (state.Phase is CallPhase.Active or CallPhase.Ended)
         {
             // Switching video on or off resizes the window.
             _window.FitTo(state.IsVideo);
@@ -112,7 +112,7 @@ public static class CallUi
         var photo = state.Peer is { } peer ? services.Chat?.PhotoFile(peer.Raw) : null;
         // The camera problem is shown only for a video call that is connected or has ended, not
         // while ringing or dialing.
-        var deviceProblem = state is { IsVideo: true, Phase: CallPhase.InCall or CallPhase.Ended }
+        var deviceProblem = state is { IsVideo: true, Phase: CallPhase.Active or CallPhase.Ended }
             ? WindowsCallDevices.CurrentCamera?.Problem
             : null;
         _window.View.Show(state, photo, services.Lock.IsLocked, deviceProblem);

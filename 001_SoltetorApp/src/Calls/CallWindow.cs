@@ -81,7 +81,7 @@ public sealed class CallView : Grid
 
         // When hidden, the peer's name and photo are withheld from the title and the avatar.
         // During ringing the title reads "Incoming call".
-        _name.Text     = hidden ? (state.Phase == CallPhase.Ringing ? "Incoming call" : "Soltetor call") : state.PeerName;
+        _name.Text     = hidden ? (state.Phase == CallPhase.Incoming ? "Incoming call" : "Soltetor call") : state.PeerName;
         _avatar.NameText = state.PeerName;
         _avatar.Photo    = hidden ? null : photo;
         _avatarRing.Visibility = !preview && !hidden ? Visibility.Visible : Visibility.Collapsed;
@@ -109,13 +109,13 @@ public sealed class CallView : Grid
         _buttons.Children.Clear();
         switch (_state.Phase)
         {
-            case CallPhase.Ringing:
+            case CallPhase.Incoming:
                 _buttons.Children.Add(RoundButton("\uE778", "Decline", "Bad", _actions.Decline));
                 _buttons.Children.Add(Spacer(72));
                 _buttons.Children.Add(RoundButton(_state.IsVideo ? "\uE714" : "\uE717", "Accept", "Ok", _actions.Accept));
                 break;
-            case CallPhase.InCall:
-            case CallPhase.Reconnecting:
+            case CallPhase.Outgoing:
+            case CallPhase.Connecting:
             case CallPhase.Active:
                 // The last argument marks the toggle as selected, so it is drawn inverted. For the
                 // camera it is selected when the camera is off.
@@ -209,7 +209,7 @@ public sealed class CallView : Grid
             // compact header both depend on _hasRemoteVideo. It runs once, since the flag is never
             // cleared.
             if (remote) { _remote.Source = target; if (!_hasRemoteVideo) { _hasRemoteVideo = true; Show(_state, _photo, _hidden, _noteText); } }
-            else { _local.Source = target; _localFrame.Visibility = _state.IsVideo && _state.IsCameraOn && _state.Phase is CallPhase.Active or CallPhase.Ringing ? Visibility.Visible : Visibility.Collapsed; }
+            else { _local.Source = target; _localFrame.Visibility = _state.IsVideo && _state.IsCameraOn && _state.Phase is CallPhase.Active or CallPhase.Incoming ? Visibility.Visible : Visibility.Collapsed; }
         });
     }
 }

@@ -1,4 +1,3 @@
-using Soltetor.App.Chrome;
 using Soltetor.Core;
 using Soltetor.Core.Chat;
 using Soltetor.Core.Group;
@@ -107,14 +106,14 @@ public sealed partial class ChatPage : Grid
         }
         // A file to me that is not here yet, so it arriving mid-chat raises the Connecting row.
         if (_target.PeerId is { } ring && Chat.FileRings.TryGetValue(ring, out long since)
-            && FileRing.RowVisible(since, ClockOffset.NowMs()))
+            && FileRing.RowVisible(since, ClockOffset.NowMs(), messages.Any(m => !m.IsOutgoing && m.File != null && m.Timestamp >= since)))
             _messages.Children.Add(ConnectingRow(_target.Name));
         // A jump that was waiting for its message to be loaded happens once the row exists; until
         // then it stays pending.
         if (_pendingJump is { } pending && _rows.ContainsKey(pending))
         {
             _pendingJump = null;
-            JumpTo(pending, remember: false);
+            JumpTo(pending, keep: false);
         }
         else if (messages.Count != _shownCount || atBottom)
             Dispatcher.BeginInvoke(() => _scroll.ScrollToEnd(), System.Windows.Threading.DispatcherPriority.Loaded);

@@ -105,7 +105,7 @@ public sealed partial class ChatPage : Grid
             // A file we're stuck waiting on gets asked for again on demand, rather
             // than only on the next poll. Checked first, and handled with the
             // gesture, because the plain click on this bubble opens the file.
-            if (note.Length > 0 || (outgoing && m.State is MessageState.Sending or MessageState.Sent && Chat.Progress(m) == null))
+            if (note.Length > 0 || (outgoing && m.State is MessageState.Pending or MessageState.OnServer && Chat.Progress(m) == null))
             {
                 card.Cursor = Cursors.Hand;
                 card.ToolTip = "Click to try again now";
@@ -228,7 +228,7 @@ public sealed partial class ChatPage : Grid
         // Reactions are not shown on deleted messages.
         if (!m.IsDeleted && _reactions.TryGetValue(m.Id, out var reactions) && reactions.Count > 0)
             wrap.Children.Add(ReactionPills(m, reactions));
-        wrap.Children.Add(DetailLine(m.Id, outgoing, DetailText(m)));
+        wrap.Children.Add(DetailLine(m.Id, outgoing, DetailText([m])));
         // The undelivered explanation appears only under the single latest undelivered message,
         // not under each one.
         if (m.Id == _lastUndelivered && UndeliveredNote(m) is { } undelivered)
@@ -263,20 +263,20 @@ public sealed partial class ChatPage : Grid
         {
             FrameworkElement mark = state switch
             {
-                MessageState.Seen => Ui.Ticks(true, read ?? Ui.Brush("BubbleReadTick"), 11),
+                MessageState.Read => Ui.Ticks(true, read ?? Ui.Brush("BubbleReadTick"), 11),
                 MessageState.Delivered => Ui.Ticks(true, ink, 11),
-                MessageState.Sent => Ui.Ticks(false, ink, 11),
+                MessageState.OnServer => Ui.Ticks(false, ink, 11),
                 _ => Ui.Icon("\uE823", 10, ink)
             };
             // Read is still a tick; only its colour says so, which is the convention.
-            mark.Opacity = state == MessageState.Seen ? 1 : 0.6;
+            mark.Opacity = state == MessageState.Read ? 1 : 0.6;
             mark.Margin = new Thickness(4, 0, 0, 0);
             mark.VerticalAlignment = VerticalAlignment.Center;
             mark.ToolTip = state switch
             {
-                MessageState.Seen => "Read",
+                MessageState.Read => "Read",
                 MessageState.Delivered => "Delivered",
-                MessageState.Sent => "Sent",
+                MessageState.OnServer => "Sent",
                 _ => "Sending"
             };
             meta.Children.Add(mark);

@@ -5,10 +5,8 @@ using System.Windows.Media;
 using Clipboard = System.Windows.Clipboard;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using Soltetor.App.Chrome;
 using Soltetor.Core;
 using Soltetor.Core.Chat;
-using Soltetor.Core.Files;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
 
@@ -59,7 +57,7 @@ public sealed partial class ChatPage : Grid
         board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(layoutColumn) });
         board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(secondColumn) });
 
-        FrameworkElement? last = null;
+        Grid? last = null;
         for (var i = 0; i < tiles; i++)
         {
             var message = items[i];
@@ -150,7 +148,7 @@ public sealed partial class ChatPage : Grid
         if (visual.Count == 0) return;
 
         // Get a connection ready while the operator chooses how to send, so the first item is quick too.
-        Chat.WarmUp(_target, WarmUp.Reason.ChatMedia);
+        Chat.WarmUp(_target, WarmUp.Reason.Picker);
         var preview = new MediaSendWindow(Window.GetWindow(this)!, visual, _target.Name);
         preview.ShowDialog();
         // Temporary files are only handed on when the preview returns an outcome; a cancelled
@@ -340,7 +338,7 @@ public sealed partial class ChatPage : Grid
         // The hint and warm-up only happen for file drops into a chat that can send.
         if (!e.Data.GetDataPresent(DataFormats.FileDrop) || !Chat.CanSend(_target)) return;
         _dropHint.Visibility = Visibility.Visible;
-        Chat.WarmUp(_target, WarmUp.Reason.ChatDrop);
+        Chat.WarmUp(_target, WarmUp.Reason.Drop);
     }
 
     private void RootDragLeave(object a, System.Windows.DragEventArgs b)

@@ -11,9 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Soltetor.App.Controls;
 using Soltetor.Core.Chat;
-using Soltetor.Core.Files;
 using Soltetor.Core.Identity;
-using Soltetor.Core.Network;
 using Microsoft.Win32;
 
 namespace Soltetor.App.Views;

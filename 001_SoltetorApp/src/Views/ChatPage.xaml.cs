@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Soltetor.App.Dialogs;
 using Soltetor.Core.Chat;
 using Soltetor.Core.Session;
 using Button = System.Windows.Controls.Button;
@@ -49,12 +48,12 @@ public sealed partial class ChatPage : Grid
             // Each member may have receipts on several items; the lowest state is kept per member,
             // so one undelivered item holds that member back (for example, Read on one item and
             // Pending on another gives Pending).
-            var byMember = items.SelectMany(Chat.Receipts).GroupBy(r => r.MemberId)
+            var byMember = items.SelectMany(Chat.Receipts).GroupBy(r => r.Member)
                 .ToDictionary(x => x.Key, x => x.Min(r => r.State));
             return Soltetor.Core.Chat.GroupTicks.Detail(
                 byMember.Values.ToList(), Format.Time(latest.Timestamp),
                 PendingNames(g, byMember, MessageState.Pending),
-                PendingNames(g, byMember, MessageState.Failed));
+                PendingNames(g, byMember, MessageState.GivenUp));
         }
         // For a one-to-one chat, the lowest state across all items decides, so the detail never
         // claims more than every item reached.
@@ -64,7 +63,7 @@ public sealed partial class ChatPage : Grid
             case MessageState.Delivered: parts.Add("Delivered"); break;
             // The undelivered note, when present, takes the place of the generic text for both
             // Sent and earlier states.
-            case MessageState.Sent: parts.Add(Chat.UndeliveredNote(latest, _target.Name) ?? "On Soltetor's server"); break;
+            case MessageState.OnServer: parts.Add(Chat.UndeliveredNote(latest, _target.Name) ?? "On Soltetor's server"); break;
             default: parts.Add(Chat.UndeliveredNote(latest, _target.Name) ?? "Not delivered yet"); break;
         }
         return string.Join(" · ", parts);
@@ -272,7 +271,7 @@ public sealed partial class ChatPage : Grid
         return box;
     }
 
-    private ContextMenu Menu(StoredMessage m, FileAttachment? file, string? stored)
+    private ContextMenu Menu(StoredMessage m, FileAttachment? file, string? stored = null)
     {
         var menu = new ContextMenu();
         // Deleted messages and events still get a menu, but only Select, Delete and Star or Unstar
@@ -291,54 +290,50 @@ public sealed partial class ChatPage : Grid
             if (m.IsEditable()) Item("Edit", () => StartEditing(m));
         }
         // A file message can be forwarded only once its file is stored locally.
-        if (live && (file is null || stored is not null)) Item("Forward…", () => Forward.Payload(Window.GetWindow(this), Chat.MyId is { } id ? new LocalImport(id, Chat.MyDevice, Chat.MyName).Compose(m) : null));
+        if (live && (file is null || stored is not null)) Item("Forward…", () => Forward([m]));
         // Location and contact messages copy their coordinates or ID instead of the plain text;
         // other file messages offer the caption copy below in its place.
         if (live && m.Attachment is MessageAttachment.Location located)
-            Item("Copy coordinates", () => Clipboard.SetText(located.Where.ToUrl()));
+            Item("Copy coordinates", () => Clipboard.SetText(located.Place.Url));
         else if (live && m.Attachment is MessageAttachment.Contact card)
             Item("Copy Soltetor ID", () => Clipboard.SetText(card.Card.Id.Display));
         else if (live && file is null) Item("Copy", () => Clipboard.SetText(m.Text));
         var caption = file?.Caption;
         if (live && caption is not null) Item("Copy Caption", () => Clipboard.SetText(caption));
         if (live && file is not null && file.IsVisual)
-            Item(file.IsVideo ? "Play" : "View", () => new Views.Viewer(_target, m).Show());
+            Item(file.IsVideo ? "Play" : "View", () => OpenViewer(m));
         // The open and save actions need the local path, so they appear only when the file is
         // stored.
         if (file is not null && stored is not null)
         {
             Item(file.IsVisual ? "Open with Default App" : "Open", () => Open(m, file));
-            Item("Open with…", () => FileSystem.OpenWith(stored));
+            Item("Open with…", () => { if (Chat.OpenableFile(file) is { } path) FileOpen.OpenWith(Window.GetWindow(this), path, FileSender(m)); });
             if (file.IsVisual)
-                Item("Save to Pictures\\Soltetor", () => FileSystem.Shell(stored));
-            Item("Show in Folder", () => FileSystem.ShowInFolder(stored));
+                Item("Save to Pictures\\Soltetor", () => MediaViewer.SaveCopy(Window.GetWindow(this), stored, file.Name,
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Soltetor")));
+            Item("Show in Folder", () => { if (Chat.OpenableFile(file) is { } path) FileOpen.ShowInFolder(path); });
             Item("Save to Downloads", () =>
             {
-                try { Download.Save(stored); }
-                catch (Exception ex) { this.Warn("Could not save", ex.Message); }
+                try { if (Chat.SaveToDownloads(file) is null) throw new IOException("The file couldn't be copied to Downloads."); }
+                catch (Exception ex) { Dialogs.Message(Window.GetWindow(this), "Could not save", ex.Message); }
             });
-            Item("Save As…", () => FileSystem.SaveAs(Window.GetWindow(this), stored));
+            Item("Save As…", () => MediaViewer.SaveCopy(Window.GetWindow(this), stored, file.Name));
         }
         if (live)
         {
-            Item(m.IsStarred ? "Unstar" : "Star", () => Act(m, () => Chat.Star(m)));
+            Item(m.IsStarred ? "Unstar" : "Star", () => Chat.SetStarred(m, !m.IsStarred));
             var pinned = _pinnedIds.Contains(m.Id);
-            if (Chat.CanSend(_target)) Item(pinned ? "Unpin" : "Pin", () => Act(m, () => Chat.Pin(m, _target)));
+            if (Chat.CanSend(_target)) Item(pinned ? "Unpin" : "Pin", () => Chat.SetPinned(m, !pinned));
             if (m.IsOutgoing) Item("Info", () =>
             {
-                EditedMessage.Show(Window.GetWindow(this), m);
+                Dialogs.MessageInfo(Window.GetWindow(this), m, _target.Name, Chat);
                 Refresh();
             });
         }
         // A separator is added only when items come before it, so the menu never starts with one.
         if (menu.Items.Count > 0) menu.Items.Add(new Separator());
-        Item("Select", () =>
-        {
-            _selecting = true;
-            _selected.Add(m.Id);
-            ApplySelection();
-        });
-        Item("Delete…", () => DeleteMessage(m));
+        Item("Select", () => StartSelecting(m));
+        Item("Delete…", () => Dialogs.DeleteMessage(Window.GetWindow(this), m, _target.Name, _target.GroupId != null, Chat));
         return menu;
 
         void Item(string header, Action action)

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Soltetor.App.Theme;
 using Soltetor.Core.Chat;
 using Soltetor.Core.Group;
 using Soltetor.Core.Identity;
@@ -214,7 +213,7 @@ public sealed class FolderPage : Grid
         // files to show yet gets a line saying so, rather than a space that reads as broken.
         // The switcher and the add buttons stay above whichever empty state it is.
         FrameworkElement body;
-        if (_tab == Tab.Photos) body = MediaTab(files, canChange);
+        if (_tab == Tab.Media) body = MediaTab(files, canChange);
         else if (_tab == Tab.Docs) body = DocsTab(files, canChange);
         else if (rest.Count == 0)
             body = Ui.Empty("\uE8B7", "No files yet",
@@ -667,7 +666,7 @@ public sealed class FolderPage : Grid
         // marked unavailable, matching the row's own status.
         if (!Chat.Content.HasFile(sha)
             && FolderFetch.StatusOf(false, Chat.IsDownloading(sha), Chat.UnavailableFiles.Contains(sha))
-                == FolderFetch.Status.WaitingForMember)
+                == FolderFetch.Status.Waiting)
             label += ". " + FolderFetch.Waiting(file.File.Mime);
 
         // A single click opens the tile.
@@ -694,15 +693,15 @@ public sealed class FolderPage : Grid
         FrameworkElement status;
         switch (FolderFetch.StatusOf(here, Chat.IsDownloading(sha), Chat.UnavailableFiles.Contains(sha)))
         {
-            case FolderFetch.Status.Local:
+            case FolderFetch.Status.Here:
                 status = new TextBlock();
                 break;
 
-            case FolderFetch.Status.Downloading:
+            case FolderFetch.Status.Getting:
                 status = Chat.FolderProgress(sha) is { } have ? Bar(sha, have) : Ui.Text("Getting it…", "Caption");
                 break;
 
-            case FolderFetch.Status.WaitingForMember:
+            case FolderFetch.Status.Waiting:
                 status = WaitingStatus(file);
                 break;
 
@@ -791,7 +790,7 @@ public sealed class FolderPage : Grid
             {
                 if (Dialogs.Confirm(Window.GetWindow(this), $"Remove {file.File.Name}?",
                     "It's removed from every member's device, unless they saved a copy elsewhere.",
-                    "Remove", danger: true))
+                    "Remove", destructive: true))
                     Chat.RemoveFromFolder(_g, file);
             }));
         }
@@ -955,7 +954,7 @@ public sealed class FolderPage : Grid
     {
         if (!Dialogs.Confirm(Window.GetWindow(this), "Remove this folder?",
             "It and everything in it are removed from every member's device, unless they saved a copy elsewhere.",
-            "Remove", danger: true)) return;
+            "Remove", destructive: true)) return;
         Chat.DeleteFolder(_g, path);
     }
 

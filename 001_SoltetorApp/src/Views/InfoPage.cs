@@ -357,7 +357,7 @@ public sealed class InfoPage : ContentControl
         // button.
         foreach (var tile in tiles)
         {
-            if (tile == InfoRules.Tile.Chat)
+            if (tile == InfoRules.Tile.Message)
             {
                 grid.Children.Add(ActionButton("\uE8BD", "Message", () => _shell.OpenChat(_target)));
             }
@@ -423,9 +423,9 @@ public sealed class InfoPage : ContentControl
                 var count = Chat.Starred(g).Count;
                 // 0 gives "None yet", 1 gives "1 message", and 5 gives "5 messages".
                 var subtitle = count switch { 0 => "None yet", 1 => "1 message", _ => $"{count} messages" };
-                rows.Add(Ui.Row("Starred messages", subtitle, "\uE734", () => _shell.ShowStarred(g), clickable: true));
+                rows.Add(Ui.Row("Starred messages", subtitle, "\uE734", () => _shell.ShowStarred(g)));
             }
-            if (row == InfoRules.Row.MediaFiles)
+            if (row == InfoRules.Row.Media)
             {
                 // Deleted messages and messages with no file are left out, the same way the media
                 // page counts them.
@@ -438,16 +438,16 @@ public sealed class InfoPage : ContentControl
                 var subtitle = all.Count == 0
                     ? "Nothing shared yet"
                     : $"{gallery} {(gallery == 1 ? "photo or video" : "photos and videos")} · {files} {(files == 1 ? "file" : "files")}";
-                rows.Add(Ui.Row("Media & files", subtitle, "\uEB9F", () => _shell.ShowMedia(g), clickable: true));
+                rows.Add(Ui.Row("Media & files", subtitle, "\uEB9F", () => _shell.ShowMedia(g)));
             }
-            if (row == InfoRules.Row.Folders)
+            if (row == InfoRules.Row.SharedFolders)
             {
                 foreach (var folder in folders)
                 {
                     rows.Add(Ui.Row(folder.Name,
                         $"{folder.FileCount} {(folder.FileCount == 1 ? "file" : "files")} · {folder.MemberCount} {(folder.MemberCount == 1 ? "person" : "people")}",
                         folder.IsFolderShare ? "\uE902" : "\uE8B7",
-                        () => _shell.OpenFolder(folder.G), clickable: true));
+                        () => _shell.OpenFolder(folder.G)));
                 }
             }
         }
@@ -514,8 +514,8 @@ public sealed class InfoPage : ContentControl
             }
             aside = Pages.PersonRow(isMe ? "You" : memberName, role,
                 photo: isMe ? null : Chat.PhotoFile(member.Id),
-                action: action,
-                aside: manage, onAvatar: photo);
+                onClick: action,
+                trailing: manage, avatarSetup: photo);
 
             if (canManage && !isMe)
             {
@@ -773,7 +773,7 @@ public sealed class InfoPage : ContentControl
                     {
                         shell.OpenChatAt(m.PeerId, m.Id);
                     }
-                }, clickable: true);
+                });
                 // The Open, Open with and Show in Folder menu is attached only when the file is
                 // stored here. Each item checks again at click time and does nothing if the file
                 // is gone.

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Soltetor.App.Services;
 using Soltetor.Core.Chat;
 using Microsoft.Win32;
 

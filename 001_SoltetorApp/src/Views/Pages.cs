@@ -4,9 +4,8 @@ using Soltetor.App.Controls;
 using Soltetor.Core.Chat;
 using Soltetor.Core.Group;
 using Soltetor.Core.Identity;
-using Soltetor.Core.Identity.Account;
+using static Soltetor.Core.Identity.Account;
 using Soltetor.Core.Session;
-using Soltetor.Core.WebRtc;
 
 namespace Soltetor.App.Views;
 
@@ -149,9 +148,9 @@ public static class Pages
 			{
 				DropState.Preparing => "Getting the files ready…",
 				DropState.Connecting => "Connecting to " + d.PeerName + "…",
-				DropState.WaitingForThem => "Waiting for " + d.PeerName + " to accept…",
-				DropState.WaitingForYou => "Waiting for your answer",
-				DropState.Sending => $"{(int)(d.Progress * 100)}%",
+				DropState.Waiting => "Waiting for " + d.PeerName + " to accept…",
+				DropState.Asking => "Waiting for your answer",
+				DropState.Moving => $"{(int)(d.Progress * 100)}%",
 				DropState.Done => d.IsOutgoing ? "Sent" : "Saved to Downloads\\Soltetor",
 				DropState.Declined => "Declined",
 				_ => d.Problem ?? "Didn't work",
@@ -159,13 +158,13 @@ public static class Pages
 			var stack = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
 			stack.Children.Add(Ui.Text($"{who} · {size} ({DropNames.HumanSize(d.TotalSize)})", "Headline"));
 			stack.Children.Add(Ui.Text(status, "Caption"));
-			if (d.State == DropState.Sending) stack.Children.Add(new System.Windows.Controls.ProgressBar
+			if (d.State == DropState.Moving) stack.Children.Add(new System.Windows.Controls.ProgressBar
 			{
 				Value = d.Progress, Maximum = 1, Height = 4, Margin = new Thickness(0, 4, 0, 0),
 			});
 
 			var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-			if (d.State == DropState.WaitingForYou)
+			if (d.State == DropState.Asking)
 			{
 				actions.Children.Add(Ui.Button("Accept", () => chat.AcceptDrop(d.Id), "ProminentButton"));
 				var no = Ui.Button("Decline", () => chat.DeclineDrop(d.Id), "GlassButton", enabled: true);
@@ -178,7 +177,7 @@ public static class Pages
 			{
 				// One file → its own folder, selected; several → that folder, where they are.
 				var file = d.Saved.Values.First();
-				if (d.Saved.Count == 1) { Views.FileOpen.ShowInFolder(file); return; }
+				if (d.Saved.Count == 1) { FileOpen.ShowInFolder(file); return; }
 				try
 				{
 					// The folder path is quoted so a path with spaces reaches Explorer as one
@@ -307,7 +306,7 @@ public static class Pages
 			})
 			.ToArray();
 		return Ui.Page("Archived", body: Ui.Section(
-			subtitle: "Archived chats stay here when new messages arrive and don't notify.",
+			footer: "Archived chats stay here when new messages arrive and don't notify.",
 			children: rows));
 	}
 
@@ -401,7 +400,7 @@ public static class Pages
 			.ToList();
 
 		var mine = Ui.Section(null, null, Ui.Row("My contact card", "Your Soltetor ID " + card.Id.Display,
-			"\uED14", () => Views.Dialogs.ContactCardSheet(Window.GetWindow(shell), card)),
+			"\uED14", () => Dialogs.ContactCardSheet(Window.GetWindow(shell), card)),
 			Ui.Row("Copy invite link", "Send it by mail or any messenger; it opens a chat with you.",
 			"\uE8C8", () => { System.Windows.Clipboard.SetText(card.InviteLink); App.Notify("Invite link copied", "Paste it in a mail or message to someone you want to chat with."); },
 			null, null, false));

@@ -334,9 +334,9 @@ public sealed partial class ShellView
     {
         var (element, label) = icon switch
         {
-            ListPreview.Icon.Read => ((FrameworkElement)Ui.Ticks(true, Ui.Brush("ReadTick"), 11), "Read"),
-            ListPreview.Icon.Delivered => (Ui.Ticks(true, Ui.Brush("Secondary"), 11), "Delivered"),
-            ListPreview.Icon.Sent => (Ui.Ticks(false, Ui.Brush("Secondary"), 11), "Sent"),
+            ListPreview.Icon.DoubleTickRead => ((FrameworkElement)Ui.Ticks(true, Ui.Brush("ReadTick"), 11), "Read"),
+            ListPreview.Icon.DoubleTick => (Ui.Ticks(true, Ui.Brush("Secondary"), 11), "Delivered"),
+            ListPreview.Icon.Tick => (Ui.Ticks(false, Ui.Brush("Secondary"), 11), "Sent"),
             ListPreview.Icon.Failed => (Ui.Icon("\uE783", 10, Ui.Brush("Danger")), "Not sent"),
             _ => (Ui.Icon("\uE823", 10, Ui.Brush("Secondary")), "Sending"),
         };
@@ -467,6 +467,7 @@ public sealed partial class ShellView
     // A received drop is shown and asked about once; after that it lives in Drops with Save / Reveal / Delete.
     private void AskAboutDrop(DropView drop)
     {
+        if (drop.IsOutgoing) return; // Core raises DropOffered for the sender's own drops too.
         var summary = drop.Files.Count == 1
             ? $"{drop.Files[0].Name} ({Soltetor.Core.Session.DropNames.HumanSize(drop.TotalSize)})"
             : $"{drop.Files.Count} files ({Soltetor.Core.Session.DropNames.HumanSize(drop.TotalSize)})";

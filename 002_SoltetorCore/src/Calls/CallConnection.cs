@@ -2,7 +2,6 @@ using SIPSorceryMedia.Abstractions;
 using Soltetor.Core.Chat;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
-using Soltetor.Core.Pairing;
 using Soltetor.Core.Session;
 
 namespace Soltetor.Core.Calls;

@@ -326,7 +326,7 @@ public sealed class CallEngine
         // The incoming ring also times out after 45 s, and then it becomes a missed-call notice.
         RingFor(offer.Call, "missed", CallRules.KindText(
             CallNotice.KindOf(offer.Video, offer.Screen),
-            ours: false, answered: true));
+            hidden: false, missed: true));
     }
 
     private async Task Renegotiated(CallSignal.Update update, SoltetorId sender)

@@ -75,8 +75,7 @@ public sealed class SipCallConnection : ICallConnection
         {
             var config = new RTCConfiguration
             {
-                iceServers = options.IceServers
-                    .OrderedForSpeed()
+                iceServers = IceOrder.OrderedForSpeed(options.IceServers)
                     .SelectMany(ToSipSorcery).ToList(),
                 iceTransportPolicy = RTCIceTransportPolicy.all,
             };

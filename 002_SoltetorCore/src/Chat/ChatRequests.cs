@@ -60,7 +60,7 @@ public static class ChatRequests
     {
         // The Block entry is expected to yield a confirmation; the null-forgiving Value throws if
         // it ever yields none.
-        var (title, body) = InfoRules.Confirmation(InfoRules.Entry.Block, name)!.Value;
+        var (title, body, _) = InfoRules.Confirmation(InfoRules.Entry.Block, name)!.Value;
         // The confirm button reuses the panel's Block word.
         return (title, body + " Unblock in Settings › Blocked.", Block);
     }

@@ -1,9 +1,6 @@
 using Soltetor.Core.Group;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
-using Soltetor.Core.Internet.SoltetorTransport;
-using Soltetor.Core.Link;
-using Soltetor.Core.Network;
 using Soltetor.Core.Session;
 
 namespace Soltetor.Core.Chat;
@@ -57,7 +54,7 @@ public sealed partial class ChatService : IDisposable
     {
       _owedPins.Remove(key);
     }
-    foreach (var key in _owedChanges.Keys.Where(k => k.Peer == peer).ToList())
+    foreach (var key in _owedChanges.Keys.Where(k => k.Item1 == peer).ToList())
     {
       _owedChanges.Remove(key);
     }
@@ -367,7 +364,7 @@ public sealed partial class ChatService : IDisposable
       }
       else
       {
-        SendFar(left, peer, isSender: false, false, "left", null);
+        SendFar(left, peer, wake: false, false, "left", null);
       }
     }
     CoreLog.I(Tag, $"LEFT to {people.Count} people");
@@ -602,7 +599,14 @@ public sealed partial class ChatService : IDisposable
         name,
         CallNotice.Body(kind, !ringing),
         peer.Raw,
-        CallAlert: new CallAlert(offer.Call, peer.Raw, kind, ringing, offer.Ts)));
+        Call: new CallAlert(offer.Call, peer.Raw, kind, ringing, offer.Ts)));
+  }
+
+  /// <summary>Sends one message on a session; a failure is logged, not thrown.</summary>
+  private async Task SendSessionAsync(SecureSession session, SessionMessage message)
+  {
+    try { await session.SendAsync(message); }
+    catch (Exception e) { CoreLog.W(Tag, "Send to " + session.RemoteId.Raw + " failed: " + e.Message); }
   }
 
   public event Action<SoltetorId, CallSignal.Offer>? CallAccepted;

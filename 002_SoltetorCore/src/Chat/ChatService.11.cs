@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using Soltetor.Core.Files;
 using Soltetor.Core.Group;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
@@ -318,6 +317,37 @@ public sealed partial class ChatService : IDisposable
         return null;
     }
 
+    /// <summary>Joins an open session to the service: its messages go to HandleAsync on the loop, its close to Unregister.</summary>
+    private void Register(SecureSession session)
+    {
+        // Closed is hooked before the check, so a close that lands in between still unregisters.
+        session.Closed += (s, _) => _loop.Run(() => Unregister(s));
+        if (session.IsClosed || !_registered.Add(session))
+            return;
+        var peer = session.RemoteId;
+        if (!_sessions.TryGetValue(peer, out var list))
+            _sessions[peer] = list = [];
+        list.Add(session);
+        // The pump reads off the loop; each message is handled on it, one at a time and in order.
+        _loop.Launch(() => session.RunAsync(m => _loop.InvokeAsync(() => HandleAsync(session, m))));
+        var me = _identity?.Id;
+        var isOwn = IsOwnDevice(session);
+        var shared = isOwn ? [] : Groups.Values.Select(c => c.VisibleTo(peer)).OfType<GroupChain>().ToList();
+        var haves = isOwn || me == null ? [] : Groups.Values
+            .Where(c => c.Latest.Member(peer) != null && c.Latest.Member(me.Value) != null)
+            .Select(c => (c.GroupId, Group.Folder.Have(FolderOps(c.GroupId).Select(o => o.Id))))
+            .ToList();
+        if (!isOwn)
+            _foldersChecked.Add(peer);
+        _loop.Launch(() => RunSessionSetup(session, peer, isOwn, shared, haves));
+        DropSessionOpened(session);
+        if (session.Path == SessionPath.Internet)
+            _loop.Launch(() => WatchIdleAsync(peer, session));
+        UpdateConnectedPeers();
+        Revision++;
+        Publish();
+    }
+
     private void Unregister(SecureSession session)
     {
         // If the session was never registered, or was already unregistered, nothing is done, which
@@ -434,7 +464,7 @@ public sealed partial class ChatService : IDisposable
             // the store.
             session.Close();
         }
-        WatchDelivery(texts, session);
+        if (texts.Count > 0) _loop.Launch(() => WatchReceiptsAsync(session, peer, texts, Rules.NowMs()));
     }
 
     /// <summary>Asks the peer for the rest of every file it started sending us.</summary>

@@ -204,7 +204,7 @@ public sealed partial class ChatService : IDisposable
                 Trace($"stream {Short(sha256)} start at chunk {fromChunk}{(session.Path == SessionPath.Internet ? " (internet)" : "")}");
                 await FileTransfer.SendFileChunksAsync(
                     sha256, fileSize, fromChunk, session,
-                    s => { var r = Content.Reader(s); return r == null ? null : new Chunks(r); },
+                    s => Content.Reader(s),
                     bytes =>
                     {
                         // The rows show how far the send has gone.
@@ -230,6 +230,65 @@ public sealed partial class ChatService : IDisposable
             }
             catch (OperationCanceledException) { }
         });
+    }
+
+    // The size of a file shared with this peer through a message, a group, a folder or a group
+    // photo; null where nothing shared with them holds it.
+    long? SharedFileSize(string sha256, SoltetorId peer)
+    {
+        try
+        {
+            return _store.OutgoingFileSize(sha256, peer) ?? _store.GroupFileSize(sha256, GroupsWith(peer))
+                ?? FolderFileSize(sha256, GroupsWith(peer)) ?? GroupPhotoSize(sha256, GroupsWith(peer));
+        }
+        catch { return null; }
+    }
+
+    /// <summary>A file sent out until its receiver says it is done, and the sessions it went out on.</summary>
+    sealed record OutgoingFile(string Id, HashSet<SecureSession> Active);
+
+    // Read off the send streams, which last from the first chunk until the receiver's FileDone.
+    Dictionary<string, OutgoingFile> _outgoing => _sendStreams
+        .GroupBy(p => p.Key[(p.Key.IndexOf('/') + 1)..])
+        .ToDictionary(g => g.Key, g => new OutgoingFile(g.Key, g.Select(p => p.Value.session).ToHashSet()));
+
+    IEnumerable<SoltetorId> PendingRecipientsOf(string sha256) =>
+        _outgoing.TryGetValue(sha256, out var file) ? file.Active.Select(s => s.RemoteId) : [];
+
+    // Asked on a session still open, with the ask or its last chunk inside the answer timeout.
+    bool AskedRecently(string sha256) =>
+        _askedOn.TryGetValue(sha256, out var session) && !session.IsClosed
+        && Rules.NowMs() - Math.Max(_askedAt.GetValueOrDefault(sha256), _lastChunkAt.GetValueOrDefault(sha256))
+            < Rules.ChunkAnswerTimeoutMs;
+
+    void ForgetAsked(string sha256)
+    {
+        _askedOn.Remove(sha256);
+        _askedAt.Remove(sha256);
+    }
+
+    /// <summary>
+    /// With more than one internet session open to a person, the files still coming from them and
+    /// not asked for lately are spread over those sessions, each on the one with the fewest asks.
+    /// True when that was done, so the caller asks for nothing itself.
+    /// </summary>
+    bool PlaceFiles(SoltetorId peer, bool resume)
+    {
+        var open = _sessions.GetValueOrDefault(peer)?.Where(s => s.Path == SessionPath.Internet && !s.IsClosed).ToList();
+        if (open is not { Count: > 1 }) return false;
+        List<FileAttachment> files;
+        try { files = _store.IncomingFiles(peer); } catch { return false; }
+        foreach (var file in files.Where(f => f.Size > 0 && !Content.HasFile(f.Sha256) && !AskedRecently(f.Sha256)))
+        {
+            var session = open.MinBy(s => _askedOn.Values.Count(a => ReferenceEquals(a, s)))!;
+            _incomingSizes[file.Sha256] = file.Size;
+            _chunkSources[file.Sha256] = peer;
+            _askedOn[file.Sha256] = session;
+            _askedAt[file.Sha256] = Rules.NowMs();
+            Trace($"FILE_REQ out {Short(file.Sha256)} placed{(resume ? " (resume)" : "")}");
+            _loop.Launch(() => RequestFolderChunksAsync(session, peer, file.Sha256, file.Size));
+        }
+        return true;
     }
 
     void MarkRead(string conversation)

@@ -1,16 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Soltetor.Core.Calls;
-using Soltetor.Core.Cloud;
-using Soltetor.Core.Crypto;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
-using Soltetor.Core.LanNet;
-using Soltetor.Core.Net;
-using Soltetor.Core.Pair;
-using Soltetor.Core.Platform;
 using Soltetor.Core.Session;
-using Soltetor.Core.Store;
 using IO = System.IO;
 
 namespace Soltetor.Core.Chat;
@@ -52,20 +45,29 @@ public sealed partial class ChatService : IDisposable
         // Maps each content hash back to its local path, so a later chunk request naming a hash
         // can find the file to read.
         drop.Sources = list.ToDictionary(h => h.Item1.Sha256, h => h.Item2);
+        await AttachDrop(drop, KnownKey(peer));
+    }
 
+    /// <summary>
+    /// Shows a drop whose files are hashed and offers it. The key, the peer's public key when one is
+    /// known here, is not checked again: the session that takes the offer has proved the peer's id.
+    /// </summary>
+    private async Task AttachDrop(OutgoingDrop drop, byte[]? key)
+    {
+        if (!_outgoingDrops.Contains(drop)) _outgoingDrops.Insert(0, drop);
         drop.State = DropState.Connecting;
         PublishDrops();
 
         // A drop only goes over a session on the local network; with none, a connection is started
         // and the offer is left until the peer links up.
-        SecureSession ok = LocalSession(peer);
+        SecureSession ok = LocalSession(drop.Peer);
         if (ok != null)
         {
             OfferDrop(drop, ok);
         }
         else
         {
-            Connect(peer);
+            Connect(drop.Peer);
         }
 
         // After 20 seconds a drop still in Connecting is failed; any state past that, including
@@ -73,7 +75,7 @@ public sealed partial class ChatService : IDisposable
         await Task.Delay(TimeSpan.FromSeconds(20.0));
         if (drop.State == DropState.Connecting)
         {
-            FinishDrop(drop, DropState.Failed, peerName + " isn't reachable on this Wi-Fi");
+            FinishDrop(drop, DropState.Failed, drop.PeerName + " isn't reachable on this Wi-Fi");
         }
     }
 
@@ -179,7 +181,7 @@ public sealed partial class ChatService : IDisposable
                 file.Size,
                 fromChunk,
                 session,
-                _ => new PathChunks(path),
+                _ => new ChunkReader(path),
                 sent => _loop.Run(() =>
                 {
                     drop.Sent[file.Sha256] = sent;

@@ -74,7 +74,7 @@ public sealed partial class ChatService : IDisposable
         if (_sessions.ContainsKey(first) || _internet?.IsConnecting(first) == true)
         {
             // A member still connecting gets another request until its source timeout passes.
-            if (!FolderFetch.SourceTimedOut(fetch.TryingSince, Rules.NowMs()))
+            if (!FolderFetch.SourceTimedOut(fetch.TryingSince ?? 0, Rules.NowMs()))
             {
                 RequestFolderFile(sha256);
                 return;

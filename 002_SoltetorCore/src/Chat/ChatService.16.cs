@@ -23,6 +23,7 @@ public sealed partial class ChatService : IDisposable {
             foreach (GroupChain chain in shared) {
                 await session.SendAsync(new SessionMessage.GroupState(ChainToWire(chain)));
             }
+            _groupStateOwed.Remove(peer);
             foreach ((string folder, (int count, string hash)) in haves) {
                 await session.SendAsync(new SessionMessage.FolderHave(folder, count, hash));
             }

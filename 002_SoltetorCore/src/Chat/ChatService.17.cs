@@ -9,6 +9,11 @@ public sealed partial class ChatService : IDisposable {
   /// <summary>Why starting a chat from an address failed.</summary>
   public enum StartChatError { Invalid, OwnId, NotFound, Unreachable }
 
+  /// <summary>Starting a chat from an address failed, for <see cref="Reason"/>.</summary>
+  public sealed class StartChatException(StartChatError reason) : Exception(reason.ToString()) {
+    public StartChatError Reason { get; } = reason;
+  }
+
   /// <summary>
   /// Runs once per message received on a session; every branch either returns early or falls
   /// through to one Reload at the end.
@@ -76,7 +81,7 @@ public sealed partial class ChatService : IDisposable {
         case SessionMessage.Delete del when del.Group != null:
           // A delete is accepted from anyone who was a member in any version of the chain, so a
           // sender removed later can still withdraw earlier messages.
-          if (!Groups.TryGetValue(del.Group, out var chain) || !chain.Versions.Any(v => v.Members.Contains(peer))) return;
+          if (!Groups.TryGetValue(del.Group, out var chain) || !chain.Versions.Any(v => v.Members.Any(m => m.SoltetorId == peer))) return;
           var deletedHash = _store.ApplyGroupDelete(del.Group, del.Id, peer);
           // A deleted file message also drops its transfer entry, then the file itself if no other
           // message uses it.
@@ -152,6 +157,12 @@ public sealed partial class ChatService : IDisposable {
           await OfferReceived(offered, session);
           if (IsLooking(peer.Raw)) ReadOnArrival(peer.Raw);
           break;
+        case SessionMessage.Want want:
+          // Says which of the wanted files are here and shared with the asker, who then asks for
+          // their chunks with a FileRequest.
+          Fire(session, new SessionMessage.Puts(want.Sha256s,
+            [.. want.Sha256s.Where(sha => Content.HasFile(sha) && SharedFileSize(sha, peer) is not null)]));
+          return;
         case SessionMessage.FileRequest req:
           Trace($"FILE_REQ in {Short(req.Sha256)} from chunk {req.FromChunk}");
           // TryAdd keeps the first start time when a request resumes from a later chunk, so the

@@ -5,7 +5,6 @@ using Soltetor.Core.Calls;
 using Soltetor.Core.Group;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Internet;
-using Soltetor.Core.Native;
 using Soltetor.Core.Session;
 using Tx = System.Threading.Tasks;
 
@@ -205,7 +204,7 @@ public sealed partial class ChatService : IDisposable
     readonly CallQueue _callQueue = new();
     readonly Dictionary<string, long> _callEnds = [];
     readonly Dictionary<string, long> _callsShown = [];
-    readonly Dictionary<string, (SoltetorId peer, CallSignal.Offer offer, Action<CallSignal.End> verdict)>
+    readonly Dictionary<string, (SoltetorId Peer, CallSignal.Offer Offer, Action<CallSignal.End> Answer)>
         _ringing = [];
 
     string _visitTrigger = "open";

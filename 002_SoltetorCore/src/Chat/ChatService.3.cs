@@ -258,6 +258,9 @@ public sealed partial class ChatService : IDisposable
         Save(target, Guid.NewGuid().ToString(), file.Name, file);
     });
 
+    /// <summary>One photo, clip or file to send: where it is, its name and type, and its media hints.</summary>
+    public sealed record MediaItem(string Path, string Name, string Mime, MediaInfo? Media);
+
     /// <summary>
     /// Sends photos and clips, planned into albums by their types; every item
     /// goes to the same place.
@@ -355,7 +358,7 @@ public sealed partial class ChatService : IDisposable
         }
         Try(() =>
         {
-            _store.UpsertConversation(peer, target.Name, target.PublicKey, isRequest: false);
+            _store.UpsertConversation(peer, target.Name, target.PublicKey, request: false);
             // Sending to someone makes the chat a contact. A pending request from them is accepted
             // by our writing to them.
             _store.AcceptConversation(peer);

@@ -234,13 +234,10 @@ public sealed partial class ChatService : IDisposable
     public void SendDrop(IReadOnlyList<string> paths, SoltetorId peer, string? peerName) =>
         _loop.Launch(async () =>
         {
-            var files = new List<DropFile>();
-            foreach (var path in paths)
-            {
-                // A file that cannot be read is logged and left out, and the rest are still sent.
-                try { files.Add(await Task.Run(() => Hash(path))); }
-                catch (Exception exc) { CoreLog.E(Tag, "Couldn't read a dropped file", exc); }
-            }
+            // A file that cannot be read is left out, and the rest are still sent; each path is kept
+            // to read the file from when it is asked for.
+            var hashed = await Task.Run(() => HashDropPaths(paths));
+            var files = hashed.Select(f => f.Drop).ToList();
             // With nothing readable there is no drop to offer.
             if (files.Count == 0) return;
             var id = Guid.NewGuid().ToString("N");
@@ -254,7 +251,8 @@ public sealed partial class ChatService : IDisposable
                 Direction = DropDirection.Outgoing,
             });
             await AttachDrop(new OutgoingDrop(id, peer, peerName, files,
-                DropState.Connecting, new List<string>()), ValidatedKey(peer));
+                DropState.Connecting, new List<string>()) { Sources = hashed.ToDictionary(f => f.Drop.Sha256, f => f.Path) },
+                KnownKey(peer));
         });
 
     /// <summary>Cancels a drop still under way, or takes a finished one off the screen.</summary>
@@ -270,7 +268,7 @@ public sealed partial class ChatService : IDisposable
                 // Streams are keyed by peer and file hash, so cancelling one stops that file for
                 // this contact.
                 if (_dropStreams.Remove(DropKey(drop.Peer, f.Sha256), out var pending))
-                    pending.Cancel.Cancel();
+                    pending.cancel.Cancel();
             }
             FinishDrop(drop, DropState.Failed, "Cancelled");
         }
@@ -314,8 +312,8 @@ public sealed partial class ChatService : IDisposable
     public void AcceptDrop(string id) => _loop.Launch(async () =>
     {
         var drop = _incomingDrops.FirstOrDefault(d => d.Offer.Id == id);
-        // A partial drop may be accepted again, to carry on from what was already saved.
-        if (drop is null || (drop.State != DropState.Asking && drop.State != DropState.Partial)) return;
+        // A drop that failed part way may be accepted again, to carry on from what was already saved.
+        if (drop is null || (drop.State != DropState.Asking && drop.State != DropState.Failed)) return;
         // What is already in the store is saved without being asked for again, so a drop that was cut
         // off continues where it was instead of starting over.
         drop.State = DropState.Moving;
@@ -426,7 +424,7 @@ public sealed partial class ChatService : IDisposable
 
     SecureSession? LocalSession(SoltetorId peer) =>
         _sessions.TryGetValue(peer, out var l)
-            ? l.LastOrDefault(s => s.Path == LinkPath.Local && !IsOwnDevice(s) && !s.IsClosed)
+            ? l.LastOrDefault(s => s.Path == SessionPath.Local && !IsOwnDevice(s) && !s.IsClosed)
             : null;
 
     HashSet<string> DropFilesWith(SoltetorId peer) =>
@@ -455,7 +453,7 @@ public sealed partial class ChatService : IDisposable
     void DropSessionOpened(SecureSession session)
     {
         // Drops only travel over local sessions to other people.
-        if (session.Path != LinkPath.Local || IsOwnDevice(session)) return;
+        if (session.Path != SessionPath.Local || IsOwnDevice(session)) return;
         var peer = session.RemoteId!;
         foreach (var drop in _outgoingDrops.Where(d => d.Peer == peer
                  && d.State is DropState.Connecting or DropState.Waiting or DropState.Moving).ToList())
@@ -470,7 +468,7 @@ public sealed partial class ChatService : IDisposable
     {
         // The keys are listed before anything is removed, so the dictionary is not changed while
         // it is being read.
-        foreach (var key in _dropStreams.Where(p => p.Value.Session == session).Select(p => p.Key).ToList())
-            if (_dropStreams.Remove(key, out var pending)) pending.Cancel.Cancel();
+        foreach (var key in _dropStreams.Where(p => p.Value.session == session).Select(p => p.Key).ToList())
+            if (_dropStreams.Remove(key, out var pending)) pending.cancel.Cancel();
     }
 }

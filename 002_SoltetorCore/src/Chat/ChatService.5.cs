@@ -63,7 +63,7 @@ public sealed partial class ChatService : IDisposable
         {
             if (_inbox != connection) return;
             ServerConnected = false;
-            Online = [];
+            Online = new HashSet<SoltetorId>();
             // Deliveries still under way are lost with the connection.
             foreach (var peer in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
                 _farSent.Remove(peer);
@@ -90,8 +90,8 @@ public sealed partial class ChatService : IDisposable
         // connection sees the mismatch and returns.
         _inbox = null;
         ServerConnected = false;
-        Online = [];
-        OpenApps = [];
+        Online = new HashSet<SoltetorId>();
+        OpenApps = new HashSet<SoltetorId>();
         // Deliveries still under way are lost with the connection.
         foreach (var peer in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
             _farSent.Remove(peer);
@@ -176,17 +176,17 @@ public sealed partial class ChatService : IDisposable
             if (c.IsDeclined) continue;
             var peer = SoltetorId.Parse(c.PeerId);
             if (peer.HasValue && !_sessions.ContainsKey(peer.Value))
-                SendFar(new SessionMessage.ChatRequest(Rules.NowMs()), peer.Value, track: "request");
+                SendFar(new SessionMessage.ChatRequest(Rules.NowMs()), peer.Value, key: "request");
         }
         foreach (var peer in _owedAccepts.ToList())
             if (!_sessions.ContainsKey(peer))
-                SendFar(SessionMessage.ChatAccept.Instance, peer, onDelivered: () => _owedAccepts.Remove(peer));
+                SendFar(SessionMessage.ChatAccept.Instance, peer, onStored: () => _owedAccepts.Remove(peer));
         foreach (var pair in _owedChanges.ToList())
         {
             var (peer, _) = pair.Key;
             var change = pair.Value;
             if (!_sessions.ContainsKey(peer))
-                SendFar(change, peer, acked: false, onDelivered: () =>
+                SendFar(change, peer, onServer: false, onStored: () =>
                 {
                     // A change or pin is removed only if it is still the same one, so a newer
                     // value queued during delivery isn't lost.
@@ -199,7 +199,7 @@ public sealed partial class ChatService : IDisposable
             var (peer, _, _) = pair.Key;
             var pin = pair.Value;
             if (!_sessions.ContainsKey(peer))
-                SendFar(pin, peer, onDelivered: () =>
+                SendFar(pin, peer, onStored: () =>
                 {
                     if (_owedPins.TryGetValue(pair.Key, out var cur) && cur == pin)
                         _owedPins.Remove(pair.Key);
@@ -214,7 +214,7 @@ public sealed partial class ChatService : IDisposable
             // Peers already flushed above are skipped here, so the same peer gets no second
             // session attempt in one pass.
             if (!_sessions.ContainsKey(peer) && !peers.Contains(peer))
-                StartInternetSession(peer, announce: false, reply: false);
+                StartInternetSession(peer);
         }
     }
 
@@ -235,9 +235,9 @@ public sealed partial class ChatService : IDisposable
         switch (message)
         {
             case SessionMessage.Drop offer:
-                // Offers are only taken over the internet path and are otherwise ignored, though
-                // still counted as handled.
-                if (session.Path != SessionPath.Internet) return true;
+                // Offers are only taken over a local session, as drops travel on this Wi-Fi, and are
+                // otherwise ignored, though still counted as handled.
+                if (session.Path != SessionPath.Local) return true;
                 // An offer we've answered already gets the same answer again.
                 var existing = _incomingDrops.FirstOrDefault(d => d.Offer.Id == offer.Request.Id);
                 if (existing != null)
@@ -274,15 +274,15 @@ public sealed partial class ChatService : IDisposable
 
             case SessionMessage.DropAnswer answer:
                 if (_outgoingDrops.FirstOrDefault(d => d.Id == answer.Id) is
-                    { State: DropState.Asking or DropState.Offering } go)
+                    { State: DropState.Asking or DropState.Waiting } go)
                     FinishDrop(go, answer.Ok ? DropState.Moving : DropState.Declined);
                 return true;
 
             case SessionMessage.FileRequest fileRequest:
-                // Returning false leaves file requests that didn't come over the internet path to
+                // Returning false leaves file requests that didn't come over a local session to
                 // other handlers.
-                if (session.Path != SessionPath.Internet) return false;
-                // Internet: they're starting a file. From an offset, after a retry.
+                if (session.Path != SessionPath.Local) return false;
+                // They're starting a file. From a chunk index, after a retry.
                 if (_outgoingDrops.FirstOrDefault(d => d.State == DropState.Moving
                         && d.Files.Any(f => f.Sha256 == fileRequest.Sha256)) is not { } gone)
                     return false;
@@ -299,8 +299,8 @@ public sealed partial class ChatService : IDisposable
                 // peer has it whole.
                 if (_dropStreams.Remove(DropKey(peer, done.Sha256), out var stream)) stream.Item2.Cancel();
                 outgoing.Done.Add(done.Sha256);
-                // The drop counts as done when every file is confirmed; a file confirmed twice
-                // would add no second entry only if Done is a set.
+                // The drop counts as done when every file is confirmed; Done is a set, so a file
+                // confirmed twice adds no second entry.
                 if (outgoing.Done.Count == outgoing.Files.Count) outgoing.State = DropState.Done;
                 PublishDrops();
                 return true;
@@ -316,7 +316,7 @@ public sealed partial class ChatService : IDisposable
                 {
                     // The write runs off the loop. A throwing store fails the whole drop instead
                     // of retrying.
-                    result = await Task.Run(() => _content.Append(peer, wanted.Sha256, chunk.Offset, chunk.Data));
+                    result = await Task.Run(() => Content.Append(wanted.Sha256, chunk.Index, chunk.Data, wanted.Size));
                 }
                 catch
                 {
@@ -395,16 +395,17 @@ public sealed partial class ChatService : IDisposable
             // at all.
             if (bytes is not { } data || bytes.LongLength != file.Size || cancel.IsCancellationRequested) return;
             Sets.Linger(path, data);
-            // Chunks are 1,000,000 bytes, starting at fromChunk. For example, a 2,500,000-byte
-            // file sends offsets 0, 1,000,000 and 2,000,000, and the last chunk is 500,000 bytes.
-            for (var s = fromChunk; s * 1_000_000 < data.Length; s++)
+            // Chunks are the store's 64,000 bytes, starting at chunk index fromChunk, as the receiving
+            // store takes them. For example, a 150,000-byte file sends chunks 0, 1 and 2, and the last
+            // chunk is 22,000 bytes.
+            for (var s = fromChunk; (long)s * ContentStore.ChunkSize < data.Length; s++)
             {
                 if (cancel.IsCancellationRequested) return;
-                var chunk = data.Skip(s * 1_000_000).Take(1_000_000).ToArray();
-                try { await session.SendAsync(new SessionMessage.FileChunk(file.Sha256, (long)s * 1_000_000, chunk)); }
+                var chunk = data.Skip(s * ContentStore.ChunkSize).Take(ContentStore.ChunkSize).ToArray();
+                try { await session.SendAsync(new SessionMessage.FileChunk(file.Sha256, s, chunk)); }
                 catch { return; }
                 // Sent records the end of the last chunk sent, not bytes acknowledged by the peer.
-                drop.Sent[file.Sha256] = (long)s * 1_000_000 + chunk.Length;
+                drop.Sent[file.Sha256] = (long)s * ContentStore.ChunkSize + chunk.Length;
                 PublishDrops();
             }
         });

@@ -72,9 +72,9 @@ public sealed partial class ChatService : IDisposable
                                 ?? _nearbyNames.GetValueOrDefault(peer)
                                 ?? peer.Display;
                         _store.UpsertConversation(peer, name, key,
-                            awaitAccept: existing is null
+                            request: existing is null
                                 && DirectChat.FirstIsRequest(DirectChat.Kind.Text,
-                                    SharesGroup(peer), isGroup: false));
+                                    SharesGroup(peer), false));
                     }
                     // Only a text reopens: a delete or a retry arriving for a
                     // request mustn't accept it behind the user's back.
@@ -480,7 +480,7 @@ public sealed partial class ChatService : IDisposable
         OnSession = InternetSessionOpened,
         OnChange = () =>
         {
-            InternetConnecting = _internet?.Connecting ?? new();
+            InternetConnecting = _internet?.Connecting ?? new HashSet<SoltetorId>();
             Publish();
         }
     };

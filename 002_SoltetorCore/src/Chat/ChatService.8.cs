@@ -151,6 +151,12 @@ public sealed partial class ChatService:IDisposable
         });
     }
 
+    // Five minutes with no sign of life ends a delivery watch.
+    private const long DeliveryTimeout=300_000;
+    // When each registered session last carried a message either way, on the Rules clock.
+    private Dictionary<SecureSession,long>_activity=>_registered
+        .ToDictionary(s=>s,s=>Rules.NowMs()-(long)s.Idle.TotalMilliseconds);
+
     // The deadline is refreshed by any sign of life, so a file that is still slowly
     // receiving completes. One that has stopped progressing ends instead of holding a
     // connection forever.
@@ -216,7 +222,7 @@ public sealed partial class ChatService:IDisposable
                         if(!_sessions.ContainsKey(recipient))
                         {
                             Connect(recipient);
-                            StartInternetSession(recipient,allowSaved:true,offerCall:false);
+                            StartInternetSession(recipient);
                         }
                 }
                 else if(!Content.HasFile(file.Sha256))
@@ -240,7 +246,7 @@ public sealed partial class ChatService:IDisposable
             else if(SoltetorId.Parse(message.PeerId) is{}peer&&!_sessions.ContainsKey(peer))
             {
                 Connect(peer);
-                StartInternetSession(peer,allowSaved:true,offerCall:false);
+                StartInternetSession(peer);
             }
         });
     }

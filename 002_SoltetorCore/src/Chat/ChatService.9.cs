@@ -16,7 +16,7 @@ public sealed partial class ChatService : IDisposable
     /// <summary>Re-ask for the group's files that have no copy anywhere on this device. <paramref name="member"/> narrows
     /// it to the groups that person is in, and everyone else in the group counts as already tried, so the request goes to
     /// that person. Left unset, nobody counts as tried.</summary>
-    private void RetryUnavailable(SoltetorId? member)
+    private void RetryUnavailable(SoltetorId? member = null)
     {
         var now = Rules.NowMs();
         var moved = false;
@@ -138,7 +138,7 @@ public sealed partial class ChatService : IDisposable
         // Adds by others, not moves, raise one alert that says how many and names the last, unless the folder is on screen.
         var all = FolderOps(g);
         // Moves appear as adds, so they are left out using the full op list of the folder.
-        var news = took.Where(o => o.Op == "add" && o.By != mine.Raw && !Group.Folder.IsMove(o, all)).ToList();
+        var news = took.Where(o => o.Op == "add" && o.By != mine.Id.Raw && !Group.Folder.IsMove(o, all)).ToList();
         if (news.Count > 0 && !IsLookingAtFolder(g))
         {
             var last = news[^1];

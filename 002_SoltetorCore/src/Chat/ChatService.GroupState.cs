@@ -98,7 +98,7 @@ public sealed partial class ChatService
 		}
 		// Ignores chains in which we never appear as a member in any version.
 		if (!chain.Versions.Any(v => v.Members.Any(m => m.SoltetorId == myId))) return;
-		var result = SaveGroup(chain);
+		(bool ok, Group.GroupChain? chain, bool forked) result = SaveGroup(chain);
 		// When the save is refused and our copy differs, we send back our own view, so the sender
 		// can catch up.
 		if (!result.ok)

@@ -7,6 +7,14 @@ using Session;
 
 public sealed partial class ChatService
 {
+	/// <summary>What adding a file to a folder came to. Duplicate names where the same bytes already are.</summary>
+	public abstract record FolderAddResult
+	{
+		public sealed record Added : FolderAddResult;
+		public sealed record Duplicate(string Name) : FolderAddResult;
+		public sealed record Failed : FolderAddResult;
+	}
+
 	public IReadOnlyList<Group.FolderFile> FolderFiles(string g) => Group.Folder.Files(FolderOps(g));
 	public IReadOnlyList<Group.FolderDir> FolderDirs(string g) => Group.Folder.Folders(FolderOps(g));
 
@@ -28,7 +36,7 @@ public sealed partial class ChatService
 			CoreLog.E(Tag, "Couldn't add to folder", ex);
 			return new FolderAddResult.Failed();
 		}
-		return await _loop.Invoke(() =>
+		return await _loop.Invoke<FolderAddResult>(() =>
 		{
 			if (_identity is not { } me || !CanChangeFolder(g) || !Groups.TryGetValue(g, out var chain))
 				return new FolderAddResult.Failed();
@@ -106,7 +114,7 @@ public sealed partial class ChatService
 		if (readOnly) readonlyList.Add(member);
 		else readonlyList.Remove(member);
 		// Sorted ordinally so every member builds the same list for the same set.
-		return UpdateGroup(g, readonlyList: readonlyList.OrderBy(x => x, StringComparer.Ordinal).ToList());
+		return UpdateGroup(g, @readonly: readonlyList.OrderBy(x => x, StringComparer.Ordinal).ToList());
 	}
 
 	void DownloadAllFolderFiles()
@@ -157,9 +165,9 @@ public sealed partial class ChatService
 		var me = _identity?.Id;
 		var members = chain.Latest.Members.Select(m => m.SoltetorId).OfType<SoltetorId>().ToList();
 		// The author is tried first, but only while they are still a member. Distinct then drops
-		// their second entry.
+		// their second entry. Members already tried are not asked again.
 		var sources = fetch.Author is { } author && members.Contains(author) ? new[] { author } : Array.Empty<SoltetorId>();
-		var reachable = sources.Concat(members).Distinct().Where(CanReach).ToList();
+		var reachable = sources.Concat(members).Distinct().Where(p => CanReach(p) && !fetch.Tried.Contains(p)).ToList();
 		var direct = reachable.Cast<SoltetorId?>().FirstOrDefault(p => _sessions.ContainsKey(p!.Value));
 		if (direct is { } p)
 		{
@@ -195,11 +203,11 @@ public sealed partial class ChatService
 		}
 		_loop.Launch(async () =>
 		{
-			var from = await FetchFile(new FileAttachment(fetch.G, sha256,
-				_incomingSizes.GetValueOrDefault(sha256), false), reachable[0], reachable.Skip(1).ToList(), sha256);
+			var from = await FetchFile(new FileAttachment(sha256, "",
+				_incomingSizes.GetValueOrDefault(sha256), ""), reachable[0], reachable.Skip(1).ToList(), sha256);
 			if (from is null) { GiveUpFetch(sha256, fetch); return; }
 			// On success this runs again, so the fetch state can be settled.
-			if (Content.GetFile(sha256) is not null) RequestFolderFile(sha256);
+			if (Content.File(sha256) is not null) RequestFolderFile(sha256);
 		});
 	}
 
@@ -232,4 +240,56 @@ public sealed partial class ChatService
 	}
 
 	void RetryUnavailableWith(SoltetorId peer) => RetryUnavailable(peer);
+
+	/// <summary>Whether a member can be reached now: over a session, at a nearby address, or through the
+	/// server over the internet. Never this device's own id.</summary>
+	bool CanReach(SoltetorId peer) => peer != _identity?.Id && !IsBlocked(peer) && !HasLeft(peer)
+		&& (_sessions.ContainsKey(peer) || AddressLookup(peer) is not null || (ServerConnected && _internet is not null));
+
+	/// <summary>The general fetch: waits up to the source timeout for a session with any of the members,
+	/// then asks the first that has one. The member asked, or null where none connected in time.</summary>
+	async Task<SoltetorId?> FetchFile(FileAttachment file, SoltetorId first, List<SoltetorId> rest, string sha256)
+	{
+		var since = Rules.NowMs();
+		while (true)
+		{
+			// A fetch that was settled, or given a source some other way, needs nothing more here.
+			if (!_folderFetches.TryGetValue(sha256, out var fetch) || fetch.From is not null) return fetch?.From ?? first;
+			var peer = rest.Prepend(first).Cast<SoltetorId?>()
+				.FirstOrDefault(p => _sessions.TryGetValue(p!.Value, out var list) && list.Count > 0);
+			if (peer is { } p)
+			{
+				var session = _sessions[p][^1];
+				if (session.PeerSupports(Abilities.Chunked)) { RequestFolderFile(sha256); return p; }
+				// A peer that can't answer a Want is asked for the chunks directly, and watched for a stall.
+				_folderFetches[sha256] = fetch with { From = p };
+				_chunkSources[sha256] = p;
+				var asked = Rules.NowMs();
+				_loop.Launch(() => WatchTransferAsync(sha256, asked, p));
+				await RequestFolderChunksAsync(session, p, sha256, file.Size);
+				return p;
+			}
+			if (FolderFetch.SourceTimedOut(since, Rules.NowMs())) return null;
+			await Task.Delay(1000);
+		}
+	}
+
+	/// <summary>The answer to a Want. Where the member holds the file, its chunks are asked for from what
+	/// is here already, and a stall moves on to the next member; otherwise the member counts as tried.</summary>
+	void AcceptPuts(SessionMessage.Puts puts, SoltetorId from, string sha256, long size)
+	{
+		if (!_folderFetches.TryGetValue(sha256, out var fetch) || fetch.From != from) return;
+		var session = _sessions.GetValueOrDefault(from)?.LastOrDefault(s => s.PeerSupports(Abilities.Chunked));
+		if (session is null || !puts.Have.Contains(sha256))
+		{
+			_folderFetches[sha256] = fetch with { Tried = fetch.Tried.With(from), From = null };
+			RequestFolderFile(sha256);
+			return;
+		}
+		// A later TryingSince tells WatchFetch that the member answered.
+		var answered = Rules.NowMs();
+		_folderFetches[sha256] = fetch with { TryingSince = answered };
+		_loop.Launch(() => RequestFolderChunksAsync(session, from, sha256, size));
+		_loop.Launch(() => WatchTransferAsync(sha256, answered, from));
+	}
 }

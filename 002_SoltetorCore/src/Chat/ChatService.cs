@@ -25,7 +25,7 @@ public sealed partial class ChatService : IDisposable
 
     private string? _active;
     private string _activeFolder = "";
-    private FolderSeen _folderSeen = new FolderSeen(0, 0);
+    private FolderSeen _folderSeen;
     private Dictionary<string, int> _unreadBefore = [];
 
     private Identity.Identity? _identity;

@@ -62,6 +62,15 @@ public sealed class ContentStore
         return sha256;
     }
 
+    /// <summary>Keep <paramref name="bytes"/> under <paramref name="key"/>; returns the path, or null when there is nothing to keep.</summary>
+    public string? Stage(string key, byte[]? bytes)
+    {
+        if (bytes is not { Length: > 0 }) return null;
+        var path = Path.Combine(Root, key);
+        System.IO.File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
     /// <summary>Stream any file into the store. Returns the sha256 and byte count.</summary>
     public (string Sha256, long Bytes) Import(Stream input)
     {
@@ -249,7 +258,7 @@ public sealed class ContentStore
 }
 
 /// <summary>A finished file opened once for reading chunks by index. Dispose it.</summary>
-public sealed class ChunkReader : IDisposable
+public sealed class ChunkReader : Soltetor.Core.Session.IChunkReader
 {
     private readonly FileStream _file;
 

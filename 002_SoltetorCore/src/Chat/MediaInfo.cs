@@ -96,6 +96,13 @@ public sealed record MediaInfo(
     public static bool IsVideoMime(string mime) =>
         mime.StartsWith("video/", StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>A larger still (a video's first frame) kept on this device only; never sent.</summary>
+    public byte[]? Poster { get; init; }
+
+    /// <summary>The info to send once the poster is <paramref name="staged"/> in the store
+    /// (found again by <see cref="MediaRules.PosterKey"/>): the poster bytes stay behind.</summary>
+    public MediaInfo With(string? staged) => this with { Poster = null };
+
     /// <summary>Previewable visual media — photos and videos.</summary>
     public static bool IsVisual(string mime) => IsImageMime(mime) || IsVideoMime(mime);
 }

@@ -29,6 +29,9 @@ public static class MediaRules
     public static (int W, int H) Oriented(int width, int height, int exifOrientation) =>
         exifOrientation is >= 5 and <= 8 ? (height, width) : (width, height);
 
+    /// <summary>The name a file's poster is kept under in the content store, beside the file.</summary>
+    public static string PosterKey(string sha256) => sha256 + ".poster";
+
     /// <summary>Standard tier: cap the longest side at 1280, keep aspect.</summary>
     public static (int W, int H) StandardSize(int width, int height) => Fit(width, height, StandardMaxSide);
 

@@ -402,13 +402,13 @@ public sealed class MessageStore : IDisposable
         {
             var kind = Str(r, 6);
             // An event, deletion or empty chat is never treated as "ours". Its delivery state
-            // falls back to Sending and is not shown.
+            // falls back to Pending and is not shown.
             var lastOutgoing = (kind is "text" or "file") && Long(r, 11) == 1; // the last message is ours
             return new ConversationSummary(
                 r.GetString(0), r.GetString(1), (byte[])r.GetValue(2), Str(r, 3), kind == "file",
                 kind == "deleted", Long(r, 4), (int)r.GetInt64(5), r.GetInt64(7) == 0, r.GetInt64(7) == 2, r.GetInt64(8) != 0,
                 kind == "file" ? Str(r, 9) : null, kind == "file" ? Str(r, 10) : null, lastOutgoing,
-                lastOutgoing ? (MessageState)(Long(r, 12) ?? 0) : MessageState.Sending,
+                lastOutgoing ? (MessageState)(Long(r, 12) ?? 0) : MessageState.Pending,
                 ((kind is "text" or "file" or "deleted") && !lastOutgoing) ? Str(r, 13) : null, null,
                 r.GetInt64(7) == 3, r.GetInt64(7) == 4, Long(r, 14), Long(r, 15));
         });
@@ -915,7 +915,7 @@ public sealed class MessageStore : IDisposable
         LinkPreview? preview = null, MessageAttachment? attachment = null) => InTransaction(() =>
     {
         // With no recipients there is nobody to wait for, so the bubble starts delivered.
-        var state = recipients.Count == 0 ? MessageState.Delivered : MessageState.Sending;
+        var state = recipients.Count == 0 ? MessageState.Delivered : MessageState.Pending;
         if (file is null)
             Exec("INSERT INTO messages (id, peer_id, outgoing, text, ts, state, reply_id, reply_author, reply_text, forwarded, link_preview, attach) "
                 + "VALUES (?, ?, 1, ?, ?, ?, ?, ?, ?, ?, ?, ?)",

@@ -7,6 +7,9 @@ namespace Soltetor.Core.Chat;
 /// </summary>
 public static class Rules
 {
+    /// <summary>How long a member asked for a file (a Want) has to answer before the next is asked.</summary>
+    public const int ChunkAnswerTimeoutMs = 10_000;
+
     /// <summary>A file hash is 64 lowercase hex characters; anything else is ignored.</summary>
     public static bool IsValidHash(string? s)
         => s is { Length: 64 } && s.All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f'));

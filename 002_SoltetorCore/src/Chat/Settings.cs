@@ -53,7 +53,7 @@ public sealed class Settings
         }
     }
 
-    public T? Get<T>(string key, T? fallback)
+    public T? Get<T>(string key, T? fallback = default)
     {
         lock (_values)
         {

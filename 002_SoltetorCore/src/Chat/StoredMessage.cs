@@ -1,4 +1,3 @@
-using Soltetor.Core.Consent;
 
 namespace Soltetor.Core.Chat;
 

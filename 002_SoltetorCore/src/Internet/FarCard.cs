@@ -1,5 +1,6 @@
 // ---- src/Soltetor.Core/Internet/FarCard.cs ----
 using System.Text;
+using Soltetor.Core.Chat;
 using Soltetor.Core.Identity;
 using Soltetor.Core.Mesh;
 

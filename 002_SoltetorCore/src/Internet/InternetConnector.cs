@@ -25,7 +25,7 @@ public sealed class InternetConnector
   readonly Dictionary<SoltetorId, long> _extraFailedAt = [];
   IReadOnlySet<SoltetorId> _unopened = new HashSet<SoltetorId>();
 
-  Identity.Identity _identity;
+  Soltetor.Core.Identity.Identity _identity;
   EventLoop _loop;
 
   /// TURN passes are not asked for while the relay says the quota is spent.
@@ -45,7 +45,7 @@ public sealed class InternetConnector
     _unopened = next;
   }
 
-  public InternetConnector(Identity.Identity identity, EventLoop loop) { _identity = identity; _loop = loop; }
+  public InternetConnector(Soltetor.Core.Identity.Identity identity, EventLoop loop) { _identity = identity; _loop = loop; }
 
   /// Signalling out; `waking`: the recipient's device may be away.
   public Action<RtcSignal, SoltetorId, bool> Send { get; set; } = (_, _, _) => { };
@@ -399,7 +399,7 @@ public sealed class InternetConnector
     pc.onicegatheringstatechange += state =>
     {
       if (state == RTCIceGatheringState.complete)
-        _loop.Run(() => Found(new RtcSignal.Ice(rtc, ""), rtc));
+        _loop.Run(() => Found(new RtcSignal.Ice(rtc, "", null, null), rtc));
     };
     pc.oniceconnectionstatechange += state =>
     {

@@ -31,7 +31,7 @@ public static class MeshCrypto
     }
 
     // null: not addressed to us or the data is damaged
-    public static byte[]? Open(byte[] payload, Identity.Identity identity,
+    public static byte[]? Open(byte[] payload, Soltetor.Core.Identity.Identity identity,
         byte[] sender, byte[] packetId)
     {
         // Shorter than the ephemeral key plus tag cannot be a sealed payload.

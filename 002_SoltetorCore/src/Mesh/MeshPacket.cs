@@ -54,7 +54,7 @@ public sealed class MeshPacket
     public MeshPacket WithTtl(int ttl) =>
         new(Type, ttl, Id, Ts, Sender, To, Payload, Sig);
 
-    public static MeshPacket Make(int type, Identity.Identity identity, SoltetorId? to,
+    public static MeshPacket Make(int type, Soltetor.Core.Identity.Identity identity, SoltetorId? to,
         byte[] payload, byte[]? id = null, long? ts = null, int ttl = DefaultTtl)
     {
         var packetId = id ?? Crypto.RandomBytes(8);

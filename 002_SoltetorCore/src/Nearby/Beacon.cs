@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
-using Soltetor.Core.Core;
 using Soltetor.Core.Identity;
 
 namespace Soltetor.Core.Nearby;

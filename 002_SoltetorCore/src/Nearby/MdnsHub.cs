@@ -92,7 +92,7 @@ public sealed class MdnsHub
         Start();
         var addrs = ReachableAddresses();
         // The address list is captured now; addresses gained later are not in this profile.
-        var profile = new ServiceProfile(instance, type, port, addrs, false);
+        var profile = new ServiceProfile(instance, type, port, addrs);
 
         // The profile's TXT record is replaced by one that writes its strings as UTF-8, so non-ASCII
         // instance properties survive the round trip.

@@ -41,7 +41,7 @@ public sealed class NearbyService : IDisposable
     public bool IsNearby(SoltetorId id) => Peers.Any(p => p.Id == id);
 
     // Create the service (or reuse it) and refresh our own advertisement.
-    public void Configure(Identity.Identity identity, Profile profile)
+    public void Configure(Soltetor.Core.Identity.Identity identity, Profile profile)
     {
         if (_discovery is null)
         {

@@ -25,6 +25,9 @@ public sealed class SecureSession : IDisposable
     /// Interlocked.Exchange in Close.
     /// </summary>
     private int _closed;
+    private Abilities _peerAbilities;
+    /// <summary>The questions asked on this session that wait for their answer, oldest first.</summary>
+    private readonly List<(IReadOnlyList<string> Wanted, TaskCompletionSource<SessionMessage.Puts?> Answer)> _asks = [];
 
     private SecureSession(IFrameTransport framed, bool isInitiator, SessionPath path,
         byte[] remotePublicKey, byte[] remoteAgreementKey, CipherState send, CipherState receive)
@@ -123,14 +126,49 @@ public sealed class SecureSession : IDisposable
                 int kind = plaintext.Length == 0 ? -1 : plaintext[0];
                 message = new SessionMessage.Unknown(kind);
             }
-        } while (message is SessionMessage.Ping);   // consumed internally, never handed back
+        } while (message is SessionMessage.Ping     // consumed internally, never handed back
+            || (message is SessionMessage.Puts puts && Answered(puts)));
         // Activity is refreshed only for non-ping messages, since pings are looped over above.
         Interlocked.Exchange(ref _lastActivity, Stopwatch.GetTimestamp());
 
         // A profile refreshes what we know about this peer.
         if (message is SessionMessage.Profile profile && profile.Device is { } device)
             RemoteDevice = device;
+        if (message is SessionMessage.Profile announced) _peerAbilities = announced.Can;
         return message;
+    }
+
+    /// <summary>Sends without waiting; a failure is only noted, since a broken link closes by itself.</summary>
+    public void Send(SessionMessage message) =>
+        SendAsync(message).ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+
+    /// <summary>Whether the peer's profile announced all of <paramref name="abilities"/>; nothing counts
+    /// before a profile arrives.</summary>
+    public bool PeerSupports(Abilities abilities) => (_peerAbilities & abilities) == abilities;
+
+    /// <summary>Sends <paramref name="question"/> and hands the peer's answer to <paramref name="onAnswer"/>,
+    /// on the caller's context. If the session closes first, the wait ends with no call.</summary>
+    public async Task Ask(SessionMessage.Want question, Func<SessionMessage.Puts, Task> onAnswer)
+    {
+        var answer = new TaskCompletionSource<SessionMessage.Puts?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (_asks) _asks.Add((question.Sha256s, answer));
+        await SendAsync(question);
+        if (await answer.Task is { } puts) await onAnswer(puts);
+    }
+
+    // An answer goes to the oldest question for the same files; one nobody asked is handed on.
+    private bool Answered(SessionMessage.Puts puts)
+    {
+        TaskCompletionSource<SessionMessage.Puts?> waiting;
+        lock (_asks)
+        {
+            var i = _asks.FindIndex(a => a.Wanted.SequenceEqual(puts.Wanted));
+            if (i < 0) return false;
+            waiting = _asks[i].Answer;
+            _asks.RemoveAt(i);
+        }
+        waiting.TrySetResult(puts);
+        return true;
     }
     #endregion
 
@@ -217,6 +255,11 @@ public sealed class SecureSession : IDisposable
         // Only the first call closes the transport and raises Closed; later calls return at once.
         if (Interlocked.Exchange(ref _closed, 1) == 1) return;
         _framed.Close();
+        lock (_asks)
+        {
+            foreach (var ask in _asks) ask.Answer.TrySetResult(null);
+            _asks.Clear();
+        }
         Closed?.Invoke(this, error);
     }
 
@@ -326,7 +369,7 @@ public sealed class SecureSession : IDisposable
     private static async Task<SecureSession> HandshakeAsInitiatorAsync(
         IFrameTransport framed, SessionPath path, Identity.Identity identity, SoltetorId expectedId, CancellationToken ct)
     {
-        var handshake = new NoiseHandshake(initiator: true, agreementKey: identity.AgreementPrivateKey);
+        var handshake = new NoiseHandshake(isInitiator: true, staticPrivate: identity.AgreementPrivateKey);
 
         // → e
         await framed.WriteAsync(handshake.WriteMessage(Array.Empty<byte>()), ct).ConfigureAwait(false);
@@ -350,7 +393,7 @@ public sealed class SecureSession : IDisposable
     private static async Task<SecureSession> HandshakeAsResponderAsync(
         IFrameTransport framed, SessionPath path, Identity.Identity identity, CancellationToken ct)
     {
-        var handshake = new NoiseHandshake(initiator: false, agreementKey: identity.AgreementPrivateKey);
+        var handshake = new NoiseHandshake(isInitiator: false, staticPrivate: identity.AgreementPrivateKey);
 
         // ← e
         handshake.ReadMessage(await framed.ReadAsync(ct).ConfigureAwait(false));
@@ -367,4 +410,13 @@ public sealed class SecureSession : IDisposable
         return new SecureSession(framed, isInitiator: false, path, remoteKey, remoteStatic, send, receive);
     }
     #endregion
+}
+
+/// <summary>What a peer's software can do beyond the base protocol, announced in its profile.</summary>
+[Flags]
+public enum Abilities
+{
+    None = 0,
+    /// <summary>Answers a <see cref="SessionMessage.Want"/> with <see cref="SessionMessage.Puts"/>.</summary>
+    Chunked = 1,
 }

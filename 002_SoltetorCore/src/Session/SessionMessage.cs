@@ -18,6 +18,9 @@ public abstract record SessionMessage
     public const byte BuzzType = 23;
     public const byte ContactType = 24;
     public const byte LocationType = 25;
+    public const byte FileCancelType = 26;
+    public const byte WantType = 82;
+    public const byte PutsType = 83;
     public const int MaxTextLength = 4096;
     public const long MaxTimestamp = 100000000000000L;
     public const long MaxFileSize = 100000000000L;
@@ -117,7 +120,7 @@ public abstract record SessionMessage
         Delete d => new JsonOut().Str("id", d.Id).Str("g", d.Group).Bytes(3),
         Pin p => new JsonOut().Str("id", p.Id).Bool("on", p.On).Str("g", p.Group).Bytes(13),
         GroupState g => new JsonOut().Raw("chain", g.Chain).Bytes(64),
-        Profile p => new JsonOut().Str("n", p.Name).Str("d", p.Device?.Id).Str("dn", p.Device?.Name).Bytes(4),
+        Profile p => new JsonOut().Str("n", p.Name).Str("d", p.Device?.Id).Str("dn", p.Device?.Name).Num("ab", (long)p.Can).Bytes(4),
         SyncRequest r => new JsonOut().Num("since", r.Since).Bytes(32),
         SyncRows s => Enc.Concat(new byte[] { 33 }, Enc.Utf8(JsonOut.Compact(s.Batch))),
         SyncHint => new byte[] { 34 },
@@ -125,6 +128,11 @@ public abstract record SessionMessage
         FileUnavailable u => new JsonOut().Str("sha256", u.Sha256).Bytes(20),
         FolderHave h => new JsonOut().Str("g", h.Group).Num("n", h.Count).Str("h", h.Hash).Bytes(80),
         FolderOps f => new JsonOut().Str("g", f.Group).Raw("ops", f.Ops).Bytes(81),
+        FileCancel c => new JsonOut().Str("sha256", c.Sha256).Bytes(FileCancelType),
+        Want w => new JsonOut().Raw("sha256", JsonSerializer.SerializeToElement(w.Sha256s)).Bytes(WantType),
+        Puts p => new JsonOut().Raw("want", JsonSerializer.SerializeToElement(p.Wanted))
+            .Raw("have", JsonSerializer.SerializeToElement(p.Have)).Bytes(PutsType),
+        DeviceLink.Message k => k.Encode(),
         Unknown => throw new ArgumentException("Can't send an unknown message"),
         _ => throw new ArgumentException("Unsupported message"),
     };
@@ -257,7 +265,9 @@ public abstract record SessionMessage
                     Soltetor.Core.Identity.Profile.ValidatedName(pfName) ?? throw new IOException("Invalid name"),
                     pfDevice is not null && DeviceInfo.IsValidId(pfDevice)
                         ? new DeviceInfo(pfDevice, Take(pfDeviceName ?? "", 64))
-                        : null);
+                        : null,
+                    // A peer that announces nothing can do nothing beyond the base protocol.
+                    (Abilities)(pf.OptInt("ab") ?? 0));
             case 6:
                 var pq = JsonIn.Parse(text);
                 var pqSha = pq.Str("sha256");
@@ -414,11 +424,30 @@ public abstract record SessionMessage
                 if (foOps.EnumerateArray().Any(v => v.ValueKind != JsonValueKind.Object))
                     throw new IOException("Invalid folder ops");
                 return new FolderOps(foGroup, foOps);
+            case DeviceLink.Message.Type: return DeviceLink.Message.Decode(text);
+            case FileCancelType:
+                var fc = JsonIn.Parse(text).Str("sha256");
+                if (!Soltetor.Core.Chat.Rules.IsValidHash(fc)) throw new IOException("Invalid cancel");
+                return new FileCancel(fc);
+            case WantType:
+                return new Want(Hashes(JsonIn.Parse(text).Array("sha256")));
+            case PutsType:
+                var pu = JsonIn.Parse(text);
+                return new Puts(Hashes(pu.Array("want")), Hashes(pu.Array("have")));
             default:
                 // Types not matched above are kept as Unknown rather than rejected, and Encode
                 // refuses to send an Unknown back out.
                 return new Unknown(kind); // Forward compatibility
         }
+    }
+
+    // A list of file hashes, each valid, and not so long that one message asks for the world.
+    private static List<string> Hashes(JsonElement array)
+    {
+        var hashes = array.EnumerateArray()
+            .Select(v => v.ValueKind == JsonValueKind.String ? v.GetString()! : "").ToList();
+        if (hashes.Count > 1000 || !hashes.All(Soltetor.Core.Chat.Rules.IsValidHash)) throw new IOException("Invalid hashes");
+        return hashes;
     }
 
     // One mapping back to the reply target, shared by every message that can quote.
@@ -490,8 +519,16 @@ public abstract record SessionMessage
 
     public sealed record FileDone(string Sha256) : SessionMessage;
     public sealed record FileUnavailable(string Sha256) : SessionMessage;
+    /// <summary>The sender stopped sending this file on the session.</summary>
+    public sealed record FileCancel(string Sha256) : SessionMessage;
+    /// <summary>Asks which of these files the peer holds; answered with <see cref="Puts"/>.</summary>
+    public sealed record Want(IReadOnlyList<string> Sha256s) : SessionMessage;
+    /// <summary>The answer to a <see cref="Want"/>: the files asked for, and those of them the peer
+    /// holds and will send on a <see cref="FileRequest"/>.</summary>
+    public sealed record Puts(IReadOnlyList<string> Wanted, IReadOnlyList<string> Have) : SessionMessage;
     public sealed record Ping : SessionMessage { public static readonly Ping Instance = new(); }
-    public sealed record Profile(string Name, DeviceInfo? Device = null) : SessionMessage;
+    /// <summary><paramref name="Can"/> is what the sender's software can do; by default what this build can.</summary>
+    public sealed record Profile(string Name, DeviceInfo? Device = null, Abilities Can = Abilities.Chunked) : SessionMessage;
     public sealed record Info(ProfileInfo Details) : SessionMessage;
     public sealed record PhotoRequest(string Sha256) : SessionMessage;
     public sealed record Photo(string Sha256, byte[] Data) : SessionMessage

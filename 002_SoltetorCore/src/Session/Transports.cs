@@ -1,5 +1,7 @@
 namespace Soltetor.Core.Session;
 
+using System.Net;
+
 /// <summary>
 /// One chunk after another. The two ends must agree how big a chunk is.
 /// </summary>
