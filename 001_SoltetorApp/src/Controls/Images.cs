@@ -37,15 +37,18 @@ public static class Images
 public static class Thumbnails
 {
     /// <summary>A thumbnail's bytes as a frozen picture; null when there are none or they don't decode.</summary>
-    public static BitmapImage? Load(byte[]? jpeg)
+    public static BitmapImage? Load(byte[]? jpeg) => Decode(jpeg, 0);
+
+    private static BitmapImage? Decode(byte[]? bytes, int decodeWidth)
     {
-        if (jpeg is not { Length: > 0 }) return null;
+        if (bytes is not { Length: > 0 }) return null;
         try
         {
             var image = new BitmapImage();
             image.BeginInit();
-            image.StreamSource = new MemoryStream(jpeg);
+            image.StreamSource = new MemoryStream(bytes);
             image.CacheOption = BitmapCacheOption.OnLoad;
+            if (decodeWidth > 0) image.DecodePixelWidth = decodeWidth;
             image.EndInit();
             image.Freeze();
             return image;
@@ -56,9 +59,10 @@ public static class Thumbnails
     /// <summary>
     /// <see cref="LinkPreviewFetcher.Thumbnailer"/>: a linked page's image made small enough for a preview, as a JPEG
     /// of at most <see cref="LinkPreview.MaxImageBytes"/>; null when it doesn't decode or nothing fits. The fetcher
-    /// calls it off the UI thread, so the drawing runs on an STA thread of its own.
+    /// calls it off the UI thread, so the drawing runs on an STA thread of its own. A page's image may be large, so it
+    /// is decoded no wider than twice the largest thumbnail side.
     /// </summary>
-    public static byte[]? LinkThumbnail(byte[] image) => Sta.Run(() => Load(image) is { } picture
+    public static byte[]? LinkThumbnail(byte[] image) => Sta.Run(() => Decode(image, 2 * MediaInfo.ThumbSide) is { } picture
         ? MediaRules.FitThumbnail((side, quality) =>
         {
             var (width, height) = MediaRules.Fit(picture.PixelWidth, picture.PixelHeight, side);
