@@ -69,3 +69,17 @@ public sealed class Side : IDisposable
         try { Directory.Delete(DataDir, true); } catch { }
     }
 }
+
+/// <summary>
+/// A test that starts nearby discovery: it runs only inside the network namespace that .ci/run
+/// makes (SOLTETOR_NETNS=1), so that its broadcast and multicast never leave the machine.
+/// </summary>
+public sealed class NearbyFactAttribute : FactAttribute
+{
+    public static bool InNamespace => Environment.GetEnvironmentVariable("SOLTETOR_NETNS") == "1";
+
+    public NearbyFactAttribute()
+    {
+        if (!InNamespace) Skip = "runs only inside .ci/run's network namespace";
+    }
+}
