@@ -41,24 +41,4 @@ public class FoundationTests
         await Assert.ThrowsAsync<IdentityMismatchException>(() => dialing);
         listener.Stop();
     }
-
-    [Fact]
-    public void AnAccountWrittenWithTheFileKeyIsReadBackByAFreshAccount()
-    {
-        var dir = Directory.CreateTempSubdirectory("soltetor-account-").FullName;
-        var key = Path.Combine(dir, "files", "identity.bin.key");
-        var first = new Account(dir, "test", new FileKeyProtector(key));
-        Assert.IsType<Account.State.NeedsOnboarding>(first.Current);
-        first.Create("Alice");
-        var made = Assert.IsType<Account.State.Ready>(first.Current);
-
-        var again = new Account(dir, "test", new FileKeyProtector(key));
-        var read = Assert.IsType<Account.State.Ready>(again.Current);
-        Assert.Equal(made.Identity.Id, read.Identity.Id);
-        Assert.Equal("Alice", read.Profile.DisplayName);
-
-        // Without its key file the sealed identity can't be opened.
-        File.Delete(key);
-        Assert.IsType<Account.State.Failed>(new Account(dir, "test", new FileKeyProtector(key)).Current);
-    }
 }

@@ -391,7 +391,7 @@ public sealed partial class ChatPage : Grid
         };
         // The button's content is just "+", so it needs an explicit name for screen readers.
         AutomationProperties.SetName(plus, "More reactions");
-        plus.Click += (_, _) => CloseReactions();
+        plus.Click += (_, _) => panel.Child = MoreReactions(m, CloseReactions);
         row.Children.Add(plus);
         panel.Child = row;
         panel.KeyDown += (_, e) =>

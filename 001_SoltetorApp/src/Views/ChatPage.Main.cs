@@ -16,9 +16,6 @@ namespace Soltetor.App.Views;
 // The main piece: the page's layout and wiring, and the members the other pieces lean on.
 public sealed partial class ChatPage : Grid
 {
-    /// <summary>Buzz, in a chat with one person; null in a group.</summary>
-    private readonly Button? _buzz;
-
     /// <summary>Redraws the voice bubbles on screen when the player moves on.</summary>
     private readonly Action _voiceChanged;
 
@@ -52,11 +49,6 @@ public sealed partial class ChatPage : Grid
         whoButton.Click += HeaderInfo;
         var tools = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         tools.Children.Add(Ui.IconButton("\uE721", "Search (Ctrl+F)", StartSearch));
-        if (target.PeerId != null)
-        {
-            _buzz = Ui.IconButton("\uEA8F", "Buzz", () => Chat.SendBuzz(_target));
-            tools.Children.Add(_buzz);
-        }
         tools.Children.Add(Ui.IconButton("\uE946", "Info", ShowInfo));
         var header = new DockPanel { Margin = new Thickness(14, 8, 10, 8) };
         DockPanel.SetDock(tools, Dock.Right);
@@ -301,7 +293,6 @@ public sealed partial class ChatPage : Grid
     {
         _title.Text = _target.GroupId is { } g && Chat.Groups.TryGetValue(g, out var chain) ? chain.Latest.Name : _target.Name;
         _subtitle.Text = ReachText();
-        if (_buzz != null) _buzz.IsEnabled = Chat.CanBuzz(_target);
         var revision = Chat.Revision;
         // Progress counts in twentieths, so a transfer redraws its bubble every 5 % and not on every chunk.
         var transfers = string.Join(",", Chat.Transfers.OrderBy(t => t.Key, StringComparer.Ordinal).Select(t => $"{t.Key}:{(int)(t.Value * 20)}"))

@@ -287,7 +287,7 @@ public sealed class CallEngine
 
         if (_phase != CallPhase.Idle)
         {
-            // Two people ringing each other at once is glare. The smaller call
+            // Two people ringing each other at once is glare. The larger call
             // id wins on both sides, so they keep the same call instead of
             // tearing each other's down - and the one that loses says "busy".
             if (_phase == CallPhase.Outgoing && _peer == sender

@@ -487,6 +487,9 @@ public sealed partial class ChatService : IDisposable
             if (message is ChatAccept)
                 _owedAccepts.Add(peer);
 
+            // A fresh ask or answer goes out even when an earlier one went to them within the
+            // window in which SendFar skips a repeat.
+            _farSent.Remove(peer.Raw + " " + (message is ChatRequest ? "request" : message is ChatDecline ? "decline" : FarKey(message)));
             // An accept stays owed until the far send has gone.
             Action? afterSent = message is ChatAccept ? () => { _owedAccepts.Remove(peer); } : null;
             if (message is ChatRequest)

@@ -290,10 +290,13 @@ public sealed partial class ChatService : IDisposable
                 MediaInfo? info = media != null
                     ? media.With(Content.Stage(MediaRules.PosterKey(sha), media.Poster))
                     : null;
+                // The album the item was planned into travels with it.
+                if (album != null) info = (info ?? new MediaInfo()) with { Album = album };
                 return new FileAttachment(sha, item.Name, size, item.Mime, Media: info);
             });
         }
         catch (Exception e) { CoreLog.E(Tag, "Couldn't send media", e); return; }
+        finally { foreach (string done in deleteAfter ?? []) try { File.Delete(done); } catch { } }
         Save(target, Guid.NewGuid().ToString(), file.Name, file);
     }));
 

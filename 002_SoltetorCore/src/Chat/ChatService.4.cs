@@ -240,7 +240,7 @@ public sealed partial class ChatService : IDisposable
             var files = hashed.Select(f => f.Drop).ToList();
             // With nothing readable there is no drop to offer.
             if (files.Count == 0) return;
-            var id = Guid.NewGuid().ToString("N");
+            var id = Guid.NewGuid().ToString();
             DropOffered?.Invoke(new DropView
             {
                 Id = id,

@@ -213,19 +213,10 @@ public sealed partial class ChatService : IDisposable
     private void EnqueueFar(Func<Task> work)
     {
         // Each task awaits the one queued before it, so posts leave strictly in order and never
-        // overlap; a failure in one is swallowed by that task's own awaiter only after its finally
-        // runs.
+        // overlap; the work resumes on the loop, and a failure in one doesn't stop the next.
         var previous = _farQueue;
         _farInFlight++;
-        _farQueue = Run();
-        async Task Run()
-        {
-            // Awaiting previous would rethrow its fault here and skip work; the shown work bodies
-            // catch nothing themselves, so a throwing SendAsync would also stop this one.
-            await previous.ConfigureAwait(false);
-            try { await work().ConfigureAwait(false); }
-            finally { _farInFlight--; }
-        }
+        _farQueue = ChainFarSendAsync(previous, work);
     }
 
     /// <summary>

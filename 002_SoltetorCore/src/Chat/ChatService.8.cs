@@ -393,7 +393,8 @@ public sealed partial class ChatService:IDisposable
     {
         return _loop.Invoke(()=>
         {
-            if(_identity is not{}me||!Groups.TryGetValue(g,out var chain))return false;
+            if(_identity is not{}me||!Groups.TryGetValue(g,out var chain)
+                ||name!=null&&GroupChain.ValidatedName(name)==null)return false;
             var next=chain.Changed(me,
                 name is null?null:GroupChain.ValidatedName(name),members,@readonly);
             return next!=null&&ApplyOwnGroupChange(next);

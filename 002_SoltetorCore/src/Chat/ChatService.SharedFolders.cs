@@ -195,7 +195,11 @@ public sealed partial class ChatService
 		foreach (var peer in reachable.Take(3)) Connect(peer);
 		var first = reachable[0];
 		if (fetch.Trying != first)
+		{
 			_folderFetches[sha256] = fetch = fetch with { Trying = first, TryingSince = Rules.NowMs() };
+			// A member who doesn't connect in time counts as tried, and the next one is asked.
+			_loop.Launch(() => WatchFolderFileAsync(sha256, first));
+		}
 		if (ServerConnected && _internet is not null && AddressLookup(first) is null)
 		{
 			if (PeerKey(first) is null) FetchKey(first);

@@ -100,7 +100,9 @@ public sealed class ContentStore
             if (System.IO.File.Exists(path)) { System.IO.File.Delete(temp); }
             else
             {
+                // Another import of the same bytes may have moved its copy in first; that copy is kept.
                 try { System.IO.File.Move(temp, path); }
+                catch (IOException) when (System.IO.File.Exists(path)) { System.IO.File.Delete(temp); }
                 catch (IOException ex) { throw new IOException("Couldn't store file", ex); }
             }
             return (sha256, bytes);

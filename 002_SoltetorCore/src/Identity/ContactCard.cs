@@ -103,15 +103,12 @@ public sealed record ContactCard(SoltetorId Id, byte[] PublicKey, string Display
             while (end < text.Length && (Unreserved.Contains(text[end]) || text[end] is '%' or '&' or '+' or '='))
                 end++;
             string candidate = matchedPrefix + text[(index + matchedPrefix.Length)..end];
+            // A link ending a sentence picks up the trailing period, which is unreserved; it is
+            // tried first with the periods removed, since Parse drops an agreement key spoilt by
+            // one rather than refusing the card.
+            if (candidate.EndsWith('.') && Parse(candidate.TrimEnd('.')) is { } trimmed) return trimmed;
             var card = Parse(candidate);
             if (card is not null) return card;
-            // A link ending a sentence picks up the trailing period, which is unreserved; it is
-            // retried with the periods removed.
-            if (candidate.EndsWith('.'))
-            {
-                var fallback = Parse(candidate.TrimEnd('.'));
-                if (fallback is not null) return fallback;
-            }
         }
         return null;
     }
