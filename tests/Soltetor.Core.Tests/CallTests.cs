@@ -12,7 +12,7 @@ public class CallTests(Inbox inbox)
     async Task<Side> Online(string name)
     {
         var side = new Side(name, inbox.Url);
-        await side.Until(() => side.Chat.ServerConnected);
+        await side.Online();
         return side;
     }
 

@@ -16,8 +16,8 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
     /// <summary>Alice writes "hello bob" and Bob accepts her request.</summary>
     async Task Meet()
     {
-        await alice.Until(() => alice.Chat.ServerConnected);
-        await bob.Until(() => bob.Chat.ServerConnected);
+        await alice.Online();
+        await bob.Online();
         toBob = await ChatTests.Lookup(alice, bob);
         alice.Chat.Send("hello bob", toBob);
         await bob.Until(() => bob.Chat.Requests.Any(r => r.PeerId == alice.Id.Raw));

@@ -36,8 +36,8 @@ public class FarMessagingTests(Inbox inbox)
     {
         var alice = new Side("alice", inbox.Url);
         var bob = new Side("bob", inbox.Url);
-        await alice.Until(() => alice.Chat.ServerConnected);
-        await bob.Until(() => bob.Chat.ServerConnected);
+        await alice.Online();
+        await bob.Online();
         return (alice, bob);
     }
 
@@ -265,7 +265,7 @@ public class FarMessagingTests(Inbox inbox)
         var (alice, bob, target) = await Contacts();
         using var a = alice; using var b = bob;
         using var carol = new Side("carol", inbox.Url);
-        await carol.Until(() => carol.Chat.ServerConnected);
+        await carol.Online();
 
         alice.Chat.SendContact(carol.Chat.MyCard()!, target);
         await bob.Until(() => Last(bob, alice.Id)?.Attachment is MessageAttachment.Contact);

@@ -11,8 +11,8 @@ public class FileTests(Inbox inbox)
     {
         var alice = new Side("alice", inbox.Url);
         var bob = new Side("bob", inbox.Url);
-        await alice.Until(() => alice.Chat.ServerConnected);
-        await bob.Until(() => bob.Chat.ServerConnected);
+        await alice.Online();
+        await bob.Online();
         alice.Chat.SendChatRequest(await alice.Chat.Target(bob.Id.Raw));
         await bob.Until(() => bob.Chat.Requests.Any(r => r.PeerId == alice.Id.Raw));
         bob.Chat.AcceptRequest(alice.Id);
@@ -196,7 +196,7 @@ public class FileTests(Inbox inbox)
         bob.Chat.NetworkChanged(false);
         await bob.Until(() => bob.Chat.ConnectedPeers.Count == 0);
         bob.Chat.NetworkChanged(true);
-        await bob.Until(() => bob.Chat.ServerConnected);
+        await bob.Online();
         bob.Chat.Content.Remove(got.File!.Sha256);
         Assert.Equal("Waiting for alice…", await bob.Loop.Invoke(() => bob.Chat.WaitingNote(got, "alice")));
 

@@ -16,8 +16,8 @@ public class FolderTests(Inbox inbox)
     {
         if (alice.Chat.Server != null)
         {
-            await alice.Until(() => alice.Chat.ServerConnected);
-            await bob.Until(() => bob.Chat.ServerConnected);
+            await alice.Online();
+            await bob.Online();
             await alice.Chat.Target(bob.Id.Raw);
             await bob.Chat.Target(alice.Id.Raw);
         }

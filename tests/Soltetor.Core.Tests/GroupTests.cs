@@ -16,7 +16,7 @@ public class GroupTests(Inbox inbox) : IDisposable
     {
         _sides.AddRange([new("alice", inbox.Url), new("bob", inbox.Url), new("carol", inbox.Url)]);
         var (alice, bob, carol) = (_sides[0], _sides[1], _sides[2]);
-        foreach (var s in _sides) await s.Until(() => s.Chat.ServerConnected);
+        foreach (var s in _sides) await s.Online();
         foreach (var s in new[] { bob, carol })
         {
             alice.Chat.Send("hello", await alice.Chat.Target(s.Id.Raw));

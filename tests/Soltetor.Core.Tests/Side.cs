@@ -50,6 +50,10 @@ public sealed class Side : IDisposable
         if (nearby) Nearby.Start();
     }
 
+    /// <summary>Waits until this side is signed in to its inbox and listed in the directory.</summary>
+    public Task Online() =>
+        Until(() => Chat.ServerConnected && Settings.Open(DataDir).Get<long?>("directoryPublishedAt") != null);
+
     /// <summary>Waits until the condition, read on the chat's loop, holds.</summary>
     public async Task Until(Func<bool> condition, int seconds = 20)
     {

@@ -13,8 +13,8 @@ public class StartTests(Inbox inbox)
     {
         var alice = new Side("alice", inbox.Url);
         var bob = new Side("bob", inbox.Url);
-        await alice.Until(() => alice.Chat.ServerConnected);
-        await bob.Until(() => bob.Chat.ServerConnected);
+        await alice.Online();
+        await bob.Online();
         var toBob = await alice.Chat.Target(bob.Id.Raw);
         alice.Chat.SendChatRequest(toBob);
         await bob.Until(() => bob.Chat.Requests.Any(r => r.PeerId == alice.Id.Raw));
@@ -96,7 +96,7 @@ public class StartTests(Inbox inbox)
         var (alice, bob, toBob) = await Contacts();
         using var a = alice; using var b = bob;
         using var carol = new Side("carol", inbox.Url);
-        await carol.Until(() => carol.Chat.ServerConnected);
+        await carol.Online();
         var alerts = new List<Alert>();
         bob.Chat.Notify += alert => { lock (alerts) alerts.Add(alert); };
 
