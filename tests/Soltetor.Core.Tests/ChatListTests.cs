@@ -14,17 +14,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
     public void Dispose() { alice.Dispose(); bob.Dispose(); }
 
     /// <summary>Alice writes "hello bob" and Bob accepts her request.</summary>
-    async Task Meet()
-    {
-        await alice.Online();
-        await bob.Online();
-        toBob = await ChatTests.Lookup(alice, bob);
-        alice.Chat.Send("hello bob", toBob);
-        await bob.Until(() => bob.Chat.Requests.Any(r => r.PeerId == alice.Id.Raw));
-        bob.Chat.AcceptRequest(alice.Id);
-        await bob.Until(() => bob.Chat.Conversations.Any(c => c.PeerId == alice.Id.Raw));
-        toAlice = ChatTarget.Of(bob.Chat.Conversations.Single(c => c.PeerId == alice.Id.Raw))!;
-    }
+    async Task Meet() => (toBob, toAlice) = await ChatTests.Contacts(alice, bob);
 
     /// <summary>A chat with someone who is not around: what Alice writes there stays on her side.</summary>
     static ChatTarget Away(Side someone) => ChatTarget.Person(someone.Id, "someone", someone.Identity.PublicKey);

@@ -168,18 +168,8 @@ public sealed partial class ChatService : IDisposable
 
     void StartSending(string sha256, int fromChunk, SecureSession session)
     {
-        long fileSize;
-        try
-        {
-            long? size = _store.OutgoingFileSize(sha256, session.RemoteId)
-                ?? _store.GroupFileSize(sha256, GroupsWith(session.RemoteId))
-                ?? FolderFileSize(sha256, GroupsWith(session.RemoteId))
-                ?? GroupPhotoSize(sha256, GroupsWith(session.RemoteId));
-            // A file that belongs to nothing shared with this peer is not sent at all.
-            if (size == null) return; // no message, group, folder or group photo holds the file
-            fileSize = size.Value;
-        }
-        catch { return; }
+        // A file that belongs to nothing shared with this peer is not sent at all.
+        if (SharedFileSize(sha256, session.RemoteId) is not { } fileSize) return; // no message, group, folder or group photo holds the file
 
         if (!Content.HasFile(sha256))
         {
@@ -233,13 +223,15 @@ public sealed partial class ChatService : IDisposable
     }
 
     // The size of a file shared with this peer through a message, a group, a folder or a group
-    // photo; null where nothing shared with them holds it.
+    // photo; null where nothing shared with them holds it, or the store can't be read.
     long? SharedFileSize(string sha256, SoltetorId peer)
     {
         try
         {
-            return _store.OutgoingFileSize(sha256, peer) ?? _store.GroupFileSize(sha256, GroupsWith(peer))
-                ?? FolderFileSize(sha256, GroupsWith(peer)) ?? GroupPhotoSize(sha256, GroupsWith(peer));
+            return _store.OutgoingFileSize(sha256, peer)
+                ?? _store.GroupFileSize(sha256, GroupsWith(peer))
+                ?? FolderFileSize(sha256, GroupsWith(peer))
+                ?? GroupPhotoSize(sha256, GroupsWith(peer));
         }
         catch { return null; }
     }
