@@ -70,6 +70,16 @@ public class GroupTests(Inbox inbox) : IDisposable
         Assert.True(Says(carol, group, "alice renamed the group to “Beach”"));
     }
 
+    [Fact] // J55 and J57 once the signed history no longer fits one far packet
+    public async Task AChangeStillReachesMembersReachedOnlyThroughTheInboxOnceTheHistoryOutgrowsAFarPacket()
+    {
+        var (alice, bob, carol) = await Three();
+        var g = (await alice.Chat.CreateGroup("Trip", Roster(alice)))!.GroupId!;
+        for (var n = 1; n <= 10; n++) Assert.True(await alice.Chat.UpdateGroup(g, name: "Trip " + n));
+        await Agree(g, alice, bob, carol);
+        Assert.Equal("Trip 10", bob.Chat.Groups[g].Latest.Name);
+    }
+
     [Fact]
     public async Task AGroupPhotoIsSetFetchedOverASessionAndRemoved()
     {

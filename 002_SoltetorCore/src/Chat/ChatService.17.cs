@@ -32,8 +32,9 @@ public sealed partial class ChatService : IDisposable {
     // A non-contact's message passes only if DropGate allows it under the drop-file setting for
     // that peer.
     if (!IsContact(peer) && !DropGate.Allows(message, DropFilesWith(peer))) return;
-    // Once a peer has left, later messages from it are ignored, including another Left.
-    if (HasLeft(peer)) return;
+    // Once a peer has left, later messages from it are ignored, including another Left. A session
+    // may already be open from before a block, so a blocked peer's messages are dropped here too.
+    if (HasLeft(peer) || IsBlocked(peer)) return;
     if (message is SessionMessage.Left) {
       ReceiveLeft(peer);
       Reload();

@@ -500,14 +500,16 @@ public sealed partial class ChatService : IDisposable
     }
 
     /// Whether anything of the peer's is waiting on an internet session:
-    /// files to send, group files, folder fetches or incoming files not yet
-    /// here.
+    /// files to send, group files, folder fetches, incoming files not yet
+    /// here, or an owed group state too large for the inbox.
     private bool HasInternetWork(SoltetorId peer)
     {
         try
         {
             if (_store.PendingOutgoing(peer).Any(m => m.File is not null)
                 || GroupFilesFor(peer).Count > 0
+                || _groupStateOwed.Contains(peer) && Groups.Values.Any(c => c.VisibleTo(peer) is { } their
+                    && !FarPacket.Fits(new SessionMessage.GroupState(ChainToWire(their))))
                 || _folderFetches.Values.Any(f => f.From == peer)
                 || _store.IncomingFiles(peer)
                         .Any(f => f.Size > 0 && !Content.HasFile(f.Sha256)))

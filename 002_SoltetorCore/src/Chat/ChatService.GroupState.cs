@@ -35,10 +35,11 @@ public sealed partial class ChatService
 			if (mine is not null) Fire(sessions[^1], new SessionMessage.GroupState(ChainToWire(mine)));
 			return;
 		}
-		// Not connected: wake them on their own server.
+		// Not connected: wake them on their own server, or open a session where it can't carry the state.
 		_groupStateOwed.Add(member);
 		Connect(member);
 		SendGroupFar(chain, member);
+		StartInternetSession(member);
 	}
 
 	void SendGroupFar(Group.GroupChain chain, Identity.SoltetorId member, bool wake = true)
