@@ -77,6 +77,19 @@ public static class Dialogs
         return result;
     }
 
+    /// <summary>Shows this Soltetor ID's 24-word recovery phrase, the words that RestorePhrase asks for.</summary>
+    public static void RecoveryPhraseSheet(W.Window owner, Core.Identity.Identity identity)
+    {
+        var sheet = new SimpleSheet(owner, 460);
+        sheet.AddTitle("Recovery Phrase");
+        var words = Ui.Text(string.Join(" ", RecoveryPhrase.Bundled.Words(identity.Seed)), "Body");
+        words.FontFamily = Ui.Res<Media.FontFamily>("MonoFont");
+        sheet.AddElement(words);
+        sheet.AddText("These 24 words bring this Soltetor ID back on a new PC. Keep them somewhere safe and show them to no one.", "Caption");
+        sheet.AddButtons(Ui.Button("Done", sheet.Close, "ProminentButton", true));
+        sheet.ShowDialog();
+    }
+
     /// <summary>Asks for the 24-word recovery phrase and returns its seed, or null.</summary>
     public static byte[]? RestorePhrase(W.Window owner)
     {

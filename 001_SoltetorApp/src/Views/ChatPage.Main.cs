@@ -21,6 +21,11 @@ public sealed partial class ChatPage : Grid
 
     public string Conversation => _target.Conversation;
 
+    private readonly Button _buzz;
+    private readonly DispatcherTimer _buzzClock;
+    /// <summary>When this page last sent a buzz, on this device's clock.</summary>
+    private long? _buzzSent;
+
     public ChatPage(ChatTarget target, AppServices app, ShellView shell)
     {
         _target = target;
@@ -48,6 +53,12 @@ public sealed partial class ChatPage : Grid
         AutomationProperties.SetName(whoButton, "Chat info");
         whoButton.Click += HeaderInfo;
         var tools = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        // A one-to-one chat can buzz; the button counts down the wait between buzzes.
+        _buzz = Ui.Button("Buzz", SendBuzz);
+        _buzz.VerticalAlignment = VerticalAlignment.Center;
+        _buzzClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _buzzClock.Tick += (_, _) => ShowBuzzButton();
+        if (target.PeerId != null) tools.Children.Add(_buzz);
         tools.Children.Add(Ui.IconButton("\uE721", "Search (Ctrl+F)", StartSearch));
         tools.Children.Add(Ui.IconButton("\uE946", "Info", ShowInfo));
         var header = new DockPanel { Margin = new Thickness(14, 8, 10, 8) };
@@ -152,6 +163,7 @@ public sealed partial class ChatPage : Grid
         };
 
         _draft = Ui.Field("Message");
+        _draft.MaxLength = Soltetor.Core.Session.SessionMessage.MaxTextLength;
         _draft.TextWrapping = TextWrapping.Wrap;
         _draft.MaxHeight = 140;
         _draft.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
@@ -303,6 +315,24 @@ public sealed partial class ChatPage : Grid
             Render(messages, more, revision, transfers);
         }
         UpdateBars();
+        ShowBuzzButton();
+    }
+
+    private void SendBuzz()
+    {
+        _buzzSent = Rules.NowMs();
+        Chat.SendBuzz(_target);
+        _buzzClock.Start();
+        ShowBuzzButton();
+    }
+
+    /// <summary>The buzz button: open while the chat may buzz, and while the wait runs it says how long.</summary>
+    private void ShowBuzzButton()
+    {
+        var seconds = Buzz.Countdown(_buzzSent, Rules.NowMs());
+        if (seconds == 0) _buzzClock.Stop();
+        _buzz.Content = seconds > 0 ? Buzz.Wait(seconds) : "Buzz";
+        _buzz.IsEnabled = seconds == 0 && Chat.CanBuzz(_target);
     }
 
     /// <summary>The user went elsewhere: the chat is no longer open, and nothing here keeps running.</summary>
@@ -312,6 +342,7 @@ public sealed partial class ChatPage : Grid
         VoicePlayer.Changed -= _voiceChanged;
         CancelRecording();
         _buzzToastTimer.Stop();
+        _buzzClock.Stop();
         _detailTimer.Stop();
         _clickTimer.Stop();
         CloseReactions();

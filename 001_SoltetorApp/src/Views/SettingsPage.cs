@@ -45,10 +45,16 @@ public sealed class SettingsPage : ContentControl
         void Add(params UIElement[] elements) { foreach (var e in elements) column.Children.Add(e); }
 
         Add(SettingsForm.Heading("Account", first: true),
-            SettingsForm.List(SettingsForm.Line(profile.DisplayName, "Soltetor ID " + me.Identity.Id.Display, "\uE77B", () =>
+            SettingsForm.List(SettingsForm.Line(profile.DisplayName, "Soltetor ID " + me.Identity.Id.Display, null, () =>
             {
                 if (Dialogs.EditProfile(Owner, profile) is { } edited) _app.Account.Update(edited);
-            })),
+            }, new Controls.Avatar
+            {
+                NameText = profile.DisplayName, Size = 32,
+                Photo = profile.Photo != null ? Chat.Content.File(profile.Photo) : null,
+            }),
+                SettingsForm.Line("Recovery phrase", "The 24 words that bring this Soltetor ID back on a new PC", "\uE8D7",
+                    () => Dialogs.RecoveryPhraseSheet(Owner, me.Identity))),
             SettingsForm.Paragraph("Linked devices", top: 12),
             SettingsForm.List([.. devices]));
 
@@ -65,6 +71,12 @@ public sealed class SettingsPage : ContentControl
                 Settings.HideNotificationContent(_app.DataDir), on => Prefs.Set(Settings.HideContentKey, on)),
             SettingsForm.Toggle("Open for networking", "People on the same Wi-Fi or LAN can see you and ask to chat",
                 _app.Nearby.IsVisible, _app.Nearby.ChangeVisibility));
+
+        // Whom this user blocked (id → name), each with its way back.
+        Add(SettingsForm.Heading("Blocked"));
+        if (_app.Nearby.Blocked.Count == 0) Add(SettingsForm.Paragraph("You haven't blocked anyone."));
+        else Add(SettingsForm.List([.. _app.Nearby.Blocked.Select(b => SettingsForm.Line(b.Value, null, "\uE8F8", trailing:
+            SettingsForm.Button("Unblock", () => { Chat.Unblock(SoltetorId.Parse(b.Key)!.Value); Build(); }, small: true)))]));
 
         Add(SettingsForm.Heading("Appearance"),
             SettingsForm.Segmented(Enum.GetValues<Theme.Mode>(), Theme.Title, Theme.Current, Theme.SetMode, "Appearance"));
@@ -139,8 +151,7 @@ public sealed class SettingsPage : ContentControl
     async void DeleteEverything(bool leave)
     {
         if (!Dialogs.Confirm(Owner, leave ? "Leave Soltetor?" : "Delete everything on this device?",
-                (leave ? "Your contacts and groups are told you've left. " : "") +
-                "Your chats, files and Soltetor ID are removed from this PC, and Soltetor closes.",
+                leave ? Leaving.ConfirmationText : "Your chats, files and Soltetor ID are removed from this PC, and Soltetor closes.",
                 leave ? "Leave" : "Delete Everything", destructive: true))
             return;
         if (leave) await Chat.LeaveSoltetorAsync();
