@@ -190,15 +190,22 @@ public class FileTests(Inbox inbox)
     {
         var (alice, bob) = await Contacts();
         using var _ = alice; using var __ = bob;
-        alice.Chat.SendFile(Write(alice, "plan.pdf", 200_000), await alice.Chat.Target(bob.Id.Raw));
+        var toBob = await alice.Chat.Target(bob.Id.Raw);
+        alice.Chat.SendFile(Write(alice, "plan.pdf", 200_000), toBob);
         var got = (await Arrived(bob, alice, Held(bob)))[0];
+        // Alice has heard that it arrived, so nothing of hers tries to reach bob again.
+        await alice.Until(() => alice.Chat.Messages(toBob).Single(m => m.File != null).State >= MessageState.Delivered);
         // Bob's network drops and comes back; then his copy goes missing: the file waits for alice.
         bob.Chat.NetworkChanged(false);
         await bob.Until(() => bob.Chat.ConnectedPeers.Count == 0);
         bob.Chat.NetworkChanged(true);
         await bob.Online();
-        bob.Chat.Content.Remove(got.File!.Sha256);
-        Assert.Equal("Waiting for alice…", await bob.Loop.Invoke(() => bob.Chat.WaitingNote(got, "alice")));
+        // In one step on bob's loop, before any of its own tries sees the copy missing.
+        Assert.Equal("Waiting for alice…", await bob.Loop.Invoke(() =>
+        {
+            bob.Chat.Content.Remove(got.File!.Sha256);
+            return bob.Chat.WaitingNote(got, "alice");
+        }));
 
         bob.Chat.RetryWaitingFile(got);
 
