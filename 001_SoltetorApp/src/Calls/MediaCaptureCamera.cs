@@ -77,6 +77,7 @@ SetProblem("No camera found");
 return;
 }
 var capture = new MediaCapture();
+_capture = capture;
 bool ivcam = false;
 try
 {
@@ -98,6 +99,7 @@ if (ivcam)
 {
 capture.Dispose();
 capture = new MediaCapture();
+_capture = capture;
 await capture.InitializeAsync(new MediaCaptureInitializationSettings
 {
 SourceGroup = group.g,
@@ -121,12 +123,11 @@ if (format != null)
 try { await source.SetFormatAsync(format); }
 catch (Exception ex) { Log.Info("Calls", "Camera keeps its own format: " + ex.Message); }
 var reader = await capture.CreateFrameReaderAsync(source, Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
+_reader = reader;
 // Realtime mode with TryAcquireLatestFrame drops any backlog and keeps only the newest frame.
 reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
 reader.FrameArrived += FrameArrived;
 await reader.StartAsync();
-_capture = capture;
-_reader = reader;
 SetProblem(null);
 }
 void FrameArrived(MediaFrameReader reader, MediaFrameArrivedEventArgs args)
