@@ -117,6 +117,10 @@ public static class MediaPictures
             var animation = new ObjectAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
             var at = TimeSpan.Zero;
             BitmapSource? composed = null;
+            // What the next frame is drawn onto: a bitmap with one rectangle cleared out of it.
+            BitmapSource? baseImage = null;
+            Rect cleared = Rect.Empty, lastRect = Rect.Empty;
+            int lastDisposal = 0;
 
             // Missing or unreadable metadata falls back to the given default, so a single bad tag
             // doesn't stop the animation.
@@ -134,15 +138,24 @@ public static class MediaPictures
                 // ms.
                 double delay = Number(md, "/grctlext/Delay", 10);
                 int disposal = (int)Number(md, "/grctlext/Disposal", 0);
+                var rect = new Rect(left, top, raw.PixelWidth, raw.PixelHeight);
+                // The PREVIOUS frame's disposal decides what this one is drawn onto: 2 clears that
+                // frame's rectangle, 3 goes back to what lay under it, anything else keeps it.
+                if (lastDisposal == 2) (baseImage, cleared) = (composed, lastRect);
+                else if (lastDisposal != 3) (baseImage, cleared) = (composed, Rect.Empty);
 
                 // Each frame is COMPOSED onto what's been drawn so far - a GIF frame is a rectangle to draw on top, not a whole picture.
                 var drawing = new DrawingVisual();
                 using (var context = drawing.RenderOpen())
                 {
-                    // Disposal 2 clears to the background, so the previous frame isn't drawn
-                    // underneath; every other value builds on it.
-                    if (composed != null && disposal != 2) context.DrawImage(composed, new Rect(0, 0, width, height));
-                    context.DrawImage(raw, new Rect(left, top, raw.PixelWidth, raw.PixelHeight));
+                    // A cleared rectangle is left out of the canvas underneath; the rest builds on it.
+                    if (baseImage != null)
+                    {
+                        if (!cleared.IsEmpty) context.PushClip(new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(0, 0, width, height)), new RectangleGeometry(cleared)));
+                        context.DrawImage(baseImage, new Rect(0, 0, width, height));
+                        if (!cleared.IsEmpty) context.Pop();
+                    }
+                    context.DrawImage(raw, rect);
                 }
                 // 96 DPI makes one device-independent unit match one pixel, so the Rects above
                 // line up pixel for pixel.
@@ -153,6 +166,8 @@ public static class MediaPictures
                 // A delay of under two hundredths is shown as a tenth of a second, as browsers do.
                 at += TimeSpan.FromMilliseconds(delay < 2 ? 100 : delay * 10);
                 composed = next;
+                lastDisposal = disposal;
+                lastRect = rect;
             }
             // Duration is set to the sum of the delays so the loop waits out the last frame before
             // starting again.
