@@ -115,7 +115,7 @@ public sealed partial class ChatPage : Grid
             _pendingJump = null;
             JumpTo(pending, keep: false);
         }
-        else if (messages.Count != _shownCount || atBottom)
+        else if (_shownCount == 0 || atBottom)
             Dispatcher.BeginInvoke(() => _scroll.ScrollToEnd(), System.Windows.Threading.DispatcherPriority.Loaded);
         // Stored after the comparison above, so the next redraw compares against this one.
         _shownCount = messages.Count;
