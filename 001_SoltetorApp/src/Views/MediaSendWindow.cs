@@ -251,6 +251,8 @@ public sealed class MediaSendWindow : Sheet
     private static async void LoadPicture(string path, int width, Image image, Action? none = null)
     {
         var mime = MimeTypes.Of(path);
+        var ticket = new object();
+        image.Tag = ticket;
         BitmapSource? picture = null;
         try
         {
@@ -262,6 +264,8 @@ public sealed class MediaSendWindow : Sheet
         {
             picture = null;
         }
+        // A newer load into the same image has started since, so this result is out of date.
+        if (!ReferenceEquals(image.Tag, ticket)) return;
         if (picture != null) image.Source = picture;
         else none?.Invoke();
     }
