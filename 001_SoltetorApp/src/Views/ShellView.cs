@@ -46,6 +46,8 @@ public sealed partial class ShellView : Grid
     ListBoxItem _filtersItem = null!;
     private Item? _selection;
     private FrameworkElement? _page;
+    /// Set while the detail pane shows a page from `ShowRequest`.
+    private bool _showingRequest;
     /// Set while `RebuildList` rearranges `_list`, so the selection changes that
     /// causes are ignored.
     bool _refreshing;
@@ -186,19 +188,22 @@ public sealed partial class ShellView : Grid
         // and come off again on Unloaded, so they don't outlive the view.
         var refreshBinding = new CommandBinding(RefreshCommand, (_, _) => RefreshNow());
         var refreshKey = new KeyBinding(RefreshCommand, new KeyGesture(Key.F5));
+        System.Windows.Window? boundWindow = null;
         Loaded += (_, _) =>
         {
             var window = System.Windows.Window.GetWindow(this);
             if (window == null || window.CommandBindings.Contains(refreshBinding)) return;
             window.CommandBindings.Add(refreshBinding);
             window.InputBindings.Add(refreshKey);
+            boundWindow = window;
         };
         Unloaded += (_, _) =>
         {
-            var window = System.Windows.Window.GetWindow(this);
+            var window = boundWindow;
             if (window == null) return;
             window.CommandBindings.Remove(refreshBinding);
             window.InputBindings.Remove(refreshKey);
+            boundWindow = null;
         };
 
         Grid.SetColumn(_detail, 1);
@@ -375,6 +380,7 @@ public sealed partial class ShellView : Grid
 
     private void ShowPage()
     {
+        _showingRequest = false;
         if (_page is ChatPage old) old.Leave();
         if (_page is FolderPage oldFolder) oldFolder.Leave();
 
@@ -477,6 +483,7 @@ public sealed partial class ShellView : Grid
     {
         _selection = null;
         _detail.Content = _page = Pages.RequestProfile(target, Chat, null, this);
+        _showingRequest = true;
     }
     private void Refresh()
     {
@@ -498,7 +505,7 @@ public sealed partial class ShellView : Grid
             case null: break;
             case { } when _selection is Item.Drops: ShowPage(); break;
             case SettingsPage: break;
-            default: if (_selection is not Item.Settings) ShowPage(); break;
+            default: if (_selection is not Item.Settings && !_showingRequest) ShowPage(); break;
         }
     }
 }
