@@ -341,6 +341,9 @@ public sealed partial class ChatService : IDisposable
         });
     }
 
+    // Peers whose online dot was put up by typing rather than by a sighting.
+    private readonly HashSet<SoltetorId> _typingOnline = new();
+
     private void ShowTyping(SoltetorId peer)
     {
         var until = Rules.NowMs() + 5000;
@@ -349,7 +352,11 @@ public sealed partial class ChatService : IDisposable
         TypingUntil = new Dictionary<SoltetorId, long>(TypingUntil) { [peer] = until };
         // Typing is the peer being reachable; a sighting isn't what drove this.
         var wasOnline = Online.Contains(peer);
-        if (!wasOnline) Online = new HashSet<SoltetorId>(Online) { peer };
+        if (!wasOnline)
+        {
+            Online = new HashSet<SoltetorId>(Online) { peer };
+            _typingOnline.Add(peer);
+        }
         Publish();
         _loop.Launch(async () =>
         {
@@ -361,9 +368,9 @@ public sealed partial class ChatService : IDisposable
                 return;
             TypingUntil = TypingUntil.Where(t => t.Key != peer)
                 .ToDictionary(t => t.Key, t => t.Value);
-            // Only a dot this call added is taken away. A peer who was already online before the
+            // Only a dot that typing added is taken away. A peer who was already online before the
             // typing stays shown as online.
-            if (!wasOnline) Online = Online.Where(p => p != peer).ToHashSet();
+            if (_typingOnline.Remove(peer)) Online = Online.Where(p => p != peer).ToHashSet();
             Publish();
         });
     }
