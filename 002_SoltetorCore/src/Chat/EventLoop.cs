@@ -42,8 +42,9 @@ public sealed class EventLoop : SynchronizationContext, IDisposable
         // When already on the loop, the work runs inline; waiting on the queue would deadlock.
         if (IsCurrent) { d(state); return; }
         using var done = new ManualResetEventSlim();
-        Post(s => { try { d(s); } finally { done.Set(); } }, state);
-        // After Dispose this wait never ends, because the posted work is discarded.
+        // After Dispose the work is discarded and Send returns without waiting.
+        try { _queue.Add((s => { try { d(s); } finally { done.Set(); } }, state)); }
+        catch (InvalidOperationException) { return; }
         done.Wait();
     }
 
@@ -62,7 +63,8 @@ public sealed class EventLoop : SynchronizationContext, IDisposable
     public Task<T> Invoke<T>(Func<T> func)
     {
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(_ => { try { tcs.SetResult(func()); } catch (Exception ex) { tcs.SetException(ex); } }, null);
+        try { _queue.Add((_ => { try { tcs.SetResult(func()); } catch (Exception ex) { tcs.SetException(ex); } }, null)); }
+        catch (InvalidOperationException) { tcs.SetCanceled(); }
         return tcs.Task;
     }
 
