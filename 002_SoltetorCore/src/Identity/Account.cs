@@ -90,6 +90,7 @@ public sealed class Account
         if (Profile.ValidatedName(displayName) is not { } name) return;
         try
         {
+            Directory.CreateDirectory(_filesDir);
             // Without a seed, an identity already on disk is reused instead of being replaced by a
             // newly generated one.
             var identity = restoringSeed is null ? LoadIdentity() ?? Identity.Generate() : Identity.FromSeed(restoringSeed);
