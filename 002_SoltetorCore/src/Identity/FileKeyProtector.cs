@@ -29,9 +29,13 @@ namespace Soltetor.Core.Identity
                 // that could never open old data.
                 if (!create) throw new System.InvalidOperationException("The identity's key file is missing");
                 Directory.CreateDirectory(Path.GetDirectoryName(keyFile));
-                // A new 32-byte key gives AES-256. It is written before its mode is narrowed, so
-                // until then it carries the default file mode.
-                File.WriteAllBytes(keyFile, Crypto.RandomBytes(32));
+                // A new 32-byte key gives AES-256. On Unix the file is created with an owner-only
+                // mode, so it never carries the default file mode.
+                var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+                if (!OperatingSystem.IsWindows())
+                    options.UnixCreateMode = UnixFileMode.UserWrite | UnixFileMode.UserRead;
+                using (var fs = new FileStream(keyFile, options))
+                    fs.Write(Crypto.RandomBytes(32));
                 if (!OperatingSystem.IsWindows())
                     File.SetUnixFileMode(keyFile, UnixFileMode.UserWrite | UnixFileMode.UserRead);
             }
