@@ -379,7 +379,7 @@ public sealed class InternetConnector
     var pc = new RTCPeerConnection(new RTCConfiguration
     {
       iceServers = IceOrder.OrderedForSpeed(servers).SelectMany(ToSipSorcery).ToList(),
-      iceTransportPolicy = RTCIceTransportPolicy.relay,
+      iceTransportPolicy = RTCIceTransportPolicy.all,
     });
 
     var rtc = link.Rtc;
