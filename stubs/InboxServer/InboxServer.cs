@@ -28,6 +28,8 @@ public sealed class InboxServer
     public Func<long> Now { get; set; } = () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     /// <summary>How long a socket has to say hello before it is closed with 4001.</summary>
     public TimeSpan HelloWithin { get; set; } = TimeSpan.FromSeconds(10);
+    /// <summary>Whether the relay's quota is spent: `turn` then answers "limit" instead of a pass.</summary>
+    public bool TurnSpent { get; set; }
 
     private sealed class Item(string id, string box, long arrived)
     {
@@ -165,6 +167,7 @@ public sealed class InboxServer
             }
             case "turn":
             {
+                if (TurnSpent) { socket.Send(Reply("turn", reference, new() { ["error"] = "limit" })); break; }
                 // Made for this request: an expiry and a random part, and an HMAC of them under the server's secret.
                 var user = (Now() / 1000 + 3600) + ":" + Enc.Hex(Crypto.RandomBytes(8));
                 var credential = Convert.ToBase64String(Crypto.HmacSha256(_turnSecret, Enc.Utf8(user)));

@@ -4,8 +4,8 @@
 // answerer's candidate, and the two greet each other with both fragments. That one TCP link then
 // carries data-channel messages, RTP and RTCP as frames (a kind byte, a 32-bit big-endian length,
 // the body), in order. No STUN, TURN, DTLS or SCTP: candidates only report the type that the
-// transport policy asks for (relay under "relay", naming the configuration's TURN server), and
-// only loopback addresses are ever dialled.
+// transport policy asks for (relay under "relay", naming the configuration's TURN server; none
+// when that policy has no TURN server), and only loopback addresses are ever dialled.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -104,7 +104,7 @@ public sealed class RTCPeerConnection
             _gathering ??= Task.Run(() =>
             {
                 onicegatheringstatechange?.Invoke(RTCIceGatheringState.gathering);
-                onicecandidate?.Invoke(Listen());
+                if (Listen() is { } candidate) onicecandidate?.Invoke(candidate);
                 onicegatheringstatechange?.Invoke(RTCIceGatheringState.complete);
                 // The answerer has both descriptions now, so its checks begin: it waits to be dialled.
                 if (description.type == RTCSdpType.answer)
@@ -186,17 +186,18 @@ public sealed class RTCPeerConnection
 
     // ---- the link
 
-    /// <summary>Starts the loopback listener once and gives this peer's candidate.</summary>
-    RTCIceCandidate Listen()
+    /// <summary>Starts the loopback listener once and gives this peer's candidate, if the policy allows one.</summary>
+    RTCIceCandidate? Listen()
     {
         lock (_lock)
         {
             if (_localCandidate != null) return _localCandidate;
-            _listener = new TcpListener(IPAddress.Loopback, 0);
-            _listener.Start();
             var relay = _config.iceTransportPolicy == RTCIceTransportPolicy.relay;
             var server = relay ? _config.iceServers.Select(IceServer.From)
                 .FirstOrDefault(s => s?.Uri.Scheme is STUNSchemesEnum.turn or STUNSchemesEnum.turns) : null;
+            if (relay && server == null) return null;
+            _listener = new TcpListener(IPAddress.Loopback, 0);
+            _listener.Start();
             _localCandidate = RTCIceCandidate.Local(((IPEndPoint)_listener.LocalEndpoint).Port,
                 relay ? RTCIceCandidateType.relay : RTCIceCandidateType.host, server);
             _ = Accept(_listener);
@@ -215,7 +216,7 @@ public sealed class RTCPeerConnection
         }
         if (video is { } v) sdp.Append($"m=video 9 TCP/RTP/AVP {v.FormatID}\r\na=rtpmap:{v.FormatID} {v.FormatName}/90000\r\n");
         if (data) sdp.Append("m=application 9 TCP webrtc-datachannel\r\n");
-        return sdp.Append("a=").Append(candidate.candidate).Append("\r\n").ToString();
+        return (candidate == null ? sdp : sdp.Append("a=").Append(candidate.candidate).Append("\r\n")).ToString();
     }
 
     /// <summary>The offerer, once it has the answer, dials the first loopback TCP candidate it knows.</summary>

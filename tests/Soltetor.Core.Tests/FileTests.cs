@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Soltetor.Core.Chat;
 
 namespace Soltetor.Core.Tests;
@@ -7,10 +8,10 @@ namespace Soltetor.Core.Tests;
 public class FileTests(Inbox inbox)
 {
     /// <summary>Two far people who chat: alice's request, accepted by bob.</summary>
-    async Task<(Side Alice, Side Bob)> Contacts()
+    async Task<(Side Alice, Side Bob)> Contacts(Uri? server = null)
     {
-        var alice = new Side("alice", inbox.Url);
-        var bob = new Side("bob", inbox.Url);
+        var alice = new Side("alice", server ?? inbox.Url);
+        var bob = new Side("bob", server ?? inbox.Url);
         await alice.Online();
         await bob.Online();
         alice.Chat.SendChatRequest(await alice.Chat.Target(bob.Id.Raw));
@@ -59,6 +60,22 @@ public class FileTests(Inbox inbox)
         Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(bob.Chat.OpenableFile(got.File)!));
         // The file that wasn't there is not sent at all.
         await alice.Until(() => alice.Chat.Messages(toBob).Single().State == MessageState.Delivered);
+    }
+
+    [Fact]
+    public async Task WithTheRelaysQuotaSpentAFileStillComesOverTheDataChannel()
+    {
+        // Their own inbox, whose relay hands out no pass: only the fallback STUN servers are left.
+        await using var spent = await Stubs.InboxServer.StartAsync("http://127.0.0.1:0");
+        spent.Services.GetRequiredService<Stubs.InboxServer>().TurnSpent = true;
+        var (alice, bob) = await Contacts(new Uri(spent.Urls.First()));
+        using var _ = alice; using var __ = bob;
+        var path = Write(alice, "report.pdf", 300_000);
+
+        alice.Chat.SendFile(path, await alice.Chat.Target(bob.Id.Raw));
+
+        var got = (await Arrived(bob, alice, Held(bob)))[0];
+        Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(bob.Chat.OpenableFile(got.File!)!));
     }
 
     [Fact]
