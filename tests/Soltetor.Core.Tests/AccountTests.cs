@@ -7,7 +7,7 @@ using Soltetor.Core.Nearby;
 namespace Soltetor.Core.Tests;
 
 /// <summary>The account and its identity, linked devices, the profile, deleting everything, the app lock,
-/// the settings and backups (jobs J9 to J17, J69, J70).</summary>
+/// the settings and backups.</summary>
 public class AccountTests : IDisposable
 {
     readonly List<string> _folders = [], _links = [];

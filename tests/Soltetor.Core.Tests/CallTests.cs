@@ -5,7 +5,7 @@ using SIPSorceryMedia.Abstractions;
 
 namespace Soltetor.Core.Tests;
 
-/// <summary>Voice and video calls between two contacts, signalled through the inbox or a nearby session (J66 to J68, J7 and J8).</summary>
+/// <summary>Voice and video calls between two contacts, signalled through the inbox or a nearby session.</summary>
 [Collection("inbox")]
 public class CallTests(Inbox inbox)
 {

@@ -26,7 +26,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         return path;
     }
 
-    [Fact] // J26
+    [Fact]
     public async Task TheChipsFilterTheListByUnreadGroupsAndArchived()
     {
         await Meet();
@@ -49,7 +49,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         Assert.Equal(2, ChatFilter.UnreadChats(alice.Chat.Conversations, alice.Chat.Requests.Count, marked));
     }
 
-    [Fact] // J27
+    [Fact]
     public async Task MarkingReadSendsTheReceiptAndDropsTheHeldMail()
     {
         await Meet();
@@ -63,7 +63,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         Assert.Empty(held.Conversations());
     }
 
-    [Fact] // J28, and the harmless mistake of this family
+    [Fact] // and the harmless mistake of this family
     public async Task ArchivingMovesAChatOutOfTheListAndBack()
     {
         await Meet();
@@ -81,7 +81,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         Assert.Empty(bob.Chat.Archived);
     }
 
-    [Fact] // J29
+    [Fact]
     public async Task DeletingAChatTakesItsFilesOnlyWhenNoOtherChatHoldsThem()
     {
         using var carol = new Side("carol", null);
@@ -104,7 +104,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         Assert.Empty(alice.Chat.Conversations);
     }
 
-    [Fact] // J30
+    [Fact]
     public async Task ClearingAChatEmptiesItButKeepsItInTheList()
     {
         using var carol = new Side("carol", null);
@@ -118,7 +118,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         Assert.Equal(carol.Id.Raw, alice.Chat.Conversations.Single().PeerId);
     }
 
-    [Fact] // J31
+    [Fact]
     public async Task RefreshingAsksWhoHasTheAppOpen()
     {
         await Meet();
@@ -127,7 +127,7 @@ public sealed class ChatListTests(Inbox inbox) : IDisposable
         await alice.Until(() => alice.Chat.OpenApps.Contains(bob.Id));
     }
 
-    [Fact] // J32
+    [Fact]
     public async Task StarredMessagesGatherFromEveryChatAndLeadBackToTheirMessage()
     {
         await Meet();

@@ -53,7 +53,7 @@ public class FarMessagingTests(Inbox inbox)
         return (alice, bob, target);
     }
 
-    // J1's networking: sign in, publish, send what waited.
+    // The start's networking: sign in, publish, send what waited.
     [Fact]
     public async Task OnStartTheInboxSignsInPublishesAndSendsWhatWasQueued()
     {
@@ -75,7 +75,7 @@ public class FarMessagingTests(Inbox inbox)
         Assert.False(offLoop);
     }
 
-    // J20 by Soltetor ID, looked up in the directory.
+    // A chat started by Soltetor ID, looked up in the directory.
     [Fact]
     public async Task ATextToAFarPersonArrivesAsARequestThroughTheInbox()
     {
@@ -106,7 +106,7 @@ public class FarMessagingTests(Inbox inbox)
         Assert.Equal(ChatService.StartChatError.Unreachable, await Error(cut, alice.Id.Raw));
     }
 
-    // J21: the invite link one side makes opens a chat on the other, with no directory needed.
+    // The invite link one side makes opens a chat on the other, with no directory needed.
     [Fact]
     public async Task AnInviteLinkOpensAChatWithItsMaker()
     {
@@ -121,7 +121,7 @@ public class FarMessagingTests(Inbox inbox)
         await bob.Until(() => Last(bob, alice.Id)?.Text == "from your link");
     }
 
-    // J23 and J24 Accept; J22 lists each in the other's contacts.
+    // Accepted, each is listed in the other's contacts.
     [Fact]
     public async Task AnAcceptedRequestOpensTheChatOnBothSides()
     {
@@ -158,7 +158,6 @@ public class FarMessagingTests(Inbox inbox)
         Assert.True(bob.Chat.CanChat(alice.Id));
     }
 
-    // J24 Not now, J23 Ask again.
     [Fact]
     public async Task NotNowDeclinesAndAskingAgainBringsTheRequestBack()
     {
@@ -181,7 +180,6 @@ public class FarMessagingTests(Inbox inbox)
         await bob.Until(() => bob.Chat.SentRequests.Count == 0 && bob.Chat.HiddenRequests.Count == 1);
     }
 
-    // J24 Block.
     [Fact]
     public async Task BlockingARequestDeclinesItAndBlocksThem()
     {
@@ -220,7 +218,7 @@ public class FarMessagingTests(Inbox inbox)
         Assert.Equal(0, Held(bob));
     }
 
-    // J25a, and the info page's menu (J25c) as InfoPage builds it.
+    // Also the info page's menu as InfoPage builds it.
     [Fact]
     public async Task ABlockedContactsTextsAreDroppedUntilUnblocked()
     {
@@ -243,7 +241,6 @@ public class FarMessagingTests(Inbox inbox)
         Assert.DoesNotContain(Chat(bob, alice.Id), m => m.Text == "blocked");
     }
 
-    // J25b.
     [Fact]
     public async Task RemovingAContactTakesTheChatAway()
     {
@@ -258,7 +255,7 @@ public class FarMessagingTests(Inbox inbox)
         Assert.False(bob.Chat.HasCard(alice.Id));
     }
 
-    // J25d: carol's card, shared by alice, saved by bob and then messaged.
+    // Carol's card, shared by alice, saved by bob and then messaged.
     [Fact]
     public async Task ASharedCardCanBeSavedAndMessaged()
     {
@@ -278,7 +275,6 @@ public class FarMessagingTests(Inbox inbox)
         await carol.Until(() => carol.Chat.Requests.Any(r => r.PeerId == bob.Id.Raw && r.Name == "bob"));
     }
 
-    // J17.
     [Fact]
     public async Task LeavingTellsContactsForgetsTheRecordAndDeletesTheData()
     {

@@ -3,7 +3,7 @@ using Soltetor.Core.Chat;
 
 namespace Soltetor.Core.Tests;
 
-/// <summary>Files, photos, voice notes, places and cards between two far people (jobs J45 to J53).</summary>
+/// <summary>Files, photos, voice notes, places and cards between two far people.</summary>
 [Collection("inbox")]
 public class FileTests(Inbox inbox)
 {

@@ -4,7 +4,7 @@ using Soltetor.Core.Identity;
 
 namespace Soltetor.Core.Tests;
 
-/// <summary>Shared folders between members, far through the inbox and nearby (jobs J59 to J63).</summary>
+/// <summary>Shared folders between members, far through the inbox and nearby.</summary>
 [Collection("inbox")]
 public class FolderTests(Inbox inbox)
 {

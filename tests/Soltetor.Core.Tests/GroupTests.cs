@@ -3,7 +3,7 @@ using Soltetor.Core.Group;
 
 namespace Soltetor.Core.Tests;
 
-/// <summary>Groups (J54-J58) between a creator and two members, over the inbox stand-in and the sessions it leads to.</summary>
+/// <summary>Groups between a creator and two members, over the inbox stand-in and the sessions it leads to.</summary>
 [Collection("inbox")]
 public class GroupTests(Inbox inbox) : IDisposable
 {
@@ -70,7 +70,7 @@ public class GroupTests(Inbox inbox) : IDisposable
         Assert.True(Says(carol, group, "alice renamed the group to “Beach”"));
     }
 
-    [Fact] // J55 and J57 once the signed history no longer fits one far packet
+    [Fact]
     public async Task AChangeStillReachesMembersReachedOnlyThroughTheInboxOnceTheHistoryOutgrowsAFarPacket()
     {
         var (alice, bob, carol) = await Three();

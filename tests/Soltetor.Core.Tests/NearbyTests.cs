@@ -4,7 +4,7 @@ using Soltetor.Core.Nearby;
 namespace Soltetor.Core.Tests;
 
 /// <summary>
-/// People nearby, the direct session between them, and drops over it (jobs J18, J19, J64, J65).
+/// People nearby, the direct session between them, and drops over it.
 /// Both sides run in this process: they share MdnsHub.Shared, whose answers reach both, and each
 /// has its own beacon socket and TCP listener on the namespace's interfaces. In the "inbox"
 /// collection, so that no other test's sides beacon from this address at the same time.

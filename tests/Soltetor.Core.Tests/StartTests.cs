@@ -4,7 +4,7 @@ using Soltetor.Core.Identity;
 
 namespace Soltetor.Core.Tests;
 
-/// <summary>What the app's start, tray, badge and notifications rest on in the library (jobs J1 to J8).</summary>
+/// <summary>What the app's start, tray, badge and notifications rest on in the library.</summary>
 [Collection("inbox")]
 public class StartTests(Inbox inbox)
 {
