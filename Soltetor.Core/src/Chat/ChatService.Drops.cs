@@ -363,12 +363,12 @@ public sealed partial class ChatService : IDisposable
             }
             // What the shelf already holds is kept, so a file being taken across a session that dropped
             // starts where it left off.
-            var size = await Task.Run(() => Content.ReceivedChunks(file.Sha256));
+            var chunks = await Task.Run(() => Content.ReceivedChunks(file.Sha256));
             // Resumes from whole chunks already on the shelf, counted at 64,000 bytes each: 3
             // chunks held shows 192,000 bytes received and asks the peer to start at chunk 3.
-            drop.Received[file.Sha256] = size * 64_000L;
+            drop.Received[file.Sha256] = chunks * 64_000L;
             PublishDrops();
-            try { await session.SendAsync(new SessionMessage.FileRequest(file.Sha256, size)); } catch { }
+            try { await session.SendAsync(new SessionMessage.FileRequest(file.Sha256, chunks)); } catch { }
             // Only one file is asked for at a time; this method runs again when that file is done.
             return;
         }

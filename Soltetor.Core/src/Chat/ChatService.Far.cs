@@ -132,8 +132,8 @@ public sealed partial class ChatService : IDisposable
             return false;
         }
         var now = Rules.NowMs();
-        var files = key ?? FarKey(message);
-        string? sameKey = files != null ? peer.Raw + " " + files : null;
+        var farKey = key ?? FarKey(message);
+        string? sameKey = farKey != null ? peer.Raw + " " + farKey : null;
         if (sameKey != null)
         {
             // Words the caller says already sit on the server are recorded under their own

@@ -456,7 +456,7 @@ public sealed partial class ChatService : IDisposable
     /// Never one for a peer whose key isn't here.
     private void AnnouncePresence(bool open)
     {
-        if (_inbox is not { } inbox || !ServerConnected || _identity is not { } id) return;
+        if (_inbox is not { } inbox || !ServerConnected || _identity is not { } identity) return;
         // Announces to the same first 30 conversations that WatchOpenApps asks about. Failures to
         // send are ignored for each peer.
         foreach (var c in Conversations.Take(30))
@@ -466,7 +466,7 @@ public sealed partial class ChatService : IDisposable
             try
             {
                 inbox.SendAsync(
-                    FarPacket.Seal(new SessionMessage.Presence(open), id, peer, key),
+                    FarPacket.Seal(new SessionMessage.Presence(open), identity, peer, key),
                     Inbox.Id(key), false, true, false);
             }
             catch { }

@@ -100,11 +100,11 @@ public sealed partial class ChatService : IDisposable
     /// other member, over a live session where there is one and otherwise the far way, with the group state owed.</summary>
     private void ApplyOwnFolderOp(FolderOp op)
     {
-        bool spoke;
+        bool saved;
         // A save that throws counts as not saved. Nothing then takes effect or is sent.
-        try { spoke = SaveFolderOp(op); } catch { spoke = false; }
-        if (!spoke) return;
-        if (op.Sha256 is { } handled) Try(() => _store.MarkFolderFileHere(op.G, handled), "folder here");
+        try { saved = SaveFolderOp(op); } catch { saved = false; }
+        if (!saved) return;
+        if (op.Sha256 is { } sha) Try(() => _store.MarkFolderFileHere(op.G, sha), "folder here");
         FolderOpTookEffect(op);
         Reload();
         var me = _identity?.Id;
@@ -234,8 +234,8 @@ public sealed partial class ChatService : IDisposable
         // A move still gets its group event, but no share line and no cleanup of the old file.
         if (Group.Folder.IsMove(op, ops))
             return;
-        if (op.Op == "add" && Groups.TryGetValue(op.G, out var collection) && collection.Latest.IsFolderShare)
-            PostFolderShareAdd(op, collection, author);
+        if (op.Op == "add" && Groups.TryGetValue(op.G, out var chain) && chain.Latest.IsFolderShare)
+            PostFolderShareAdd(op, chain, author);
         // The file of the op this one refers to is no longer wanted here: its fetch and transfers end, and the file goes
         // where nothing else wants it.
         if (op.Ref is not { } reference || ops.FirstOrDefault(o => o.Id == reference)?.Sha256 is not { } gone) return;

@@ -99,7 +99,7 @@ public sealed partial class ChatService
 		}
 		// Ignores chains in which we never appear as a member in any version.
 		if (!chain.Versions.Any(v => v.Members.Any(m => m.SoltetorId == myId))) return;
-		(bool ok, Group.GroupChain? chain, bool forked) result = SaveGroup(chain);
+		(bool ok, Group.GroupChain? previous, bool forked) result = SaveGroup(chain);
 		// When the save is refused and our copy differs, we send back our own view, so the sender
 		// can catch up.
 		if (!result.ok)
@@ -115,18 +115,18 @@ public sealed partial class ChatService
 		// After a fork, events are counted from the version before the fork point. This way the
 		// winning branch's versions are recorded even though the losing branch had the same
 		// version numbers.
-		var before = result.forked && result.chain is { } old && old.ForkAt(chain) is { } forkAt
+		var before = result.forked && result.previous is { } old && old.ForkAt(chain) is { } forkAt
 			? new Group.GroupChain(old.Versions.Take(forkAt - 1).ToList())
-			: result.chain;
+			: result.previous;
 		AddGroupEvents(chain, before?.Versions is { Count: > 0 } ? before : null);
 		Groups = new Dictionary<string, Group.GroupChain>(Groups) { [chain.GroupId] = chain };
 		// A null stored chain means this group is new to us, so a first folder share raises an
 		// alert.
-		if (result.chain is null && chain.Latest.IsFolderShare && chain.Latest.Member(myId) is not null)
+		if (result.previous is null && chain.Latest.IsFolderShare && chain.Latest.Member(myId) is not null)
 			Notify?.Invoke(new Alert(chain.Latest.Name,
 				$"{MemberName(chain.Versions[0].By, chain.GroupId)} shared this folder with you",
 				null, chain.GroupId, false, false, null));
-		foreach (var id in (result.chain?.Latest.Members ?? []).Concat(chain.Latest.Members)
+		foreach (var id in (result.previous?.Latest.Members ?? []).Concat(chain.Latest.Members)
 			.Select(m => m.SoltetorId).Where(id => id is not null && id != myId).Select(id => id!.Value).ToHashSet())
 		{
 			// Only connected members are updated here. Members reached through the server are not

@@ -139,8 +139,8 @@ public sealed partial class ChatService:IDisposable
         // Only a direct channel replaces anything. Internet channels are matched by the peer
         // device they belong to, so channels to that person's other devices are kept.
         if(direct.Path!=SessionPath.Local
-            ||!_sessions.TryGetValue(direct.RemoteId,out var mine))return;
-        var replaced=mine.Where(s=>s.Path==SessionPath.Internet
+            ||!_sessions.TryGetValue(direct.RemoteId,out var sessions))return;
+        var replaced=sessions.Where(s=>s.Path==SessionPath.Internet
             &&_peerDeviceOf.GetValueOrDefault(s)==device).ToList();
         if(replaced.Count==0)return;
         _loop.Launch(async()=>

@@ -65,8 +65,8 @@ public sealed partial class ChatService : IDisposable
             ServerConnected = false;
             Online = new HashSet<SoltetorId>();
             // Deliveries still under way are lost with the connection.
-            foreach (var peer in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
-                _farSent.Remove(peer);
+            foreach (var key in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
+                _farSent.Remove(key);
             Publish();
         });
         // The handlers above are wired before _inbox is set and Start is called, so an event can
@@ -93,8 +93,8 @@ public sealed partial class ChatService : IDisposable
         Online = new HashSet<SoltetorId>();
         OpenApps = new HashSet<SoltetorId>();
         // Deliveries still under way are lost with the connection.
-        foreach (var peer in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
-            _farSent.Remove(peer);
+        foreach (var key in _farSent.Where(f => !f.Value.Item2).Select(f => f.Key).ToList())
+            _farSent.Remove(key);
         if (inbox == null) return;
         // The connection stops once the far-away queue is through, or after two seconds at most.
         Task.WhenAny(_farQueue, Task.Delay(TimeSpan.FromSeconds(2)))
@@ -274,8 +274,8 @@ public sealed partial class ChatService : IDisposable
 
             case SessionMessage.DropAnswer answer:
                 if (_outgoingDrops.FirstOrDefault(d => d.Id == answer.Id) is
-                    { State: DropState.Asking or DropState.Waiting } go)
-                    FinishDrop(go, answer.Ok ? DropState.Moving : DropState.Declined);
+                    { State: DropState.Asking or DropState.Waiting } waiting)
+                    FinishDrop(waiting, answer.Ok ? DropState.Moving : DropState.Declined);
                 return true;
 
             case SessionMessage.FileRequest fileRequest:
@@ -284,10 +284,10 @@ public sealed partial class ChatService : IDisposable
                 if (session.Path != SessionPath.Local) return false;
                 // They're starting a file. From a chunk index, after a retry.
                 if (_outgoingDrops.FirstOrDefault(d => d.State == DropState.Moving
-                        && d.Files.Any(f => f.Sha256 == fileRequest.Sha256)) is not { } gone)
+                        && d.Files.Any(f => f.Sha256 == fileRequest.Sha256)) is not { } moving)
                     return false;
                 // One stream at a time per file and person; a retry cancels the one it's back for.
-                StreamDropFile(gone, gone.Files.First(f => f.Sha256 == fileRequest.Sha256), fileRequest.FromChunk, session);
+                StreamDropFile(moving, moving.Files.First(f => f.Sha256 == fileRequest.Sha256), fileRequest.FromChunk, session);
                 return true;
 
             case SessionMessage.FileDone done:

@@ -65,8 +65,8 @@ public sealed partial class ChatService : IDisposable {
         case SessionMessage.Text t:
           if (!ValidText(t)) return;
           // The insert's result tells EnsureConversation whether this text opened a new chat.
-          var newChat = _store.InsertIncoming(t.Id, peer, t.Body, t.Ts, t.Re, t.Forwarded, t.Preview);
-          EnsureConversation(session, newChat);
+          var inserted = _store.InsertIncoming(t.Id, peer, t.Body, t.Ts, t.Re, t.Forwarded, t.Preview);
+          EnsureConversation(session, inserted);
           Fire(session, new SessionMessage.Ack(t.Id, SessionMessage.AckState.Delivered));
           StopTyping(peer);
           if (IsLooking(peer.Raw)) ReadOnArrival(peer.Raw);

@@ -355,9 +355,9 @@ public sealed partial class ChatService : IDisposable
         if (!_registered.Remove(session))
             return;
         var peer = session.RemoteId;
-        foreach (var sha in _sendStreams.Where(p => ReferenceEquals(p.Value.Item1, session)).Select(p => p.Key).ToList())
+        foreach (var key in _sendStreams.Where(p => ReferenceEquals(p.Value.Item1, session)).Select(p => p.Key).ToList())
         {
-            if (_sendStreams.Remove(sha, out var stream))
+            if (_sendStreams.Remove(key, out var stream))
                 stream.Item2.Cancel();
         }
         if (_sessions.TryGetValue(peer, out var list))

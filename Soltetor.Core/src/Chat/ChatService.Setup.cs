@@ -165,7 +165,7 @@ public sealed partial class ChatService : IDisposable
     public IReadOnlyDictionary<SoltetorId, long> TypingUntil { get; private set; } = new Dictionary<SoltetorId, long>();
     public IReadOnlySet<SoltetorId> InternetConnecting { get; private set; } = new HashSet<SoltetorId>();
 
-    readonly Dictionary<string, (long value, bool incoming)> _farSent = [];
+    readonly Dictionary<string, (long at, bool confirmed)> _farSent = [];
     Tx.Task _farQueue = Tx.Task.CompletedTask;
     readonly Dictionary<string, (SoltetorId peer, SessionMessage body)> _owedReceipts = [];
     readonly HashSet<SoltetorId> _owedAccepts = [];

@@ -491,16 +491,16 @@ public sealed partial class ChatService : IDisposable
 
     private void DeliveredToAuthors(string sha256, SoltetorId except)
     {
-        List<(string Session, string Id, string From)>? offers;
+        List<(string Group, string Id, string From)>? offers;
         try { offers = _store.IncomingGroupFileOffers(sha256); } catch { return; }
 
-        foreach (var (sessionB, offerId, fromRaw) in offers)
+        foreach (var (group, offerId, fromRaw) in offers)
         {
             // The acknowledgement goes to every other author who offered the same file, except the
             // one it came from; ids that do not parse are skipped.
             if (SoltetorId.Parse(fromRaw) is not { } author || author == except) continue;
 
-            var ack = new SessionMessage.Ack(offerId, SessionMessage.AckState.Delivered, sessionB);
+            var ack = new SessionMessage.Ack(offerId, SessionMessage.AckState.Delivered, group);
             if (_sessions.TryGetValue(author, out var sessions) && sessions.LastOrDefault(s => !IsOwnDevice(s)) is { } session)
             {
                 Fire(session, ack);
