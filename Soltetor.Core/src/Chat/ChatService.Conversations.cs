@@ -649,8 +649,8 @@ public sealed partial class ChatService : IDisposable
     }
 
     public int InternetSessionCount(SoltetorId peer)
-        => _sessions.TryGetValue(peer, out var l)
-            ? l.Count(s => !s.IsClosed && s.Path == SessionPath.Internet)
+        => _sessions.TryGetValue(peer, out var sessions)
+            ? sessions.Count(s => !s.IsClosed && s.Path == SessionPath.Internet)
             : 0;
 
     List<SecureSession> InternetSessionsWith(SoltetorId peer)

@@ -423,8 +423,8 @@ public sealed partial class ChatService : IDisposable
     }
 
     SecureSession? LocalSession(SoltetorId peer) =>
-        _sessions.TryGetValue(peer, out var l)
-            ? l.LastOrDefault(s => s.Path == SessionPath.Local && !IsOwnDevice(s) && !s.IsClosed)
+        _sessions.TryGetValue(peer, out var sessions)
+            ? sessions.LastOrDefault(s => s.Path == SessionPath.Local && !IsOwnDevice(s) && !s.IsClosed)
             : null;
 
     HashSet<string> DropFilesWith(SoltetorId peer) =>

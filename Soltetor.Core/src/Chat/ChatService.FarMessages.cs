@@ -482,8 +482,8 @@ public sealed partial class ChatService : IDisposable
         Turn = () => _inbox is { } inbox ? inbox.TurnAsync() : Task.FromResult<TurnResult>(new TurnResult.Unavailable()),
         MayConnect = MayConnectOverInternet,
         HasSession = peer => _sessions.ContainsKey(peer),
-        HasDirectSession = peer => _sessions.TryGetValue(peer, out var l)
-            && l.Any(s => s.Path != SessionPath.Internet && !s.IsClosed),
+        HasDirectSession = peer => _sessions.TryGetValue(peer, out var sessions)
+            && sessions.Any(s => s.Path != SessionPath.Internet && !s.IsClosed),
         OnSession = InternetSessionOpened,
         OnChange = () =>
         {

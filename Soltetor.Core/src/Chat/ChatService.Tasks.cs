@@ -60,10 +60,10 @@ public sealed partial class ChatService : IDisposable
 
         // A drop only goes over a session on the local network; with none, a connection is started
         // and the offer is left until the peer links up.
-        SecureSession ok = LocalSession(drop.Peer);
-        if (ok != null)
+        SecureSession session = LocalSession(drop.Peer);
+        if (session != null)
         {
-            OfferDrop(drop, ok);
+            OfferDrop(drop, session);
         }
         else
         {
@@ -259,17 +259,17 @@ public sealed partial class ChatService : IDisposable
 
         // Online is replaced with a new set instead of being changed in place, so a set already
         // published isn't altered.
-        HashSet<SoltetorId> hashSet;
+        HashSet<SoltetorId> online;
         if (isPresent)
         {
-            hashSet = new HashSet<SoltetorId>(Online);
-            hashSet.Add(peer);
+            online = new HashSet<SoltetorId>(Online);
+            online.Add(peer);
         }
         else
         {
-            hashSet = Online.Where(p => p != peer).ToHashSet();
+            online = Online.Where(p => p != peer).ToHashSet();
         }
-        Online = hashSet;
+        Online = online;
         Publish();
     }
 
