@@ -45,7 +45,7 @@ public sealed partial class ChatService : IDisposable
         // of a 1,280,000-byte file start the row at 0.5. Math.Max keeps a zero size from dividing
         // by zero.
         SetTransfer(TransferKey(session.RemoteId, offer.Sha256),
-            (float)(have * 64000d / Math.Max(1L, offer.Size)));
+            (float)((double)have * ContentStore.ChunkSize / Math.Max(1L, offer.Size)));
 
         // TryAdd keeps the first start time across repeated requests, so the logged rate covers
         // the whole receive.

@@ -366,7 +366,7 @@ public sealed partial class ChatService : IDisposable
             var chunks = await Task.Run(() => Content.ReceivedChunks(file.Sha256));
             // Resumes from whole chunks already on the shelf, counted at 64,000 bytes each: 3
             // chunks held shows 192,000 bytes received and asks the peer to start at chunk 3.
-            drop.Received[file.Sha256] = chunks * 64_000L;
+            drop.Received[file.Sha256] = (long)chunks * ContentStore.ChunkSize;
             PublishDrops();
             try { await session.SendAsync(new SessionMessage.FileRequest(file.Sha256, chunks)); } catch { }
             // Only one file is asked for at a time; this method runs again when that file is done.

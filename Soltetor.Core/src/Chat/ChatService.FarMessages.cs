@@ -273,7 +273,7 @@ public sealed partial class ChatService : IDisposable
     {
         _loop.Launch(async () =>
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(60_000));
+            await Task.Delay(TimeSpan.FromMilliseconds(GroupCopyWatchMs));
             List<(string Peer, MessageState State)> receipts;
             try { receipts = _store.GroupReceipts(g, id); }
             catch { return; }

@@ -421,7 +421,7 @@ public sealed partial class ChatService:IDisposable
         {
             if(_identity is not{}me||!Groups.TryGetValue(g,out var chain)
                 // Something to show, and no larger than a group photo may be.
-                || full.Length<1||full.Length>204800||thumb.Length<1||thumb.Length>1024)
+                || full.Length<1||full.Length>GroupPhoto.MaxBytes||thumb.Length<1||thumb.Length>GroupPhoto.MaxThumbnailBytes)
                 return false;
             String sha;
             // The full copy is stored before the chain changes, so members asked for it can be

@@ -26,7 +26,7 @@ public sealed partial class ChatService : IDisposable
         // Rejects blank or whitespace-only text, and text over 4096 runes. Counting runes means an
         // emoji made of a surrogate pair counts once, so the limit can't be reached early by such
         // characters.
-        if (trimmed.Length == 0 || trimmed.EnumerateRunes().Count() > 4096) return;
+        if (trimmed.Length == 0 || trimmed.EnumerateRunes().Count() > SessionMessage.MaxTextLength) return;
         _loop.Run(() =>
         {
             // The link preview is sent once, with the message.
@@ -305,7 +305,7 @@ public sealed partial class ChatService : IDisposable
     {
         // Notes shorter than one second, or whose wave can't form a voice note, are dropped
         // silently.
-        if (durationMs < 1000 || VoiceNote.Of(durationMs, wave) is not { } voice) return;
+        if (durationMs < VoiceNotes.MinDuration || VoiceNote.Of(durationMs, wave) is not { } voice) return;
         FileAttachment file;
         try
         {

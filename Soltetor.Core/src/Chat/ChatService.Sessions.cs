@@ -512,7 +512,7 @@ public sealed partial class ChatService : IDisposable
         SessionMessage.IsValidMessageId(m.Id)
         && SessionMessage.IsValidTimestamp(m.Ts)
         && m.Body.Length > 0
-        && m.Body.EnumerateRunes().Count() <= 4096;
+        && m.Body.EnumerateRunes().Count() <= SessionMessage.MaxTextLength;
 
     private void EnsureConversation(SecureSession session, bool isNew)
     {

@@ -304,7 +304,7 @@ public sealed partial class ChatService : IDisposable
     }
     // Waits at most 5000 ms for the LEFT sends and then continues whether or not they finished.
     // Failures inside sends are not rethrown by WhenAny.
-    await Task.WhenAny(sends, Task.Delay(5000));
+    await Task.WhenAny(sends, Task.Delay(Leaving.SendCapMs));
     if (_directory is not { } directory || _identity is not { } me)
     {
       return;

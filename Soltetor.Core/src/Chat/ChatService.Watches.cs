@@ -26,7 +26,7 @@ public sealed partial class ChatService : IDisposable
             }
         }
 
-        await Task.Delay(TimeSpan.FromMilliseconds(3000));
+        await Task.Delay(TimeSpan.FromMilliseconds(AckWatchdog.AckTimeoutMs));
         var pending = Pending();
         var due = AckWatchdog.Due(sentAt, Rules.NowMs(), pending.Count == 0, false, ServerConnected);
         if (due.Far)
@@ -54,7 +54,7 @@ public sealed partial class ChatService : IDisposable
         var have = await Task.Run(() => Content.ReceivedChunks(sha256));
         // Progress is the received chunk count times 64000 bytes over the file size; 10 chunks of
         // a 1,280,000-byte file give 0.5. Math.Max keeps a zero size from dividing by zero.
-        SetTransfer(TransferKey(source, sha256), (float)(have * 64000d / Math.Max(1L, size)));
+        SetTransfer(TransferKey(source, sha256), (float)((double)have * ContentStore.ChunkSize / Math.Max(1L, size)));
         try
         {
             await session.SendAsync(new SessionMessage.FileRequest(sha256, have), CancellationToken.None);

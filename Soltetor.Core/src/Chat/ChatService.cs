@@ -463,7 +463,7 @@ public sealed partial class ChatService : IDisposable
             string trimmed = text.Trim();
             // Empty or whitespace-only text is refused, and the limit of 4096 counts Unicode
             // runes, not UTF-16 chars, so an emoji counts once.
-            if (_identity is not { } me || trimmed.Length == 0 || trimmed.EnumerateRunes().Count() > 4096) return;
+            if (_identity is not { } me || trimmed.Length == 0 || trimmed.EnumerateRunes().Count() > SessionMessage.MaxTextLength) return;
 
             // Only outgoing messages can be edited; the stored copy is looked up again because the
             // caller's copy may be stale.
