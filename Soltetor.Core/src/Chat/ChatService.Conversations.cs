@@ -137,12 +137,11 @@ public sealed partial class ChatService : IDisposable
 
         if (_receiveStarted.Remove(sha256, out var t0))
         {
-            long bytes = received;
-            if (bytes > 0)
+            if (received > 0)
             {
                 // A floor of 1 ms keeps a same-moment completion from dividing by zero.
                 double secs = Math.Max(0.001, (Rules.NowMs() - t0) / 1000.0);
-                CoreLog.I(Tag, $"Received {Short(sha256)}: {bytes / 1024} KB in {secs:0.0} s, {bytes / 1024 / secs:0} KB/s ({session.Path.ToString().ToLowerInvariant()})");
+                CoreLog.I(Tag, $"Received {Short(sha256)}: {received / 1024} KB in {secs:0.0} s, {received / 1024 / secs:0} KB/s ({session.Path.ToString().ToLowerInvariant()})");
             }
         }
         Trace($"complete {Short(sha256)}");

@@ -85,8 +85,7 @@ public sealed partial class ChatService
 
 	void ReceiveGroupState(Group.GroupChain chain, Identity.SoltetorId from, Action<Group.GroupChain> sendBack)
 	{
-		var me = _identity?.Id;
-		if (me is not { } myId) return;
+		if (_identity?.Id is not { } myId) return;
 		// An invalid chain is never stored.
 		if (!chain.IsValid)
 		{
@@ -152,8 +151,7 @@ public sealed partial class ChatService
 
 	void AddGroupEvents(Group.GroupChain chain, Group.GroupChain? previous)
 	{
-		var me = _identity?.Id;
-		if (me is not { } myId) return;
+		if (_identity?.Id is not { } myId) return;
 		for (var n = previous?.Versions.Count ?? 0; n < chain.Versions.Count; n++)
 		{
 			var events = chain.Events(n, myId);
