@@ -174,7 +174,7 @@ public sealed partial class ChatService : IDisposable
         }
 
         // A message from someone whose chat was awaiting acceptance or declined reopens it.
-        if (existing is { } fc && (fc.IsAwaitingAccept || fc.IsDeclined)) _store.AcceptConversation(peer);
+        if (existing is { } chat && (chat.IsAwaitingAccept || chat.IsDeclined)) _store.AcceptConversation(peer);
         SendFar(new SessionMessage.Ack(content.Id, SessionMessage.AckState.Delivered, null), peer);
 
         StopTyping(peer);
