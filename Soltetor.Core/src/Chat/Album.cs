@@ -43,10 +43,10 @@ public sealed record Album(string Id, int Index, int Count) {
         if (!e.TryGetProperty("id", out var id) || id.ValueKind != JsonValueKind.String) return null;
         // TryGetInt32 rejects fractions and values beyond int range, so 1.5 or 1e12 drops the
         // whole header.
-        if (!e.TryGetProperty("i", out var i) || i.ValueKind != JsonValueKind.Number || !i.TryGetInt32(out var ii)) return null;
-        if (!e.TryGetProperty("n", out var n) || n.ValueKind != JsonValueKind.Number || !n.TryGetInt32(out var nn)) return null;
-        var a = new Album(id.GetString()!, ii, nn);
+        if (!e.TryGetProperty("i", out var i) || i.ValueKind != JsonValueKind.Number || !i.TryGetInt32(out var index)) return null;
+        if (!e.TryGetProperty("n", out var n) || n.ValueKind != JsonValueKind.Number || !n.TryGetInt32(out var count)) return null;
+        var album = new Album(id.GetString()!, index, count);
         // Values that parse but break the rules, such as i=5 with n=3, still yield null.
-        return a.IsValid ? a : null;
+        return album.IsValid ? album : null;
     }
 }

@@ -10,7 +10,7 @@ public sealed class BackupManager(string dataDir, Settings settings)
     public DateTimeOffset? LastBackup
     {
         // 0 means never backed up.
-        get { long e = settings.Get("backup.last", 0L); return e > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(e) : null; }
+        get { long ms = settings.Get("backup.last", 0L); return ms > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : null; }
     }
     public bool IncludeFiles => settings.Get("backup.files", true);
     public bool IsWorking { get; private set; }

@@ -301,11 +301,11 @@ public sealed record LocationMessage(
     internal static LocationMessage FromWire(JsonIn m)
     {
         // Accuracy and name are read as optional, so an older row without them still loads.
-        var m2 = new LocationMessage(m.Double("lat"), m.Double("lon"),
+        var location = new LocationMessage(m.Double("lat"), m.Double("lon"),
             m.OptInt("acc"), m.OptStr("name"));
         // The same rules as the sender, so a tampered or corrupt row is refused rather than drawn.
-        if (!m2.IsValid) throw new IOException("Invalid location");
-        return m2;
+        if (!location.IsValid) throw new IOException("Invalid location");
+        return location;
     }
 }
 

@@ -453,13 +453,13 @@ public sealed class MessageStore : IDisposable
     internal void SetMedia(string id, string conversation, bool outgoing, string mime, MediaInfo? media)
     {
         // Cleaned may reject the media entirely, leaving caption, size and thumbnail NULL.
-        var v = media?.Cleaned(mime);
-        if (v is null) return;
+        var cleaned = media?.Cleaned(mime);
+        if (cleaned is null) return;
         Exec(
             "UPDATE messages SET file_caption = ?, file_w = ?, file_h = ?, file_thumb = ?, file_album = ?, "
             + "file_dur = CASE WHEN file_wave IS NULL THEN ? ELSE file_dur END "
             + "WHERE peer_id = ? AND id = ? AND outgoing = ? AND kind = 'file'",
-            v.Caption, v.Width, v.Height, v.Thumb, v.Album?.ToJson(), v.VideoDuration, conversation, id, outgoing ? 1 : 0);
+            cleaned.Caption, cleaned.Width, cleaned.Height, cleaned.Thumb, cleaned.Album?.ToJson(), cleaned.VideoDuration, conversation, id, outgoing ? 1 : 0);
     }
 
     /// <summary>Records an incoming file. IGNORE makes the offer idempotent: a resent offer must not duplicate the bubble.</summary>
@@ -896,8 +896,8 @@ public sealed class MessageStore : IDisposable
     {
         foreach (var g in groups)
         {
-            var v = Query("SELECT photo_size FROM groups WHERE g = ? AND photo_sha = ?", r => (long?)r.GetInt64(0), g, sha256).FirstOrDefault();
-            if (v is not null) return v;
+            var size = Query("SELECT photo_size FROM groups WHERE g = ? AND photo_sha = ?", r => (long?)r.GetInt64(0), g, sha256).FirstOrDefault();
+            if (size is not null) return size;
         }
         return null;
     }
