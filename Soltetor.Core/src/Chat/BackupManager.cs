@@ -112,19 +112,19 @@ public sealed class BackupManager(string dataDir, Settings settings)
     /// replacement is in place.</summary>
     public static void SwapIn(string source, string target)
     {
-        string backup = target + ".new";
+        string copy = target + ".new";
         string saved = target + ".bak";
-        File.Copy(source, backup, overwrite: true);
+        File.Copy(source, copy, overwrite: true);
         if (File.Exists(target))
         {
             // Clears any earlier .bak so the old target can take that name.
             File.Delete(saved);
-            try { File.Replace(backup, target, saved); }
-            catch (PlatformNotSupportedException) { File.Move(target, saved); File.Move(backup, target); }
+            try { File.Replace(copy, target, saved); }
+            catch (PlatformNotSupportedException) { File.Move(target, saved); File.Move(copy, target); }
         }
         else
         {
-            File.Move(backup, target);
+            File.Move(copy, target);
         }
     }
 

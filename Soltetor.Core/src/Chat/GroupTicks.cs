@@ -99,14 +99,14 @@ public static class GroupTicks
     public static string CouldntDeliver(int count, IReadOnlyList<string> names) =>
         "Couldn't be delivered to " + Who(count, names);
 
-    static string Who(int pending, IReadOnlyList<string> names)
+    static string Who(int count, IReadOnlyList<string> names)
     {
         // Without names only the count shows, as "1 member" or "3 members".
         if (names.Count == 0)
-            return pending == 1 ? "1 member" : $"{pending} members";
+            return count == 1 ? "1 member" : $"{count} members";
         var shown = names.Take(3).ToList();
         // The count may be larger than the names given, so the rest are still counted.
-        var more = Math.Max(names.Count, pending) - shown.Count;
+        var more = Math.Max(names.Count, count) - shown.Count;
         var list = string.Join(", ", shown);
         return more > 0 ? $"{list} and {more} more" : list;
     }

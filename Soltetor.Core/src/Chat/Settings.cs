@@ -13,7 +13,7 @@ public sealed class Settings
     /// One instance per path. The lock in Open guards this cache, and each instance locks its own
     /// values.
     /// </summary>
-    private static readonly Dictionary<string, Settings> Open_ = [];
+    private static readonly Dictionary<string, Settings> Instances = [];
 
     private Settings(string file)
     {
@@ -45,10 +45,10 @@ public sealed class Settings
     /// <summary>One instance per file, so readers can never hold a stale copy.</summary>
     public static Settings Open(string dataDir)
     {
-        lock (Open_)
+        lock (Instances)
         {
             string file = Path.Combine(dataDir, "settings.json");
-            if (!Open_.TryGetValue(file, out var settings)) Open_[file] = settings = new Settings(file);
+            if (!Instances.TryGetValue(file, out var settings)) Instances[file] = settings = new Settings(file);
             return settings;
         }
     }
