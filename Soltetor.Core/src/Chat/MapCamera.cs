@@ -27,7 +27,7 @@ namespace Soltetor.Core.Chat
             var x = (lon + 180.0) / 360.0 * s;
             // Clamping first keeps tan and sec finite near the poles. At ±90° the log would blow
             // up.
-            var latRad = Math.Clamp(lat, -85.05112878, MaxLat) * Math.PI / 180.0;
+            var latRad = Math.Clamp(lat, -MaxLat, MaxLat) * Math.PI / 180.0;
             // At zoom 0 the equator gives y = 128, half of 256; higher latitudes give smaller y.
             var y = (1.0 - Math.Log(Math.Tan(latRad) + 1.0 / Math.Cos(latRad)) / Math.PI) / 2.0 * s;
             return (x, y);
@@ -44,7 +44,7 @@ namespace Soltetor.Core.Chat
             // line clamps it again to the Mercator limit.
             var clampedY = Math.Clamp(y, 0.0, s);
             var raw = Math.Atan(Math.Sinh(Math.PI * (1.0 - 2.0 * clampedY / s))) * 180.0 / Math.PI;
-            return (Math.Clamp(raw, -85.05112878, MaxLat), lon);
+            return (Math.Clamp(raw, -MaxLat, MaxLat), lon);
         }
 
         // The centre of the map after a drag by (dx, dy) px.

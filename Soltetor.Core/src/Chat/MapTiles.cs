@@ -37,7 +37,7 @@ public static class MapTiles
 
         // Web Mercator stops at ±85.05112878°, where the map becomes square. Nearer the poles, tan
         // and 1/cos grow without bound and y would run off the map.
-        double latitude = Math.Clamp(lat, -85.05112878, 85.05112878) * Math.PI / 180.0;
+        double latitude = Math.Clamp(lat, -MapCamera.MaxLat, MapCamera.MaxLat) * Math.PI / 180.0;
         double mercator = Math.Log(Math.Tan(latitude) + 1.0 / Math.Cos(latitude));
         // Latitude 0 lands at half the world height. Positive latitudes move up toward y = 0.
         double y = (1.0 - mercator / Math.PI) / 2.0 * world;

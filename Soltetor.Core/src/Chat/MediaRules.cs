@@ -86,7 +86,7 @@ public static class MediaRules
             // Example: 61 visual items make chunks of 30, 30 and 1. The last item ships without an
             // album.
             var chunk = idx.Skip(start).Take(Album.MaxCount).ToList();
-            if (chunk.Count < 2) continue;                 // a remainder of one ships solo
+            if (chunk.Count < Album.MinCount) continue;    // a remainder of one ships solo
             // Each chunk gets its own id, so adjacent chunks never merge when grouped.
             var id = newId();
             for (var k = 0; k < chunk.Count; k++)

@@ -699,12 +699,12 @@ public sealed class MessageStore : IDisposable
     {
         // Empty text, more than 4096 Unicode scalars, or a timestamp that fails the session check
         // is refused before touching the row.
-        if (text.Length == 0 || text.EnumerateRunes().Count() > 4096 || !SessionMessage.IsValidTimestamp(ts)) return false;
+        if (text.Length == 0 || text.EnumerateRunes().Count() > SessionMessage.MaxTextLength || !SessionMessage.IsValidTimestamp(ts)) return false;
 
         // The link preview stays only while the new text still contains its link.
         return Exec(
             "UPDATE messages SET text = ?, edited_at = ?,\r\n    link_preview = CASE WHEN link_preview IS NOT NULL AND instr(?, json_extract(link_preview, '$.u')) > 0 THEN link_preview END\r\nWHERE peer_id = ? AND id = ? AND outgoing = ? AND kind = 'text' AND attach IS NULL AND (? IS NULL OR author = ?)\r\n    AND ? <= ts + ? AND ? > edited_at",
-            text, ts, text, conversation, id, outgoing, author, author, ts, 1020000, ts) > 0;
+            text, ts, text, conversation, id, outgoing, author, author, ts, Edits.ReceiveLimit, ts) > 0;
     }
 
     public void SetStarred(string conversation, string id, bool starred) =>
