@@ -23,8 +23,7 @@ public sealed class ChatTarget : IEquatable<ChatTarget> {
   public string? GroupId {
     get {
       // GroupIdOf decides from the conversation key alone whether this is a group.
-      var g = MessageStore.GroupIdOf(Conversation);
-      return g is null ? null : g;
+      return MessageStore.GroupIdOf(Conversation);
     }
   }
 
