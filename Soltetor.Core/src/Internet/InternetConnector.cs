@@ -249,8 +249,8 @@ public sealed class InternetConnector
         if (_links.TryGetValue(ice.Rtc, out var match) && match.Peer == peer)
         {
           // Candidates may arrive before the remote description — held until SetRemote, not dropped.
-          if (match.HasRemoteDescription && match.Connection is { } channel)
-            AddCandidate(channel, candidate);
+          if (match.HasRemoteDescription && match.Connection is { } connection)
+            AddCandidate(connection, candidate);
           else
             match.PendingCandidates.Add(candidate);
         }
@@ -688,11 +688,11 @@ public sealed class InternetConnector
 
   internal static InternetRoute.End WireEnd(RTCIceCandidate c)
   {
-    string? wsSecure = null;
-    if (c.type == RTCIceCandidateType.relay) wsSecure = c.IceServer is { Uri.Scheme: STUNSchemesEnum.turns }
+    string? relayProto = null;
+    if (c.type == RTCIceCandidateType.relay) relayProto = c.IceServer is { Uri.Scheme: STUNSchemesEnum.turns }
       ? "tls"
       : c.IceServer?.Protocol.ToString().ToLowerInvariant();
-    return new InternetRoute.End(c.type.ToString(), c.protocol.ToString().ToLowerInvariant(), wsSecure);
+    return new InternetRoute.End(c.type.ToString(), c.protocol.ToString().ToLowerInvariant(), relayProto);
   }
 
   static System.Net.IPAddress? LocalAddressOf(Link link)
