@@ -36,10 +36,10 @@ public static class FarPacket
     {
         // The eight random bytes go into both the seal and the packet Id, and Open passes
         // packet.Id back in; the seal and the packet have to be given the same value.
-        var inner = Crypto.RandomBytes(8);
+        var packetId = Crypto.RandomBytes(8);
         var sealed_ = MeshCrypto.Seal(SessionMessage.Encode(message), agreementKey, recipient,
-            identity.PublicKey, inner);
-        return MeshPacket.Make(PacketType.FarMessage, identity, recipient, sealed_, inner,
+            identity.PublicKey, packetId);
+        return MeshPacket.Make(PacketType.FarMessage, identity, recipient, sealed_, packetId,
             nowMs ?? Rules.NowMs());
     }
 

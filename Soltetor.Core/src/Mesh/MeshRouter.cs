@@ -65,11 +65,11 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
     {
         if (!Peers.TryGetValue(to, out var peer)) return false;
         if (Links.Count == 0) return false;
-        byte[] nonce = Crypto.RandomBytes(8);
+        byte[] packetId = Crypto.RandomBytes(8);
         byte[] payload;
-        try { payload = MeshCrypto.Seal(message, peer.AgreementKey, to, identity.PublicKey, nonce); }
+        try { payload = MeshCrypto.Seal(message, peer.AgreementKey, to, identity.PublicKey, packetId); }
         catch (System.Security.Cryptography.CryptographicException) { return false; }
-        var packet = MeshPacket.Make(2, identity, to, payload, nonce, Now(), 7);
+        var packet = MeshPacket.Make(2, identity, to, payload, packetId, Now(), 7);
         _seen[SeenKey(packet)] = Now();
         foreach (string link in Links.ToList()) Transmit(packet.Encoded, link);
         return true;
