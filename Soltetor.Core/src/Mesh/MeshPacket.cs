@@ -126,11 +126,11 @@ public sealed class MeshPacket
 
     static byte[] SigningBytes(byte[] body)
     {
-        var b = (byte[])body.Clone();
+        var copy = (byte[])body.Clone();
         // TTL is left out of the signature so relays can decrement it without re-signing.
-        b[2] = 0;
+        copy[2] = 0;
         // The context prefix binds signatures to this mesh format so they cannot be reused for
         // other signed data.
-        return Enc.Concat(Context, b);
+        return Enc.Concat(Context, copy);
     }
 }
