@@ -42,8 +42,8 @@ public sealed class SoltetorDirectory
     /// One record, as the directory stores and returns it.
     public sealed record Record(
         [property: JsonPropertyName("id")]  string Id,
-        [property: JsonPropertyName("k")]   string K,   // account key, base64
-        [property: JsonPropertyName("a")]   string A,   // agreement key, base64
+        [property: JsonPropertyName("k")]   string PublicKey,   // account key, base64
+        [property: JsonPropertyName("a")]   string AgreementKey,   // agreement key, base64
         [property: JsonPropertyName("ts")]  long Ts,
         [property: JsonPropertyName("sig")] string Sig);
 
@@ -123,10 +123,10 @@ public sealed class SoltetorDirectory
         if (record.Id != id.Raw) return null;
         // Each field is decoded and its length checked before any crypto, so a malformed record
         // gives null and never an exception.
-        var publicKey = Enc.FromB64(record.K);
+        var publicKey = Enc.FromB64(record.PublicKey);
         if (publicKey is not { Length: 32 }) return null;          // wrong length, as the ID would be too
         if (!id.Matches(publicKey)) return null;                  // the key is not the id it claims to be of
-        var agreement = Enc.FromB64(record.A);
+        var agreement = Enc.FromB64(record.AgreementKey);
         if (agreement is not { Length: 32 }) return null;         // a short key is not an agreement key
         var signature = Enc.FromB64(record.Sig);
         if (signature is not { Length: 64 }) return null;         // not an Ed25519 signature
