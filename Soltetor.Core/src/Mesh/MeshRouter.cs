@@ -48,8 +48,8 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
 
     public void Announce(IEnumerable<string>? targets = null)
     {
-        var packet = MeshPacket.Make(1, identity, null,
-            Enc.Concat(identity.AgreementPublicKey, Enc.Utf8(DisplayName)), null, Now(), 7);
+        var packet = MeshPacket.Make(MeshPacket.Announce, identity, null,
+            Enc.Concat(identity.AgreementPublicKey, Enc.Utf8(DisplayName)), null, Now(), MeshPacket.DefaultTtl);
         // Marks our own announcement as seen so its echo from a neighbour is not treated as a peer
         // or relayed again.
         _seen[SeenKey(packet)] = Now();
@@ -69,7 +69,7 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
         byte[] payload;
         try { payload = MeshCrypto.Seal(message, peer.AgreementKey, to, identity.PublicKey, packetId); }
         catch (System.Security.Cryptography.CryptographicException) { return false; }
-        var packet = MeshPacket.Make(2, identity, to, payload, packetId, Now(), 7);
+        var packet = MeshPacket.Make(MeshPacket.Private, identity, to, payload, packetId, Now(), MeshPacket.DefaultTtl);
         _seen[SeenKey(packet)] = Now();
         foreach (string link in Links.ToList()) Transmit(packet.Encoded, link);
         return true;
@@ -90,7 +90,7 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
         if (_seen.ContainsKey(key) || !ClockOffset.MeshFresh(packet.Ts, now + ClockOffset.Current)) return;
         // TTL is capped at 7, so a sender cannot make a packet travel further than our own packets
         // do.
-        MeshPacket capped = packet.Ttl > 7 ? packet.WithTtl(7) : packet;
+        MeshPacket capped = packet.Ttl > MeshPacket.DefaultTtl ? packet.WithTtl(MeshPacket.DefaultTtl) : packet;
         // Evicts the oldest entry once the table reaches MaxSeen, which bounds memory under a
         // flood.
         if (_seen.Count >= MaxSeen) _seen.Remove(_seen.MinBy(s => s.Value).Key);
@@ -99,7 +99,7 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
         // Our own packets returning through the mesh are not handled, but they are still relayed.
         if (!packet.Sender.AsSpan().SequenceEqual(identity.PublicKey))
         {
-            if (packet.Type == 1) Heard(capped);
+            if (packet.Type == MeshPacket.Announce) Heard(capped);
             else if (packet.To == identity.Id)
             {
                 byte[]? plain = MeshCrypto.Open(packet.Payload, identity, packet.Sender, packet.Id);
@@ -142,7 +142,7 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
         // the old one never see a change part way through. The hop count is 7 - ttl + 1, so a
         // direct neighbour with TTL 7 is 1 hop away.
         var peers = new Dictionary<SoltetorId, MeshPeer>(Peers) { [id] = new MeshPeer(
-            id, packet.Sender, packet.Payload[..MaxNameBytes], ValidatedName(name) ?? id.Display, Now(), Math.Max(7 - packet.Ttl + 1, 1)) };
+            id, packet.Sender, packet.Payload[..MaxNameBytes], ValidatedName(name) ?? id.Display, Now(), Math.Max(MeshPacket.DefaultTtl - packet.Ttl + 1, 1)) };
         Peers = peers;
         OnPeersChanged();
     }
