@@ -44,7 +44,7 @@ public sealed class InboxConnection : IDisposable
     /// Backoff step handed to InboxReconnect. It is reset to 1 by an explicit Reconnect and by a
     /// connection that stays up for BackoffResetAfter.
     /// </summary>
-    private double _retry = 1;
+    private double _retry = InboxReconnect.FirstRetrySeconds;
     private int _nextRef;
     private CancellationTokenSource? _pinger;
     /// <summary>
@@ -66,8 +66,8 @@ public sealed class InboxConnection : IDisposable
     public System.Action OnSynced { get; set; } = () => { };
     public System.Action OnDisconnected { get; set; } = () => { };
     public TimeSpan PingEvery { get; set; } = TimeSpan.FromSeconds(25);
-    public TimeSpan PongDeadline { get; set; } = TimeSpan.FromMilliseconds(10000);
-    public TimeSpan BackoffResetAfter { get; set; } = TimeSpan.FromMilliseconds(30000);
+    public TimeSpan PongDeadline { get; set; } = TimeSpan.FromMilliseconds(InboxReconnect.PongDeadlineMs);
+    public TimeSpan BackoffResetAfter { get; set; } = TimeSpan.FromMilliseconds(InboxReconnect.BackoffResetAfterMs);
 
     public InboxConnection(byte[] agreementPrivateKey, Func<IInboxSocket> connect, bool background = false)
     {
@@ -157,7 +157,7 @@ public sealed class InboxConnection : IDisposable
 
             _lastReconnectAsked = now;
             // A reconnect the caller asked for starts backoff over from the smallest step.
-            _retry = 1;
+            _retry = InboxReconnect.FirstRetrySeconds;
         }
 
         Drop();
@@ -595,7 +595,7 @@ public sealed class InboxConnection : IDisposable
                 var box = Str(root, "box");
                 // Frames over 5464 characters are ignored, and so is a box that does not decode to
                 // a packet.
-                if (box == null || box.Length > 5464)
+                if (box == null || box.Length > Inbox.MaxBox)
                 {
                     break;
                 }
@@ -800,7 +800,7 @@ public sealed class InboxConnection : IDisposable
                 // connected when the delay ends.
                 if (ReferenceEquals(_socket, socket) && _connected)
                 {
-                    _retry = 1;
+                    _retry = InboxReconnect.FirstRetrySeconds;
                 }
             }
         });
@@ -835,7 +835,7 @@ public sealed class InboxConnection : IDisposable
             {
                 // After a refusal, this pushes the last-asked time to 2 s before the scheduled
                 // reopen, so early Reconnect calls can be turned down until then.
-                _lastReconnectAsked = Environment.TickCount64 + (long)(delay * 1000) - 2000;
+                _lastReconnectAsked = Environment.TickCount64 + (long)(delay * 1000) - InboxReconnect.DebounceMs;
             }
         }
 
