@@ -168,7 +168,7 @@ public sealed class InternetConnector
 
   // A started extra that never opened is not retried within a minute.
   public bool ExtraFailedRecently(SoltetorId peer) =>
-    _extraFailedAt.TryGetValue(peer, out var at) && Rules.NowMs() - at < 60_000;
+    _extraFailedAt.TryGetValue(peer, out var at) && Rules.NowMs() - at < ParallelSessions.ExtraRetryAfterMs;
 
   void Begin(SoltetorId peer, Kind kind, string log)
   {

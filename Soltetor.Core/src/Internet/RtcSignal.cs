@@ -76,7 +76,7 @@ public abstract record RtcSignal(string Rtc)
             // Mid is measured as empty when absent, and a missing Index counts as 0, so an absent
             // Index always passes. Candidate is capped at 1024 UTF-8 bytes, Mid at 64, and Index
             // must be in 0..63.
-            if (Encoding.UTF8.GetByteCount(ice.Candidate) > 1024
+            if (Encoding.UTF8.GetByteCount(ice.Candidate) > CallSignal.MaxCandidateBytes
                 || Encoding.UTF8.GetByteCount(ice.Mid ?? "") > 64
                 || ice.Index.GetValueOrDefault() is not (>= 0 and < 64))
                 throw new IOException("Invalid RTC candidate");
