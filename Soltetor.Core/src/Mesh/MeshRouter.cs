@@ -141,9 +141,8 @@ public sealed class MeshRouter(Identity.Identity identity, string displayName)
         // A new dictionary replaces Peers instead of being changed in place, so readers holding
         // the old one never see a change part way through. The hop count is 7 - ttl + 1, so a
         // direct neighbour with TTL 7 is 1 hop away.
-        var peers = new Dictionary<SoltetorId, MeshPeer>(Peers) { [id] = new MeshPeer(
+        Peers = new Dictionary<SoltetorId, MeshPeer>(Peers) { [id] = new MeshPeer(
             id, packet.Sender, packet.Payload[..MaxNameBytes], ValidatedName(name) ?? id.Display, Now(), Math.Max(MeshPacket.DefaultTtl - packet.Ttl + 1, 1)) };
-        Peers = peers;
         OnPeersChanged();
     }
 
