@@ -137,11 +137,11 @@ internal sealed class JsonOut
                 break;
             case JsonValueKind.Array:
                 sb.Append('[');
-                var f2 = true;
+                var firstElement = true;
                 foreach (var v in e.EnumerateArray())
                 {
-                    if (!f2) sb.Append(',');
-                    f2 = false;
+                    if (!firstElement) sb.Append(',');
+                    firstElement = false;
                     Write(sb, v); // null element → "null"
                 }
                 sb.Append(']');
