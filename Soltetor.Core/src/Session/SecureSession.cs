@@ -309,11 +309,11 @@ public sealed class SecureSession : IDisposable
     {
         try
         {
-            var a = (client.Client.LocalEndPoint as IPEndPoint)?.Address;
-            if (a is null) return null;
+            var address = (client.Client.LocalEndPoint as IPEndPoint)?.Address;
+            if (address is null) return null;
             // Dual-stack sockets report IPv4 peers as mapped IPv6 addresses; they are converted so
             // callers see plain IPv4.
-            return a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a;
+            return address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
         }
         catch { return null; }
     }
