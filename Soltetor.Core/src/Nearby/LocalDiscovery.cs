@@ -238,7 +238,7 @@ public sealed class LocalDiscovery : IDisposable
         // compare-and-notify steps.
         lock (_publishGate)
         {
-            List<NearbyAdvert> own;
+            List<NearbyAdvert> mdnsAdverts;
             lock (_gate)
             {
                 // Checked under both locks, so a publish racing StopBrowsing can't resend peers
@@ -246,10 +246,10 @@ public sealed class LocalDiscovery : IDisposable
                 if (!_browsing) return;      // a late change after StopBrowsing - don't republish
                 // Instances without a resolved endpoint are left out, since they couldn't be
                 // connected to yet.
-                own = _instances.Values.Where(i => i.Advert is not null && i.Address is not null).Select(i => i.Advert!).ToList();
+                mdnsAdverts = _instances.Values.Where(i => i.Advert is not null && i.Address is not null).Select(i => i.Advert!).ToList();
             }
             // Instances and beacon peers are one set; Merge folds them together.
-            var (others, ownList) = Merge(own, _beacon.Peers.Select(p => p.Advert), _ownId);
+            var (others, ownList) = Merge(mdnsAdverts, _beacon.Peers.Select(p => p.Advert), _ownId);
             // A null last list means nothing has been sent since start or stop, so the first
             // publish always notifies, even with an empty list.
             if (_lastOthers is null || !others.SequenceEqual(_lastOthers))
@@ -341,10 +341,10 @@ public sealed class LocalDiscovery : IDisposable
             try { tcp = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
             catch { break; }
             // Read the property once, so a host clearing it mid-check can't cause a null call.
-            var gate = IncomingConnection;
+            var handler = IncomingConnection;
             // Without a host handler, the connection is closed at once instead of being left open.
-            if (gate is null) tcp.Dispose();
-            else gate(tcp);
+            if (handler is null) tcp.Dispose();
+            else handler(tcp);
         }
     }
 
