@@ -299,8 +299,8 @@ public sealed class MdnsHub
                 _txt.TryGetValue(inst, out var txt);
                 // Copied under the lock so listeners get a snapshot that later packets do not
                 // change.
-                var addrs2 = _hosts.TryGetValue(srv.Target, out var hs) ? hs.ToList() : new List<IPAddress>();
-                service = new Service(NameOf(inst), type, srv.Port, addrs2, txt, Gone: false);
+                var addresses = _hosts.TryGetValue(srv.Target, out var hs) ? hs.ToList() : new List<IPAddress>();
+                service = new Service(NameOf(inst), type, srv.Port, addresses, txt, Gone: false);
             }
             // Raised outside the lock, so a handler may call back into the hub without deadlock.
             ServiceChanged?.Invoke(service);
