@@ -439,9 +439,9 @@ public sealed class Beacon : IDisposable
         var m = mask.GetAddressBytes();
         if (m.All(b => b == 0)) return null;
         if (m.Sum(b => 8 - System.Numerics.BitOperations.PopCount(b)) < 2) return null;
-        var b4 = new byte[4];
-        for (var i = 0; i < 4; i++) b4[i] = (byte)(a[i] | ~m[i]);
-        return new IPAddress(b4);
+        var broadcast = new byte[4];
+        for (var i = 0; i < 4; i++) broadcast[i] = (byte)(a[i] | ~m[i]);
+        return new IPAddress(broadcast);
     }
 
     public void Dispose()
