@@ -80,7 +80,7 @@ public abstract record CallSignal(string Call)
                 var sdp = j.Str("sdp");
                 // Rejects negative timestamps and ones at or past 100,000,000,000,000 ms before
                 // any SDP is inflated.
-                if (ts is < 0 or > 100_000_000_000_000) throw new IOException("Invalid call offer");
+                if (ts is < 0 or > SessionMessage.MaxTimestamp) throw new IOException("Invalid call offer");
                 // Screen is read as an optional flag because Encode writes it only when true.
                 r = new Offer(call, ts, video, Unpack(sdp), j.Flag("screen"));
                 break;

@@ -7,7 +7,7 @@ public sealed record DropFile(string Name, long Size, string? Mime, string Sha25
 {
     /// <summary>The limits of a file offer: a name of 1 to 255 UTF-8 bytes, a size up to 100 GB, a valid hash.</summary>
     public bool IsValid =>
-        Size is >= 0 and <= 100000000000 &&
+        Size is >= 0 and <= SessionMessage.MaxFileSize &&
         Rules.IsValidHash(Sha256) &&
         Name.Length > 0 &&
         System.Text.Encoding.UTF8.GetByteCount(Name) <= 255;

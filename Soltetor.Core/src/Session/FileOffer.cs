@@ -33,7 +33,7 @@ public sealed record FileOffer(
     public bool IsGroupPhoto => Kind == "group-photo";
 
     // A `kind` needs a known kind, a group and a size from 1 up to the group message limit.
-    bool IsKindValid => Kind == null || (KnownKinds.Contains(Kind) && G != null && Size is >= 1 and <= 204800);
+    bool IsKindValid => Kind == null || (KnownKinds.Contains(Kind) && G != null && Size is >= 1 and <= Soltetor.Core.Group.GroupPhoto.MaxBytes);
 
     /// Media out of a metadata object: `w`/`h` only as a valid size pair, `cap`, `th`,
     /// `dur` only when the offer has neither a voice note nor a `wave`, then the `alb`
@@ -106,7 +106,7 @@ public sealed record FileOffer(
     /// </summary>
     public bool IsValid =>
         ChunkSize == DefaultChunkSize &&
-        Size is >= 0 and <= 100000000000 &&
+        Size is >= 0 and <= SessionMessage.MaxFileSize &&
         Rules.IsValidHash(Sha256) &&
         Name.Length > 0 &&
         System.Text.Encoding.UTF8.GetByteCount(Name) <= 255 &&

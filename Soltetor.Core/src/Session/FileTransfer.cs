@@ -47,7 +47,7 @@ public static class FileTransfer
                 await session.SendAsync(new SessionMessage.FileChunk(sha256, index, chunk), ct).ConfigureAwait(false);
                 // Progress assumes 64000-byte chunks and is capped at size, so a 150000-byte file
                 // reports 64000, 128000, then 150000 rather than 192000.
-                long sent = Math.Min(size, ((long)index + 1) * 64000L);
+                long sent = Math.Min(size, ((long)index + 1) * FileOffer.DefaultChunkSize);
                 // Reports are throttled to every 256000 bytes, but the final chunk is always
                 // reported so the receiver sees completion.
                 if (sent - lastReported >= 256000L || sent == size)

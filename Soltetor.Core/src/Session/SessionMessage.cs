@@ -201,7 +201,7 @@ public abstract record SessionMessage
                 // A missing chunk_size falls back to 64000, so offers that omit it still decode;
                 // the offer's own IsValid is the only range check on size, name and hash.
                 var offer = new FileOffer(om.Str("id"), om.Long("ts"), om.Str("name"), om.Long("size"), omMime, om.Str("sha256"),
-                    om.OptInt("chunk_size") ?? 64000, om.OptStr("g"), om.Flag("fwd"), omVoice,
+                    om.OptInt("chunk_size") ?? FileOffer.DefaultChunkSize, om.OptStr("g"), om.Flag("fwd"), omVoice,
                     FileOffer.MediaOf(om, omMime, omVoice), om.OptStr("kind"));
                 // The group on an offer is only checked after the offer has passed its own
                 // validation.
@@ -284,7 +284,7 @@ public abstract record SessionMessage
                 // The photo must be non-empty, at most 65536 bytes, and its SHA-256 hex must equal
                 // the declared hash exactly, so uppercase hex in the hash field never matches.
                 if (!Soltetor.Core.Chat.Rules.IsValidHash(ppSha) || raw is null || raw.Length == 0
-                    || raw.Length > 65536 || Enc.Hex(Crypto.Sha256(raw)) != ppSha)
+                    || raw.Length > ProfileInfo.MaxPhotoBytes || Enc.Hex(Crypto.Sha256(raw)) != ppSha)
                     throw new IOException("Invalid photo");
                 return new Photo(ppSha, raw);
             case 97:
@@ -462,7 +462,7 @@ public abstract record SessionMessage
         // The author must parse as an id whose raw form equals the given string, so differently
         // formatted spellings of the same id are dropped; the quote text is limited to 200 code
         // points.
-        return IsValidMessageId(rId) && SoltetorId.Parse(rAuthor)?.Raw == rAuthor && CodePointCount(rText) <= 200
+        return IsValidMessageId(rId) && SoltetorId.Parse(rAuthor)?.Raw == rAuthor && CodePointCount(rText) <= Quote.MaxPreviewLength
             ? new Quote(rId, rAuthor, rText) : null;
     }
 
