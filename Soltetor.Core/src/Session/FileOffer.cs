@@ -65,8 +65,7 @@ public sealed record FileOffer(
         // `wave` present, it belongs to the voice note instead.
         long? dur = voice == null && m.OptAny("wave") == null ? Number(m, "dur") : null;
         Album? album = m.OptAny("alb") is { } a ? Album.Of(a) : null;
-        var info = new MediaInfo(cap, previewW, previewH, th, dur, album);
-        return info.Cleaned(mime);
+        return new MediaInfo(cap, previewW, previewH, th, dur, album).Cleaned(mime);
     }
 
     /// Voice note from a metadata map, built from Duration and Wave.
