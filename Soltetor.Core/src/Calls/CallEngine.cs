@@ -510,7 +510,7 @@ public sealed class CallEngine
                 {
                     // The call gets 12 s to recover. A Connected in the meantime cancels the wait,
                     // and so does anything that resets the connection.
-                    try { await Delay(12000, wait.Token); }
+                    try { await Delay(CallRules.ReconnectWaitMs, wait.Token); }
                     catch (OperationCanceledException) { return; }
                     // These checks are repeated after the wait because the call may have ended,
                     // changed or recovered in the meantime.
@@ -551,7 +551,7 @@ public sealed class CallEngine
         _loop.Launch(async () =>
         {
             // 45 s of ringing before giving up. Answering or finishing cancels the wait.
-            try { await Delay(45000, timeout.Token); }
+            try { await Delay(CallRules.RingTimeMs, timeout.Token); }
             catch (OperationCanceledException) { return; }
             if (timeout.IsCancellationRequested || _callId != call
                 || _phase is not (CallPhase.Outgoing or CallPhase.Incoming)
@@ -580,7 +580,7 @@ public sealed class CallEngine
         {
             // The delay is not cancellable; the re-check after it keeps it from touching a newer
             // call.
-            try { await Delay(1500, CancellationToken.None); } catch { }
+            try { await Delay(CallRules.EndedShownMs, CancellationToken.None); } catch { }
             if (_callId != call || _phase != CallPhase.Ended) return;
             _phase = CallPhase.Idle;
             _callId = null;

@@ -67,7 +67,7 @@ public static class FolderPreview
 
     /// A duration in milliseconds as whole seconds, rounded; negative or longer than a day → null.
     public static long? DurFromMs(long ms) =>
-        ms >= 0 && (ms + 500) / 1000 is var secs && secs <= 86_400 ? secs : null;
+        ms >= 0 && (ms + 500) / 1000 is var secs && secs <= FolderOp.MaxPreviewDuration ? secs : null;
 
     /// A duration as a row shows it: M:SS under an hour, H:MM:SS from one.
     public static string Duration(long seconds)
