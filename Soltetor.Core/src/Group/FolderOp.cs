@@ -185,7 +185,7 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 
 	private MediaInfo? PreviewMedia => HasPreview
 		? new MediaInfo(null, (int?)W, (int?)H, Th,
-			(long?)Dur * 1000, null)
+			Dur * 1000, null)
 		: null;
 
 	/// Preview fields for an add op, taken from the attachment's media: a
