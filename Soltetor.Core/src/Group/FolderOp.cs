@@ -212,10 +212,9 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 		}
 		if (MediaInfo.IsVideoMime(file.Mime) || IsAudioMime(file.Mime))
 		{
-			long? vdur = media?.VideoDuration;
 			// Media durations are in milliseconds and Dur is not; PreviewMedia multiplies by 1000
 			// on the way back.
-			if (vdur is { } dms) dur = FolderPreview.DurFromMs(dms);
+			if (media?.VideoDuration is { } dms) dur = FolderPreview.DurFromMs(dms);
 		}
 
 		return (th, w, h, dur);
@@ -331,8 +330,8 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 
 		// The random 16-byte id is what remove ops name in Ref, so each add, folder or remove
 		// entry gets a fresh one rather than one derived from its content.
-		string b64 = Enc.B64Url(Crypto.RandomBytes(16));
-		FolderOp op0 = new(chain.GroupId, b64, chain.Latest.V, author.Id.Raw,
+		FolderOp op0 = new(chain.GroupId, Enc.B64Url(Crypto.RandomBytes(16)),
+			chain.Latest.V, author.Id.Raw,
 			Soltetor.Core.Chat.Rules.NowMs(), op, name, sha256,
 			size, mime, @ref, "", dir,
 			null, preview.Th, preview.W, preview.H, preview.Dur);

@@ -304,8 +304,7 @@ public sealed record GroupChain(IReadOnlyList<GroupVersion> Versions)
     {
         // The length is checked after trimming, so a name of only spaces is rejected.
         var trimmed = input.Trim();
-        var length  = Chat.Rules.Utf8Length(trimmed);
-        return length is >= 1 and <= 64 ? trimmed : null;
+        return Chat.Rules.Utf8Length(trimmed) is >= 1 and <= 64 ? trimmed : null;
     }
 
     public static GroupChain Create(string name, Identity.Identity creator,

@@ -74,10 +74,9 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
             var ids = Members.Select(m => m.Id).ToList();
             if (V < 1 || !GroupChain.IsValidGroupId(G) || Name.Trim() != Name
                 || Chat.Rules.Utf8Length(Name) is < 1 or > 64) return false;
-            int count = Members.Count;
             // Members must already be in ordinal id order because the signed bytes follow list
             // order; a reordered but otherwise equal list would verify differently.
-            if (count is < 1 or > MaxMembers || !ids.SequenceEqual(ids.Order(StringComparer.Ordinal)) || ids.Distinct().Count() != ids.Count
+            if (Members.Count is < 1 or > MaxMembers || !ids.SequenceEqual(ids.Order(StringComparer.Ordinal)) || ids.Distinct().Count() != ids.Count
                 || !Members.Any(m => m.IsAdmin)
                 || !Members.All(m => m.Role is "admin" or "member")
                 || !Members.All(m => m.SoltetorId is { } id && m.PublicKey is { Length: 32 } pk
