@@ -213,8 +213,8 @@ public sealed class CallEngine
         {
             case CallSignal.Offer offer: ReceiveOffer(sender, offer); break;
 
-            case CallSignal.Answer { Call: var a } answered
-                when a == _callId && _peer == sender && _phase == CallPhase.Outgoing
+            case CallSignal.Answer { Call: var call } answered
+                when call == _callId && _peer == sender && _phase == CallPhase.Outgoing
                      && _connection is { } connection:
                 _phase = CallPhase.Connecting;
                 _timeout?.Cancel();
