@@ -50,14 +50,14 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 	{
 		get
 		{
-			System.Collections.Generic.IEnumerable<string> f = BaseFields;
+			System.Collections.Generic.IEnumerable<string> fields = BaseFields;
 			// Preview fields are appended only when present, so a record without a preview signs
 			// the same bytes it did before previews existed. Absent values inside a present
 			// preview sign as empty strings, so W=5 with H absent differs from neither.
 			if (HasPreview)
-				f = f.Concat(["preview", Th ?? "", W?.ToString() ?? "",
+				fields = fields.Concat(["preview", Th ?? "", W?.ToString() ?? "",
 					H?.ToString() ?? "", Dur?.ToString() ?? ""]);
-			return MakeSigningBytes("SOLTETOR-FOLDER-v0", f);
+			return MakeSigningBytes("SOLTETOR-FOLDER-v0", fields);
 		}
 	}
 
@@ -330,16 +330,16 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 
 		// The random 16-byte id is what remove ops name in Ref, so each add, folder or remove
 		// entry gets a fresh one rather than one derived from its content.
-		FolderOp op0 = new(chain.GroupId, Enc.B64Url(Crypto.RandomBytes(16)),
+		FolderOp unsigned = new(chain.GroupId, Enc.B64Url(Crypto.RandomBytes(16)),
 			chain.Latest.V, author.Id.Raw,
 			Soltetor.Core.Chat.Rules.NowMs(), op, name, sha256,
 			size, mime, @ref, "", dir,
 			null, preview.Th, preview.W, preview.H, preview.Dur);
-		// Sig and Dsig are computed over op0, whose Sig is empty; neither signing byte list
+		// Sig and Dsig are computed over unsigned, whose Sig is empty; neither signing byte list
 		// includes Sig, so filling it in afterwards leaves both signatures valid.
-		return op0 with {
-			Sig = Enc.B64Url(author.Sign(op0.SigningBytes)),
-			Dsig = dir == null ? null : Enc.B64Url(author.Sign(op0.DirSigningBytes)),
+		return unsigned with {
+			Sig = Enc.B64Url(author.Sign(unsigned.SigningBytes)),
+			Dsig = dir == null ? null : Enc.B64Url(author.Sign(unsigned.DirSigningBytes)),
 		};
 	}
 

@@ -90,14 +90,14 @@ public static class Folder
         var all = files.ToList();
         // A null directory means the root, so every path qualifies and its first segment becomes a
         // subfolder name.
-        var of = dir == null ? "" : dir + "/";
+        var prefix = dir == null ? "" : dir + "/";
         // Names that differ only in case count as one subfolder, and the first spelling seen is
         // the one kept.
         var set = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var path in all.Select(f => f.Dir).OfType<string>().Concat((made ?? Enumerable.Empty<FolderDir>()).Select(d => d.Path)))
-            if (path.StartsWith(of, StringComparison.Ordinal))
+            if (path.StartsWith(prefix, StringComparison.Ordinal))
             {
-                var rest = path[of.Length..];
+                var rest = path[prefix.Length..];
                 var i = rest.IndexOf('/');
                 set.Add(i < 0 ? rest : rest[..i]);
             }
@@ -152,9 +152,9 @@ public static class Folder
     {
         // The count includes duplicate ids, and duplicates also appear in the joined text, so two
         // lists hold the same digest only when they agree in their duplicates too.
-        var sorted = ids.ToList();
-        var bytes = Crypto.Sha256(Enc.Utf8(string.Join("\n", sorted.Order(StringComparer.Ordinal))));
-        return (sorted.Count, Enc.Hex(bytes[..16]));
+        var all = ids.ToList();
+        var bytes = Crypto.Sha256(Enc.Utf8(string.Join("\n", all.Order(StringComparer.Ordinal))));
+        return (all.Count, Enc.Hex(bytes[..16]));
     }
 
     /// Split folder ops into pages that each fit the budget.

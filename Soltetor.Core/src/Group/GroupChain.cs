@@ -201,13 +201,13 @@ public sealed record GroupChain(IReadOnlyList<GroupVersion> Versions)
 
         string Names(IEnumerable<string> ids)
         {
-            var n = ids.Select(Name).ToList();
-            n.Sort((a, b) => a == b ? 0 : a == "you" ? -1 : b == "you" ? 1 :
+            var names = ids.Select(Name).ToList();
+            names.Sort((a, b) => a == b ? 0 : a == "you" ? -1 : b == "you" ? 1 :
                              string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
             // Example: ["you", "Ana", "bo"] gives "you, Ana and bo". There is no Oxford comma, and
             // an empty list gives "".
-            return n.Count < 2 ? string.Concat(n)
-                : $"{string.Join(", ", n.Take(n.Count - 1))} and {n[^1]}";
+            return names.Count < 2 ? string.Concat(names)
+                : $"{string.Join(", ", names.Take(names.Count - 1))} and {names[^1]}";
         }
 
         var old = prev.Members.Select(m => m.Id).ToHashSet();

@@ -9,8 +9,8 @@ internal sealed class GroupMemberConverter : JsonConverter<GroupMember>
 {
     public override GroupMember Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        using var m = JsonDocument.ParseValue(ref reader);
-        return GroupMember.FromJson(m.RootElement);
+        using var doc = JsonDocument.ParseValue(ref reader);
+        return GroupMember.FromJson(doc.RootElement);
     }
 
     /// <summary>
@@ -27,8 +27,8 @@ internal sealed class GroupVersionConverter : JsonConverter<GroupVersion>
     {
         // Reading the whole value into a document moves the reader past it, as the converter
         // contract requires.
-        using var m = JsonDocument.ParseValue(ref reader);
-        return GroupVersion.FromJson(m.RootElement);
+        using var doc = JsonDocument.ParseValue(ref reader);
+        return GroupVersion.FromJson(doc.RootElement);
     }
 
     public override void Write(Utf8JsonWriter writer, GroupVersion value, JsonSerializerOptions options)
@@ -39,8 +39,8 @@ internal sealed class GroupChainConverter : JsonConverter<GroupChain>
 {
     public override GroupChain Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        using var m = JsonDocument.ParseValue(ref reader);
-        return GroupChain.FromJson(m.RootElement);
+        using var doc = JsonDocument.ParseValue(ref reader);
+        return GroupChain.FromJson(doc.RootElement);
     }
 
     public override void Write(Utf8JsonWriter writer, GroupChain value, JsonSerializerOptions options)

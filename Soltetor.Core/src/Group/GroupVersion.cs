@@ -37,31 +37,31 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
         {
             // Field order here is the signed order; reordering, or adding an entry for an unset
             // optional, changes the bytes and voids every existing signature.
-            var f = new List<string> { G, V.ToString(), Name, By, Members.Count.ToString() };
-            foreach (var m in Members) f.AddRange(new[] { m.Id, m.Key, m.Name, m.Role });
+            var fields = new List<string> { G, V.ToString(), Name, By, Members.Count.ToString() };
+            foreach (var m in Members) fields.AddRange(new[] { m.Id, m.Key, m.Name, m.Role });
             // Readonly is null when no member is read-only; Make stores null rather than an empty
             // list, so an empty section is never signed and IsReadonlyWellFormed rejects an empty
             // list.
             if (Readonly is not null)
             {
-                f.Add("readonly");
-                f.Add(Readonly.Count.ToString());
-                f.AddRange(Readonly);
+                fields.Add("readonly");
+                fields.Add(Readonly.Count.ToString());
+                fields.AddRange(Readonly);
             }
             // The folder discriminator is appended ONLY for a non-chat, so the bytes of the
             // original chat construction — and every signature already on disk — are unchanged.
-            if (Kind is not null) f.AddRange(new[] { "kind", Kind });
+            if (Kind is not null) fields.AddRange(new[] { "kind", Kind });
             // GX-2: ended marks a closed group. Omitted for live versions so their
             // bytes stay exactly what v1 signed.
-            if (IsEnded) f.AddRange(new[] { "ended", "1" });
+            if (IsEnded) fields.AddRange(new[] { "ended", "1" });
             // The photo fields carry no label, so the descriptor must stay last; any field added
             // later would otherwise be indistinguishable from photo data.
-            if (Photo is { } photo) f.AddRange(new[] { photo.ThBase64, photo.Sha256, photo.Size.ToString() });
+            if (Photo is { } photo) fields.AddRange(new[] { photo.ThBase64, photo.Sha256, photo.Size.ToString() });
             using var ms = new MemoryStream();
             ms.Write(Enc.Utf8("SOLTETOR-GROUP-v0"));
             // Each value is framed on its own, so adjacent fields such as a name and an id cannot
             // run together into the same bytes.
-            foreach (var x in f) Enc.Field(ms, x);
+            foreach (var x in fields) Enc.Field(ms, x);
             return ms.ToArray();
         }
     }
