@@ -7,7 +7,7 @@ using Soltetor.Core.Identity;
 
 namespace Soltetor.Core.Group;
 
-/// Signs a folder change against a chain version (v3.2 "Files and folders").
+/// Signs a folder change against a chain version.
 /// One instance serves all three ops: add/remove describe one file
 /// (Name/Sha256/... / Ref), "folder" one directory (Dir, Name null).
 /// Dir is the optional-field extension and therefore has its own
@@ -45,7 +45,7 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 	public bool HasPreview => Th != null || W != null || H != null ||
 		Dur != null;
 
-	/// protocol 2 signing bytes (+3.3: adding th/w/h/dur).
+	/// protocol 2 signing bytes (adding th/w/h/dur).
 	public byte[] SigningBytes
 	{
 		get
@@ -63,7 +63,7 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 
 	/// Protocol 3 labels the optional directory field under its own
 	/// signature so the invariant signing bytes above stay verifiable against
-	/// protocol 2 peers (allowed signing-bytes change, +6.1.1).
+	/// protocol 2 peers (allowed signing-bytes change).
 	public byte[] DirSigningBytes => MakeSigningBytes("SOLTETOR-FOLDER-v1",
 		BaseFields.Append(Dir ?? ""));
 
@@ -106,7 +106,7 @@ public sealed record FolderOp(string G, string Id, int V, string By,
 					Soltetor.Core.Chat.Rules.Utf8Length(Mime) <= 255,
 				OpRemove => Ref != null && Name == null && Sha256 == null &&
 					Size == null && Mime == null &&
-					Dir == null, // remove precisely by id (+3.3)
+					Dir == null, // remove precisely by id
 				OpFolder => Dir != null && Ref == null && Name == null &&
 					Sha256 == null && Size == null && Mime == null,
 				_ => false,

@@ -9,7 +9,7 @@ namespace Soltetor.Core.Group;
 /// a member. <c>readonly</c> (when non-empty) names the members who may not write; omitted
 /// means all writable. <c>ended</c> marks a closed group.
 ///
-/// GU-1 (FOLDER-UNIFICATION.md) unifies groups with GROUP-WORKBENCH shared folders:
+/// Groups and shared folders are one record:
 /// <c>kind</c> discriminates — absent for a chat so every existing signature stays
 /// valid, <c>"folder"</c> for a folder share — and an optional <c>photo</c>
 /// descriptor for the group image. The descriptor is part of the signed bytes.</remarks>
@@ -21,7 +21,7 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
     /// <summary>Maximum number of members in a group.</summary>
     /// <remarks>KTP GROUP-JS-V2 (root/ktp/SOLTETOR-TRANSPORT-PROTOCOL.md).</remarks>
     public const int MaxMembers = 256;
-    /// <summary>The kind of a shared folder (GROUP-WORKBENCH GW-1).</summary>
+    /// <summary>The kind of a shared folder.</summary>
     /// <remarks>KTP GROUP-JS-V2 (root/ktp/SOLTETOR-TRANSPORT-PROTOCOL.md).</remarks>
     public const string FolderKind = "folder";
     /// <summary>Maximum UTF-8 member name length.</summary>
@@ -51,7 +51,7 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
             // The folder discriminator is appended ONLY for a non-chat, so the bytes of the
             // original chat construction — and every signature already on disk — are unchanged.
             if (Kind is not null) fields.AddRange(new[] { "kind", Kind });
-            // GX-2: ended marks a closed group. Omitted for live versions so their
+            // Ended marks a closed group. Omitted for live versions so their
             // bytes stay exactly what v1 signed.
             if (IsEnded) fields.AddRange(new[] { "ended", "1" });
             // The photo fields carry no label, so the descriptor must stay last; any field added
@@ -82,7 +82,7 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
                 || !Members.All(m => m.SoltetorId is { } id && m.PublicKey is { Length: 32 } pk
                     && id.Matches(pk) && ValidatedMemberName(m.Name) == m.Name)
                 || !IsReadonlyWellFormed) return false;
-            // GU-1/GX-2: only the original chat and a folder are concepts today; ended is
+            // Only the original chat and a folder are concepts today; ended is
             // either true or absent.
             if ((Kind is not null && Kind != FolderKind) || Ended == false) return false;
 
@@ -92,17 +92,17 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
         }
     }
 
-    /// <summary>GX-2 voluntary close — a close is the same object with this bit and one increment.</summary>
+    /// <summary>Voluntary close — a close is the same object with this bit and one increment.</summary>
     public bool IsEnded => Ended == true;
 
-    /// <summary>True for a GROUP-WORKBENCH shared folder.</summary>
+    /// <summary>True for a shared folder.</summary>
     public bool IsFolderShare => Kind == FolderKind;
 
     /// <summary>
     /// True when this version has the same TRUST STATE as <paramref name="previous"/> —
     /// the membership, name, read-only members, concept and the signed photo descriptor —
     /// ignoring history and the ended bit. A new image is a new trust state, so the photo
-    /// participates in consent (GU-1).
+    /// participates in consent.
     /// </summary>
     public bool HasSameState(GroupVersion previous) =>
         Members.SequenceEqual(previous.Members)
@@ -185,7 +185,7 @@ public sealed record GroupVersion(string G, int V, string Name, string By,
 
     /// <summary>
     /// JSON form. KTP GROUP-JS-V2 (root/ktp/SOLTETOR-TRANSPORT-PROTOCOL.md) wire keys, canonical order.
-    /// The GROUP-WORKBENCH fields (GW-1) are emitted only when set, so every
+    /// The shared-folder fields are emitted only when set, so every
     /// pre-existing offer remains byte-stable.
     /// </summary>
     public string ToJson()
