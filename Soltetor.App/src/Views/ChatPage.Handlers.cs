@@ -40,13 +40,13 @@ public sealed partial class ChatPage : Grid
         var board = new Grid();
         // The first column is one tile plus the 3-unit gap, so a wide tile of 150 + 3 + 150 fills
         // both columns exactly, and the second tile starts after the gap.
-        const double layoutColumn = 150 + 3, secondColumn = 150;
-        const double layoutWide = 150 + 3 + 150;
+        const double firstColumn = 150 + 3, secondColumn = 150;
+        const double wideTile = 150 + 3 + 150;
         var layout = tiles switch
         {
             2 => new[] { (row: 0, column: 0, span: 1, width: 150.0, height: 200.0)
                , (row: 0, column: 1, span: 1, width: 150.0, height: 200.0) },
-            3 => new[] { (row: 0, column: 0, span: 2, width: layoutWide, height: 150.0)
+            3 => new[] { (row: 0, column: 0, span: 2, width: wideTile, height: 150.0)
                , (row: 1, column: 0, span: 1, width: 150.0, height: 150.0),
                         (row: 1, column: 1, span: 1, width: 150.0, height: 150.0) },
             _ => new[] { (row: 0, column: 0, span: 1, width: 150.0, height: 150.0)
@@ -54,7 +54,7 @@ public sealed partial class ChatPage : Grid
                         (row: 1, column: 0, span: 1, width: 150.0, height: 150.0),
                         (row: 1, column: 1, span: 1, width: 150.0, height: 150.0) }
         };
-        board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(layoutColumn) });
+        board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(firstColumn) });
         board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(secondColumn) });
 
         Grid? last = null;
@@ -63,7 +63,7 @@ public sealed partial class ChatPage : Grid
             var message = items[i];
             // The layout holds at most four tiles, so tiles is at most four and may be fewer than
             // items; the rest are counted into restRows on the last tile.
-            var (row, column2, span, width, height) = layout[i];
+            var (row, tileColumn, span, width, height) = layout[i];
             // Rows are made on demand from the layout: the 2-tile layout makes one row, the 3- and
             // 4-tile layouts make two.
             while (board.RowDefinitions.Count <= row)
@@ -76,7 +76,7 @@ public sealed partial class ChatPage : Grid
             tile.Margin = new Thickness(0, row > 0 ? 3 : 0, 0, 0);
             tile.HorizontalAlignment = HorizontalAlignment.Left; // keep at the shape's own width
             Grid.SetRow(tile, row);
-            Grid.SetColumn(tile, column2);
+            Grid.SetColumn(tile, tileColumn);
             Grid.SetColumnSpan(tile, span);
             board.Children.Add(tile);
             last = tile;
@@ -89,7 +89,7 @@ public sealed partial class ChatPage : Grid
         var meta = MetaRow(starred, null, showsTime, items[^1].Timestamp,
             outgoing ? items.Min(m => m.State) : null, captionText != null ? ink : Brushes.White);
         if (captionText != null)
-            column.Children.Add(CaptionWithMeta(captionText, ink, layoutWide, meta));
+            column.Children.Add(CaptionWithMeta(captionText, ink, wideTile, meta));
         else
             CornerOnPicture(last, meta); // the time sits on the bottom tile's own corner
 
@@ -256,7 +256,7 @@ public sealed partial class ChatPage : Grid
     private void HeaderInfo(object a, RoutedEventArgs b)
         => ShowInfo();
 
-    private void PinPrevious(object a, MouseButtonEventArgs b)
+    private void PinNext(object a, MouseButtonEventArgs b)
         => NextPin();
 
     private void PinDismiss(object a, RoutedEventArgs b)
@@ -397,11 +397,11 @@ public sealed partial class ChatPage : Grid
         _clickTimer.Stop();
         // The click timer fires after the double-click time, and Settle decides whether the
         // pending press was a single click.
-        var e = _clicks.Settle(Environment.TickCount64);
-        if (e == null) return; // a double click in flight: the second press opens it
+        var clickedId = _clicks.Settle(Environment.TickCount64);
+        if (clickedId == null) return; // a double click in flight: the second press opens it
         // A pending open for the same bubble runs instead of showing its detail, and is used once.
-        if (_pendingOpen is (var id, var open) && id == e) { _pendingOpen = null; open(); return; }
-        ToggleDetail(e);
+        if (_pendingOpen is (var id, var open) && id == clickedId) { _pendingOpen = null; open(); return; }
+        ToggleDetail(clickedId);
     }
 
     private void AttachClick(object a, RoutedEventArgs b)

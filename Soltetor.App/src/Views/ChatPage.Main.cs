@@ -88,7 +88,7 @@ public sealed partial class ChatPage : Grid
             Background = Ui.Brush("Raise"), BorderBrush = Ui.Brush("Line"), BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(16, 6, 10, 6), Cursor = Cursors.Hand, Child = pin, Visibility = Visibility.Collapsed,
         };
-        _pinBanner.MouseLeftButtonUp += PinPrevious;
+        _pinBanner.MouseLeftButtonUp += PinNext;
         Place(_pinBanner, 1);
 
         // Find in chat.
@@ -378,9 +378,9 @@ public sealed partial class ChatPage : Grid
 
     /// <summary>
     /// Runs the query over the whole chat. New text lands on the newest hit (and goes there when
-    /// <paramref name="moveSidePanel"/>); a redraw keeps the hit being looked at.
+    /// <paramref name="jumpToHit"/>); a redraw keeps the hit being looked at.
     /// </summary>
-    private void UpdateSearch(bool updateText, bool moveSidePanel)
+    private void UpdateSearch(bool updateText, bool jumpToHit)
     {
         var hit = SearchHit;
         var query = _searchField.Text;
@@ -389,7 +389,7 @@ public sealed partial class ChatPage : Grid
         var kept = updateText || hit == null ? -1 : _searchResults.IndexOf(hit);
         _searchIndex = kept >= 0 ? kept : _searchResults.Count - 1;
         _searchCount.Text = !_searching ? "" : _searchResults.Count == 0 ? "No results" : $"{_searchIndex + 1} of {_searchResults.Count}";
-        if (!moveSidePanel) return;
+        if (!jumpToHit) return;
         if (SearchHit is { } id) JumpTo(id, keep: true);
         else Tint(null);
     }

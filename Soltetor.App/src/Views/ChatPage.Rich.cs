@@ -243,7 +243,7 @@ public sealed partial class ChatPage
         corner.HorizontalAlignment = HorizontalAlignment.Right;
         corner.VerticalAlignment = VerticalAlignment.Bottom;
         corner.Margin = new Thickness(0, 0, 10, 7);
-        var tiles = tile.Children;
+        var layers = tile.Children;
         var shade = new Border
         {
             Height = 44,
@@ -255,7 +255,7 @@ public sealed partial class ChatPage
         };
         // Added last so it sits above the picture and the other chips; it does not take hit tests,
         // so clicks still reach the tile.
-        tiles.Add(shade);
+        layers.Add(shade);
     }
 
     // The album footprint: each picture keeps its own proportion, capped so

@@ -25,7 +25,7 @@ public sealed partial class ChatPage : Grid
         _shownTransfers = transfersKey;
         _shown = messages;
         // A new message can put one on screen that matches; a passing redraw must not remove it.
-        if (_searching) UpdateSearch(updateText: false, moveSidePanel: false);
+        if (_searching) UpdateSearch(updateText: false, jumpToHit: false);
 
         _pins = Chat.Pinned(_target);
         _pinnedIds = _pins.Select(p => p.Id).ToHashSet();
@@ -291,11 +291,11 @@ public sealed partial class ChatPage : Grid
         string? folder = null;
         // A folder file event replaces the stored text with who added what, and it gets a View
         // button.
-        if (Chat.FolderFileOf(m.Id) is (var nf, var op))
+        if (Chat.FolderFileOf(m.Id) is (var folderGroup, var op))
         {
-            folder = nf;
-            string who = op.By == Chat.MyId?.Raw ? "You" : Chat.MemberName(op.By, nf);
-            string what = Chat.Groups.TryGetValue(nf, out GroupChain? gc) && gc.Latest.IsFolderShare
+            folder = folderGroup;
+            string who = op.By == Chat.MyId?.Raw ? "You" : Chat.MemberName(op.By, folderGroup);
+            string what = Chat.Groups.TryGetValue(folderGroup, out GroupChain? gc) && gc.Latest.IsFolderShare
                 ? $"“{gc.Latest.Name}”" : "the group folder";
             text = $"{who} added {op.Name ?? "a file"} to {what}";
         }
