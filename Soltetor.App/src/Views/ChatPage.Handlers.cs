@@ -40,19 +40,19 @@ public sealed partial class ChatPage : Grid
         var board = new Grid();
         // The first column is one tile plus the 3-unit gap, so a wide tile of 150 + 3 + 150 fills
         // both columns exactly, and the second tile starts after the gap.
-        const double firstColumn = 150 + 3, secondColumn = 150;
-        const double wideTile = 150 + 3 + 150;
+        const double firstColumn = AlbumCell + AlbumGap, secondColumn = AlbumCell;
+        const double wideTile = AlbumCell + AlbumGap + AlbumCell;
         var layout = tiles switch
         {
-            2 => new[] { (row: 0, column: 0, span: 1, width: 150.0, height: 200.0)
-               , (row: 0, column: 1, span: 1, width: 150.0, height: 200.0) },
-            3 => new[] { (row: 0, column: 0, span: 2, width: wideTile, height: 150.0)
-               , (row: 1, column: 0, span: 1, width: 150.0, height: 150.0),
-                        (row: 1, column: 1, span: 1, width: 150.0, height: 150.0) },
-            _ => new[] { (row: 0, column: 0, span: 1, width: 150.0, height: 150.0)
-               , (row: 0, column: 1, span: 1, width: 150.0, height: 150.0),
-                        (row: 1, column: 0, span: 1, width: 150.0, height: 150.0),
-                        (row: 1, column: 1, span: 1, width: 150.0, height: 150.0) }
+            2 => new[] { (row: 0, column: 0, span: 1, width: AlbumCell, height: 200.0)
+               , (row: 0, column: 1, span: 1, width: AlbumCell, height: 200.0) },
+            3 => new[] { (row: 0, column: 0, span: 2, width: wideTile, height: AlbumCell)
+               , (row: 1, column: 0, span: 1, width: AlbumCell, height: AlbumCell),
+                        (row: 1, column: 1, span: 1, width: AlbumCell, height: AlbumCell) },
+            _ => new[] { (row: 0, column: 0, span: 1, width: AlbumCell, height: AlbumCell)
+               , (row: 0, column: 1, span: 1, width: AlbumCell, height: AlbumCell),
+                        (row: 1, column: 0, span: 1, width: AlbumCell, height: AlbumCell),
+                        (row: 1, column: 1, span: 1, width: AlbumCell, height: AlbumCell) }
         };
         board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(firstColumn) });
         board.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(secondColumn) });
@@ -73,7 +73,7 @@ public sealed partial class ChatPage : Grid
                 i == tiles - 1 ? restRows : 0);
             // The 3-unit top margin on second-row tiles matches the 3-unit column gap, so gaps are
             // the same both ways.
-            tile.Margin = new Thickness(0, row > 0 ? 3 : 0, 0, 0);
+            tile.Margin = new Thickness(0, row > 0 ? AlbumGap : 0, 0, 0);
             tile.HorizontalAlignment = HorizontalAlignment.Left; // keep at the shape's own width
             Grid.SetRow(tile, row);
             Grid.SetColumn(tile, tileColumn);

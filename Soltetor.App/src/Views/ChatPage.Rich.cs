@@ -272,7 +272,7 @@ public sealed partial class ChatPage
                 width = picture.PixelWidth;
                 height = picture.PixelHeight;
             }
-        const double Cap = 300;
+        const double Cap = MaxTileWidth;
         // Missing, zero or negative dimensions fall back to a fixed footprint, wider for video, so
         // the tile never divides by zero or collapses.
         if (width is not > 0 || height is not > 0)
