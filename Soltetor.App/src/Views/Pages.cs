@@ -143,7 +143,7 @@ public static class Pages
 			var who = d.IsOutgoing ? "To " + d.PeerName : "From " + d.PeerName;
 			// For a single file this holds the file's name rather than a count, for example
 			// "report.pdf" rather than "1 files".
-			var size = d.Files.Count == 1 ? d.Files[0].Name : $"{d.Files.Count} files";
+			var what = d.Files.Count == 1 ? d.Files[0].Name : $"{d.Files.Count} files";
 			var status = d.State switch
 			{
 				DropState.Preparing => "Getting the files ready…",
@@ -156,7 +156,7 @@ public static class Pages
 				_ => d.Problem ?? "Didn't work",
 			};
 			var stack = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
-			stack.Children.Add(Ui.Text($"{who} · {size} ({DropNames.HumanSize(d.TotalSize)})", "Headline"));
+			stack.Children.Add(Ui.Text($"{who} · {what} ({DropNames.HumanSize(d.TotalSize)})", "Headline"));
 			stack.Children.Add(Ui.Text(status, "Caption"));
 			if (d.State == DropState.Moving) stack.Children.Add(new System.Windows.Controls.ProgressBar
 			{
@@ -299,7 +299,7 @@ public static class Pages
 				var row = PersonRow(c.Name, null, c.GroupId is { } gid ? chat.GroupPhotoFile(gid) : chat.PhotoFile(c.PeerId), c.IsGroup, () =>
 				{
 					if (ChatTarget.Of(c) is { } target) shell.OpenChat(target);
-				}, subtitleView: ShellView.PreviewLine(c, typing), thumb: c.GroupId is { } gid2 ? chat.GroupPhotoThumb(gid2) : null);
+				}, subtitleView: ShellView.PreviewLine(c, typing), thumb: c.GroupId is { } groupId ? chat.GroupPhotoThumb(groupId) : null);
 				// Archived rows get the same context menu as chats in the main list.
 				row.ContextMenu = shell.ChatMenu(c);
 				return (UIElement)row;
@@ -360,25 +360,25 @@ public static class Pages
 		Action? onClick = null, UIElement? trailing = null, UIElement? subtitleView = null, byte[]? thumb = null,
 		Action<Avatar>? avatarSetup = null)
 	{
-		var word = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
+		var row = new DockPanel { Margin = new Thickness(0, 9, 0, 9) };
 		var picture = new Avatar { NameText = name, Size = 40, Photo = photo, IsGroup = isGroup, Thumb = thumb, Margin = new Thickness(0, 0, 12, 0) };
 		// Callers can change the avatar before it is placed, for example to attach a quick card.
 		avatarSetup?.Invoke(picture);
 		DockPanel.SetDock(picture, Dock.Left);
-		word.Children.Add(picture);
+		row.Children.Add(picture);
 		// The trailing element is docked before the text stack so that the stack, added last,
 		// fills the middle.
-		if (trailing is not null) { DockPanel.SetDock(trailing, Dock.Right); word.Children.Add(trailing); }
+		if (trailing is not null) { DockPanel.SetDock(trailing, Dock.Right); row.Children.Add(trailing); }
 		var writing = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 		writing.Children.Add(Ui.Text(name, "Headline"));
 		if (subtitleView is not null) writing.Children.Add(subtitleView);
 		else if (!string.IsNullOrEmpty(subtitle)) writing.Children.Add(Ui.Text(subtitle, "Caption"));
-		word.Children.Add(writing);
+		row.Children.Add(writing);
 		// Without an action the row is returned bare and can't be pressed.
-		if (onClick is null) return word;
+		if (onClick is null) return row;
 		var button = new Button();
 		button.Style = Ui.Res<System.Windows.Style>("RowButton");
-		button.Content = word;
+		button.Content = row;
 		// The button's content is a panel, so its accessible name is set to the person's name
 		// explicitly.
 		System.Windows.Automation.AutomationProperties.SetName(button, name);

@@ -231,8 +231,8 @@ public sealed partial class ShellView
         var avatar = new Avatar { NameText = c.Name, Size = 40, IsGroup = c.IsGroup, Photo = c.IsGroup ? null : Chat.PhotoFile(c.PeerId), Margin = new(0, 0, 10, 0) };
         if (c.GroupId is { } gid) avatar.ForGroup(Chat, gid);
         QuickCard.Attach(avatar, () => PhotoSubject.Of(Chat, c), Chat,
-            () => { if (ChatTarget.Of(c) is { } co) OpenChat(co); },
-            () => { if (ChatTarget.Of(c) is { } co) ShowInfo(co); });
+            () => { if (ChatTarget.Of(c) is { } target) OpenChat(target); },
+            () => { if (ChatTarget.Of(c) is { } target) ShowInfo(target); });
         SoltetorId? peerId = c.IsGroup ? null : SoltetorId.Parse(c.PeerId);
         var open = peerId is { } id && (Chat.OpenApps.Contains(id) || Chat.Online.Contains(id) || Chat.ConnectedPeers.Contains(id) || Nearby.IsNearby(id));
         if (peerId != null)
@@ -314,15 +314,15 @@ public sealed partial class ShellView
             : (c.LastText ?? "");
         // A request the other side hasn't answered has no delivery story yet —
         // nothing has been sent, let alone delivered.
-        var p = c.IsAwaitingAccept ? ListPreview.Prefix.Nothing : ListPreview.For(c, typing);
-        var label = Ui.Text(p.Text + text, "Caption");
+        var prefix = c.IsAwaitingAccept ? ListPreview.Prefix.Nothing : ListPreview.For(c, typing);
+        var label = Ui.Text(prefix.Text + text, "Caption");
         label.FontSize = 13;
         // An unread chat's preview is drawn in the ink colour.
         if (unread) label.Foreground = Ui.Brush("Ink");
-        if (p.Icon == ListPreview.Icon.None) return label;
+        if (prefix.Icon == ListPreview.Icon.None) return label;
 
         var panel = new DockPanel { LastChildFill = true };
-        var tick = ListTick(p.Icon);
+        var tick = ListTick(prefix.Icon);
         DockPanel.SetDock(tick, Dock.Left);
         panel.Children.Add(tick);
         panel.Children.Add(label);
@@ -439,9 +439,9 @@ public sealed partial class ShellView
             () => Select(new Item.Person(p.Id)),
             () => { if (Chat.CanChat(p.Id)) ShowInfo(ChatTarget.Person(p.Id, p.DisplayName, p.PublicKey)); else Select(new Item.Person(p.Id)); });
         panel.Children.Add(avatar);
-        var nm = Ui.Text(p.DisplayName, "Body");
-        nm.VerticalAlignment = VerticalAlignment.Center;
-        panel.Children.Add(nm);
+        var name = Ui.Text(p.DisplayName, "Body");
+        name.VerticalAlignment = VerticalAlignment.Center;
+        panel.Children.Add(name);
         return panel;
     }
 

@@ -399,8 +399,8 @@ public sealed partial class ShellView : Grid
                 ? new FolderPage(shared.Folder, _app, this) : Pages.Shared(_app, this),
             Item.Settings => new SettingsPage(_app, this),
             Item.Drops => Pages.Drops(Chat),
-            Item.Info info when Target(info.Conversation) is { } target2 => new InfoPage(target2, _app, this),
-            Item.Media media when Target(media.Conversation) is { } target2 => InfoPage.Media(target2, _app, this),
+            Item.Info info when Target(info.Conversation) is { } target => new InfoPage(target, _app, this),
+            Item.Media media when Target(media.Conversation) is { } target => InfoPage.Media(target, _app, this),
             _ => (FrameworkElement)Radar(),
         };
         _detail.Content = _page;
