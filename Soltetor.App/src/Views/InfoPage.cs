@@ -404,7 +404,7 @@ public sealed class InfoPage : ContentControl
 
     private FrameworkElement ChatSection(InfoRules.Context context, List<SharedFolder> folders)
     {
-        var g = _target.Conversation;
+        var conversation = _target.Conversation;
 
         var rows = new List<UIElement>();
         foreach (var row in InfoRules.ChatRows(context))
@@ -412,18 +412,18 @@ public sealed class InfoPage : ContentControl
             if (row == InfoRules.Row.Archive)
             {
                 rows.Add(Ui.Row("Archive", "Moves the chat out of Chats. A new message brings it back.",
-                    "\uE7B8", () => Chat.SetArchived(g, true)));
+                    "\uE7B8", () => Chat.SetArchived(conversation, true)));
             }
             if (row == InfoRules.Row.Unarchive)
             {
-                rows.Add(Ui.Row("Unarchive", "Back into Chats", "\uE7B8", () => Chat.SetArchived(g, false)));
+                rows.Add(Ui.Row("Unarchive", "Back into Chats", "\uE7B8", () => Chat.SetArchived(conversation, false)));
             }
             if (row == InfoRules.Row.Starred)
             {
-                var count = Chat.Starred(g).Count;
+                var count = Chat.Starred(conversation).Count;
                 // 0 gives "None yet", 1 gives "1 message", and 5 gives "5 messages".
                 var subtitle = count switch { 0 => "None yet", 1 => "1 message", _ => $"{count} messages" };
-                rows.Add(Ui.Row("Starred messages", subtitle, "\uE734", () => _shell.ShowStarred(g)));
+                rows.Add(Ui.Row("Starred messages", subtitle, "\uE734", () => _shell.ShowStarred(conversation)));
             }
             if (row == InfoRules.Row.Media)
             {
@@ -438,7 +438,7 @@ public sealed class InfoPage : ContentControl
                 var subtitle = all.Count == 0
                     ? "Nothing shared yet"
                     : $"{gallery} {(gallery == 1 ? "photo or video" : "photos and videos")} · {files} {(files == 1 ? "file" : "files")}";
-                rows.Add(Ui.Row("Media & files", subtitle, "\uEB9F", () => _shell.ShowMedia(g)));
+                rows.Add(Ui.Row("Media & files", subtitle, "\uEB9F", () => _shell.ShowMedia(conversation)));
             }
             if (row == InfoRules.Row.SharedFolders)
             {
@@ -475,10 +475,10 @@ public sealed class InfoPage : ContentControl
 
             var role = member.IsAdmin ? "Admin" : readOnly ? "Read-only" : null;
 
-            var memberKid = member.SoltetorId;
+            var memberSoltetorId = member.SoltetorId;
             var memberName = Chat.MemberName(member.Id, g);
 
-            FrameworkElement? aside = null;
+            FrameworkElement? row = null;
             Action? action = null;
             Button? manage = null;
 
@@ -496,34 +496,34 @@ public sealed class InfoPage : ContentControl
                 manage.Click += (_, e) => e.Handled = true;
             }
 
-            if (!isMe && memberKid is { } kid)
+            if (!isMe && memberSoltetorId is { } peer)
             {
                 // A member without a known public key gets an empty key rather than null.
-                var person = ChatTarget.Person(kid, memberName, member.PublicKey ?? []);
+                var person = ChatTarget.Person(peer, memberName, member.PublicKey ?? []);
                 // Known contacts open a chat. Anyone else gets a request page instead.
-                action = Chat.CanChat(kid) ? () => _shell.OpenChat(person) : () => _shell.ShowRequest(person);
+                action = Chat.CanChat(peer) ? () => _shell.OpenChat(person) : () => _shell.ShowRequest(person);
             }
-            Action<Avatar>? photo = null;
-            if (!isMe && memberKid is { } kid2)
+            Action<Avatar>? avatarSetup = null;
+            if (!isMe && memberSoltetorId is { } cardPeer)
             {
-                var person = ChatTarget.Person(kid2, memberName, member.PublicKey ?? []);
-                var contact = Chat.CanChat(kid2);
-                photo = av => QuickCard.Attach(av, () => PhotoSubject.Person(Chat, member.Id, memberName), Chat,
+                var person = ChatTarget.Person(cardPeer, memberName, member.PublicKey ?? []);
+                var contact = Chat.CanChat(cardPeer);
+                avatarSetup = av => QuickCard.Attach(av, () => PhotoSubject.Person(Chat, member.Id, memberName), Chat,
                     contact ? () => _shell.OpenChat(person) : () => _shell.ShowRequest(person),
                     contact ? () => _shell.ShowInfo(person) : null);
             }
-            aside = Pages.PersonRow(isMe ? "You" : memberName, role,
+            row = Pages.PersonRow(isMe ? "You" : memberName, role,
                 photo: isMe ? null : Chat.PhotoFile(member.Id),
                 onClick: action,
-                trailing: manage, avatarSetup: photo);
+                trailing: manage, avatarSetup: avatarSetup);
 
             if (canManage && !isMe)
             {
                 // The right-click menu is a separate instance from the ⋯ menu, which is built
                 // fresh on each click.
-                aside.ContextMenu = MemberMenu(chain, g, member, readOnly);
+                row.ContextMenu = MemberMenu(chain, g, member, readOnly);
             }
-            rows.Add(aside);
+            rows.Add(row);
         }
 
         if (canManage)
@@ -571,8 +571,8 @@ public sealed class InfoPage : ContentControl
         var name = Chat.MemberName(member.Id, g);
         Add("Remove from Group", async () =>
         {
-            var (t, m, b) = InfoRules.RemoveMemberConfirmation(name);
-            if (!Dialogs.Confirm(Owner, t, m, b, true))
+            var (title, message, button) = InfoRules.RemoveMemberConfirmation(name);
+            if (!Dialogs.Confirm(Owner, title, message, button, true))
             {
                 // Cancelling the confirmation counts as success, so no "Couldn't change the group"
                 // message appears when nothing was tried.
@@ -631,7 +631,7 @@ public sealed class InfoPage : ContentControl
             return;
         }
         var conversation = _target.Conversation;
-        var p = _target.PeerId;
+        var peer = _target.PeerId;
         var group = _target.GroupId;
 
         switch (entry)
@@ -644,13 +644,13 @@ public sealed class InfoPage : ContentControl
                 break;
             case InfoRules.Entry.Block:
                 // Block, unblock and remove need a person. In a group these steps do nothing.
-                if (p is { } blockPeer) Chat.Block(blockPeer, name);
+                if (peer is { } blockPeer) Chat.Block(blockPeer, name);
                 break;
             case InfoRules.Entry.Unblock:
-                if (p is { } unblockPeer) Chat.Unblock(unblockPeer);
+                if (peer is { } unblockPeer) Chat.Unblock(unblockPeer);
                 break;
             case InfoRules.Entry.RemoveContact:
-                if (p is { } removePeer) Chat.RemoveContact(removePeer);
+                if (peer is { } removePeer) Chat.RemoveContact(removePeer);
                 // After removing a contact, the view leaves this page even when there was no peer,
                 // because the conversation is closed either way.
                 _shell.ChatDeleted(conversation);
