@@ -295,15 +295,15 @@ public sealed class FolderPage : Grid
             inner.SetResourceReference(Border.BackgroundProperty, on ? "ChipSelected" : "Raise");
             inner.SetResourceReference(Border.BorderBrushProperty, on ? "ChipSelected" : "Line");
 
-            var border = new Button { Style = Ui.Res<Style>("PlainButton"), Content = inner, Padding = new(0), Margin = new(0, 0, 6, 0) };
-            AutomationProperties.SetName(border, Title(tab) + (on ? ", selected" : ""));
-            border.Click += (_, _) =>
+            var button = new Button { Style = Ui.Res<Style>("PlainButton"), Content = inner, Padding = new(0), Margin = new(0, 0, 6, 0) };
+            AutomationProperties.SetName(button, Title(tab) + (on ? ", selected" : ""));
+            button.Click += (_, _) =>
             {
                 if (_tab == tab) return;
                 _tab = tab;
                 Build();
             };
-            row.Children.Add(border);
+            row.Children.Add(button);
         }
         return row;
     }
@@ -427,14 +427,14 @@ public sealed class FolderPage : Grid
         var sha = file.File.Sha256;
         var here = Chat.Content.HasFile(sha);
         var kind = FolderPreview.KindOf(file.File.Mime);
-        var folder = new Grid { Width = side, Height = side };
+        var frame = new Grid { Width = side, Height = side };
 
         var picture = new Border
         {
             CornerRadius = new(side > 60 ? 10 : 8),
             Background = Ui.Brush("Tile")
         };
-        folder.Children.Add(picture);
+        frame.Children.Add(picture);
 
         // What stands in until a picture is shown: the kind of file, and for anything
         // that is not a photo or a video, its extension.
@@ -459,7 +459,7 @@ public sealed class FolderPage : Grid
             extension.HorizontalAlignment = HorizontalAlignment.Center;
             placeholder.Children.Add(extension);
         }
-        folder.Children.Add(placeholder);
+        frame.Children.Add(placeholder);
 
         // A preview is shown first and a full load replaces it, so the tile is
         // never blank while a large image decodes.
@@ -477,8 +477,8 @@ public sealed class FolderPage : Grid
 
         // A thumbnail already made on this device is used directly and nothing else is requested
         // for this tile.
-        var on = here ? _thumbs.Local(file) : null;
-        if (on is not null) Show(on, blurred: false);
+        var local = here ? _thumbs.Local(file) : null;
+        if (local is not null) Show(local, blurred: false);
         else
         {
             // The drawing is on the operation, so the preview appears straight away from a
@@ -503,12 +503,12 @@ public sealed class FolderPage : Grid
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = Ui.Icon("\uE768", side > 60 ? 14 : 9, Brushes.White)
             };
-            folder.Children.Add(play);
+            frame.Children.Add(play);
 
             // The length shows only on the larger tiles; the play mark on its own is the
             // hint in a row.
             if (file.Op.Dur is { } seconds && side > 60)
-                folder.Children.Add(new Border
+                frame.Children.Add(new Border
                 {
                     Background = new SolidColorBrush(Color.FromArgb(0x88, 0, 0, 0)),
                     CornerRadius = new(4),
@@ -527,9 +527,9 @@ public sealed class FolderPage : Grid
 
         // A file coming down shows how far it has got, so it never looks stalled.
         if (!here && Chat.IsDownloading(sha))
-            folder.Children.Add(Ring(sha, Chat.FolderProgress(sha), side > 60 ? 36 : 22));
+            frame.Children.Add(Ring(sha, Chat.FolderProgress(sha), side > 60 ? 36 : 22));
 
-        return folder;
+        return frame;
     }
 
     /// A ring that fills from the top as bytes arrive, so a big video visibly grows
