@@ -401,7 +401,7 @@ public sealed partial class ShellView : Grid
             Item.Drops => Pages.Drops(Chat),
             Item.Info info when Target(info.Conversation) is { } target => new InfoPage(target, _app, this),
             Item.Media media when Target(media.Conversation) is { } target => InfoPage.Media(target, _app, this),
-            _ => (FrameworkElement)Radar(),
+            _ => Radar(),
         };
         _detail.Content = _page;
     }
