@@ -52,12 +52,10 @@ public sealed partial class ChatPage : Grid
         }
         if (m.Reply is { } quote) stack.Children.Add(QuoteBlock(quote, textIsLight));
 
-        var starred = m.IsStarred;
-        var edited = m.EditedAt;
         // Meta brush choice: an uncaptioned image or video sets the time over the picture, so it
         // uses the light bubble text colour. A loose card uses the secondary colour with its own
         // read-tick brush. Everything else uses the body ink.
-        var meta = MetaRow(starred, edited, showsTime, m.Timestamp,
+        var meta = MetaRow(m.IsStarred, m.EditedAt, showsTime, m.Timestamp,
             outgoing && !m.IsDeleted ? m.State : (MessageState?)null,
             showsMedia && visual!.Caption == null ? Ui.Brush("BubbleText") : loose ? Ui.Brush("Secondary") : ink,
             loose ? Ui.Brush("ReadTick") : null);

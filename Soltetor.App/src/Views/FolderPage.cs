@@ -177,8 +177,7 @@ public sealed class FolderPage : Grid
             var newFolder = Ui.IconButton("\uE8F4", "New Folder", NewFolder, 18);
             newFolder.Margin = new(8, 0, 4, 0);
             actions.Children.Add(newFolder);
-            var add = Ui.Button("Add Files", PickFiles, "ProminentButton");
-            actions.Children.Add(add);
+            actions.Children.Add(Ui.Button("Add Files", PickFiles, "ProminentButton"));
         }
 
         var ordered = here.OrderBy(f => f.File.Name, StringComparer.CurrentCultureIgnoreCase).ToList();

@@ -613,8 +613,7 @@ public sealed class InfoPage : ContentControl
             {
                 item.Foreground = Ui.Brush("Danger");
             }
-            var e = entry;
-            item.Click += (_, _) => Act(e, context, name);
+            item.Click += (_, _) => Act(entry, context, name);
             menu.Items.Add(item);
         }
         return menu;
