@@ -42,7 +42,7 @@ public static class CallUi
 
         WindowsCallDevices.CameraOpened += camera =>
         {
-            camera.Captured += (bgra, w, h, orientation) => _window?.View.LocalFrame(bgra, w, h);
+            camera.Captured += (bgra, w, h, stride) => _window?.View.LocalFrame(bgra, w, h);
             camera.ProblemChanged += () => _dispatcher.BeginInvoke(Update);
         };
     }
@@ -51,14 +51,14 @@ public static class CallUi
     public static void Start(ChatTarget target, bool video)
     {
         // A target with no peer id cannot be called and is ignored without notice.
-        if (_engine is not { } engine || target.PeerId is not { } chum)
+        if (_engine is not { } engine || target.PeerId is not { } peer)
             return;
         if (engine.State.IsInCall)
         {
             _window?.Activate();
             return;
         }
-        engine.Start(chum, video);
+        engine.Start(peer, video);
     }
 
     /// <summary>A call toast button was pressed; false when the call is gone.</summary>

@@ -72,7 +72,7 @@ public sealed class CallView : Grid
         _state = state; _photo = photo; _hidden = hidden; _noteText = note;
         // Remote video fills the window only in an active video call once a frame has arrived.
         // Until then the avatar stack is shown.
-        bool preview = state.IsVideo && _hasRemoteVideo && state.Phase == CallPhase.Active;
+        bool fullBleed = state.IsVideo && _hasRemoteVideo && state.Phase == CallPhase.Active;
         Background = state.IsVideo ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x0F, 0x11, 0x15)) : Ui.Brush("Background");
         var ink = state.IsVideo ? System.Windows.Media.Brushes.White : Ui.Brush("Ink");
         _name.Foreground = ink;
@@ -84,14 +84,14 @@ public sealed class CallView : Grid
         _name.Text     = hidden ? (state.Phase == CallPhase.Incoming ? "Incoming call" : "Soltetor call") : state.PeerName;
         _avatar.NameText = state.PeerName;
         _avatar.Photo    = hidden ? null : photo;
-        _avatarRing.Visibility = !preview && !hidden ? Visibility.Visible : Visibility.Collapsed;
-        _head.Margin = preview ? new Thickness(24, 20, 24, 0) : new Thickness(24, 56, 24, 0);
+        _avatarRing.Visibility = !fullBleed && !hidden ? Visibility.Visible : Visibility.Collapsed;
+        _head.Margin = fullBleed ? new Thickness(24, 20, 24, 0) : new Thickness(24, 56, 24, 0);
         _note.Text = note ?? ""; _note.Visibility = string.IsNullOrEmpty(note) ? Visibility.Collapsed : Visibility.Visible;
         // Tick sets the status text, so the status line updates at once instead of waiting for the
         // next clock tick.
         Tick();
 
-        _remote.Visibility = preview ? Visibility.Visible : Visibility.Collapsed;     // pane = the live call's remote video
+        _remote.Visibility = fullBleed ? Visibility.Visible : Visibility.Collapsed;   // pane = the live call's remote video
         // The self-preview also needs a local bitmap, so it stays collapsed until the first local
         // frame is painted.
         _localFrame.Visibility = state.IsVideo && state.IsCameraOn && _localBitmap != null && state.Phase is not (CallPhase.Idle or CallPhase.Ended)

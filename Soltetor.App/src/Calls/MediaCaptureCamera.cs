@@ -145,8 +145,8 @@ int w = bgra.PixelWidth, h = bgra.PixelHeight;
 var buffer = new Windows.Storage.Streams.Buffer((uint)(w * h * 4));
 bgra.CopyToBuffer(buffer);
 var data = new byte[buffer.Length];
-using (var reader2 = Windows.Storage.Streams.DataReader.FromBuffer(buffer))
-reader2.ReadBytes(data);
+using (var dataReader = Windows.Storage.Streams.DataReader.FromBuffer(buffer))
+dataReader.ReadBytes(data);
 Captured?.Invoke(data, w, h, w * 4);
 }
 catch (Exception ex) { Log.Error("Calls", "Camera frame", ex); }
