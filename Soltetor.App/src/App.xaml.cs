@@ -268,12 +268,12 @@ public partial class App : System.Windows.Application
                     chat?.AcceptCall(accept.CallId);
                 }
                 break;
-            case Toasts.Activation.Decline drop:
-                if (!Calls.CallUi.FromToast(drop.CallId, accept: false))
-                    chat?.DeclineCall(drop.CallId);
+            case Toasts.Activation.Decline decline:
+                if (!Calls.CallUi.FromToast(decline.CallId, accept: false))
+                    chat?.DeclineCall(decline.CallId);
                 // The call's toast is removed whether the call window or the chat handled the
                 // decline.
-                Toasts.Remove(drop.CallId, "call");
+                Toasts.Remove(decline.CallId, "call");
                 break;
         }
     }

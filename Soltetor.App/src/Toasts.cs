@@ -71,12 +71,12 @@ public static class Toasts
 
     internal static Activation? Parse(string argument, IDictionary<string, object> input)
     {
-        // Keys that weren't added to the toast come back as null through Ns rather than throwing.
+        // Keys that weren't added to the toast come back as null through ArgOrNull rather than throwing.
         ToastArguments args = ToastArguments.Parse(argument);
-        string? Ns(string key) => args.Contains(key) ? args.Get(key) : null;
+        string? ArgOrNull(string key) => args.Contains(key) ? args.Get(key) : null;
 
-        string? conversation = Ns("conv");
-        switch (Ns("action"))
+        string? conversation = ArgOrNull("conv");
+        switch (ArgOrNull("action"))
         {
             case ReplyBox:
                 // The typed text arrives under the same key as the text box id; anything that
@@ -91,16 +91,16 @@ public static class Toasts
                 return conversation is null ? null : new Activation.MarkRead(conversation);
             case "accept":
                 // Both the call id and the peer must be present, or the click is dropped.
-                return Ns(CallGroup) is not { } accepted || Ns("peer") is not { } acceptingFrom
+                return ArgOrNull(CallGroup) is not { } accepted || ArgOrNull("peer") is not { } acceptingFrom
                     ? null
                     : new Activation.Accept(accepted, acceptingFrom);
             case "decline":
-                return Ns(CallGroup) is not { } declined || Ns("peer") is not { } decliningFrom
+                return ArgOrNull(CallGroup) is not { } declined || ArgOrNull("peer") is not { } decliningFrom
                     ? null
                     : new Activation.Decline(declined, decliningFrom);
             case "open":
                 // Open always succeeds, with either value null when the toast had none.
-                return new Activation.Open(conversation, Ns("folder"));
+                return new Activation.Open(conversation, ArgOrNull("folder"));
             default:
                 return null;
         }
@@ -166,8 +166,8 @@ public static class Toasts
 
                 // A non-ringing call toast is a missed call; its id is remembered under the chat
                 // so clearing the chat clears it too.
-                if (!call.Ringing && alert.Conversation is { } answeredChat)
-                    lock (MissedByChat) (MissedByChat.TryGetValue(answeredChat, out var missed) ? missed : MissedByChat[answeredChat] = []).Add(call.CallId);
+                if (!call.Ringing && alert.Conversation is { } missedChat)
+                    lock (MissedByChat) (MissedByChat.TryGetValue(missedChat, out var missed) ? missed : MissedByChat[missedChat] = []).Add(call.CallId);
 
                 toast.Show(t =>
                 {
