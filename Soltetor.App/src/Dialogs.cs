@@ -1097,14 +1097,14 @@ public static class Dialogs
         }
 
         // People versus a group: two kinds of invite, one picker.
-        var(group, host) = (new WC.StackPanel { Orientation = W.Controls.Orientation.Horizontal }, new WC.ContentControl());
-        var people_ = new WC.RadioButton { Content = "People", IsChecked = true, FontSize = 14, Margin = new W.Thickness(0, 0, 18, 0) };
+        var(modes, host) = (new WC.StackPanel { Orientation = W.Controls.Orientation.Horizontal }, new WC.ContentControl());
+        var fromPeople = new WC.RadioButton { Content = "People", IsChecked = true, FontSize = 14, Margin = new W.Thickness(0, 0, 18, 0) };
         var fromGroup = new WC.RadioButton { Content = "A group", FontSize = 14 };
-        group.Children.Add(people_); group.Children.Add(fromGroup);
-        sheet.AddElement(group);
+        modes.Children.Add(fromPeople); modes.Children.Add(fromGroup);
+        sheet.AddElement(modes);
         host.Content = Picker(people, selected, chat, () => validate());
         // The picker is rebuilt on return but shares the selected set, so earlier ticks come back.
-        people_.Checked += (_, _) => { withGroup = false; host.Content = Picker(people, selected, chat, () => validate()); validate(); };
+        fromPeople.Checked += (_, _) => { withGroup = false; host.Content = Picker(people, selected, chat, () => validate()); validate(); };
         fromGroup.Checked += (_, _) => { withGroup = true; host.Content = groupList(); validate(); };
         sheet.AddElement(host, 8);
 
@@ -1217,12 +1217,12 @@ public static class Dialogs
 
         void refreshPlace()
         {
-            var id = LocationMessage.CoordinatesText(map.Lat, map.Lon);
-            nameText.Text = knownName ?? (finding ? "Finding the place name…" : id);
+            var coordinates = LocationMessage.CoordinatesText(map.Lat, map.Lon);
+            nameText.Text = knownName ?? (finding ? "Finding the place name…" : coordinates);
             busy.Visibility = knownName is null && finding ? W.Visibility.Visible : W.Visibility.Collapsed;
             coords.Text = knownName is null && !finding
                 ? (online ? "No place name is known here; the coordinates are sent." : "Offline: the coordinates are sent without a name.")
-                : id;
+                : coordinates;
         }
         CancellationTokenSource? lookup = null;
         async void lookupAt()
@@ -1318,11 +1318,11 @@ public static class Dialogs
         }
         var (block, search) = (new WC.StackPanel(), Ui.Field("Search a place"));
         block.Children.Add(search);
-        var phone = new WC.TextBlock { Text = "Place names and map search go through OpenStreetMap, " +
+        var privacyNote = new WC.TextBlock { Text = "Place names and map search go through OpenStreetMap, " +
             "which sees the place you look up.",
             FontSize = 10.5, TextWrapping = W.TextWrapping.Wrap, Margin = new W.Thickness(10, 2, 10, 5) };
-        phone.SetResourceReference(WC.TextBlock.ForegroundProperty, "Secondary");
-        block.Children.Add(phone);
+        privacyNote.SetResourceReference(WC.TextBlock.ForegroundProperty, "Secondary");
+        block.Children.Add(privacyNote);
         var field = new WC.Border { CornerRadius = new W.CornerRadius(12), Child = block };
         field.SetResourceReference(WC.Border.BackgroundProperty, "Sheet");
         var topbar = new WC.StackPanel
