@@ -332,10 +332,10 @@ public static class Theme
     /// ColorConverter throws on a malformed hex string, so a bad palette entry fails the whole
     /// Apply.
     /// </summary>
-    private static Color C(string hex) => (Color)ColorConverter.ConvertFromString(hex);
+    private static Color ParseColor(string hex) => (Color)ColorConverter.ConvertFromString(hex);
 
     private static SolidColorBrush Solid(string hex) =>
-        Frozen(new SolidColorBrush(C(hex)));
+        Frozen(new SolidColorBrush(ParseColor(hex)));
 
     /// <summary>
     /// Each brush is frozen before it goes into the dictionary, so the brushes are never changed in

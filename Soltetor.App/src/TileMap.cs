@@ -125,8 +125,8 @@ internal sealed class TileMap : FrameworkElement
         var (worldX, worldY) = MapTiles.WorldPixel(Lat, Lon, tz);
         int tiles = 1 << tz;
         // Tile-space coordinates of the view's top-left, at level tz, before scaling.
-        double origin = worldX - width / 2 / scale, originY = worldY - height / 2 / scale;
-        int first = (int)Math.Floor(origin / 256), last = (int)Math.Floor((origin + width / scale) / 256);
+        double originX = worldX - width / 2 / scale, originY = worldY - height / 2 / scale;
+        int first = (int)Math.Floor(originX / 256), last = (int)Math.Floor((originX + width / scale) / 256);
         // Rows are clamped to the map because latitude does not wrap; columns are not, since
         // longitude repeats.
         int firstRow = Math.Max(0, (int)Math.Floor(originY / 256)), lastRow = Math.Min(tiles - 1, (int)Math.Floor((originY + height / scale) / 256));
@@ -140,7 +140,7 @@ internal sealed class TileMap : FrameworkElement
                 int x = (col % tiles + tiles) % tiles;
                 // At native scale the rect is snapped to whole pixels; scaled tiles overlap by
                 // half a pixel instead.
-                double left = (col * 256 - origin) * scale, top = (row * 256 - originY) * scale;
+                double left = (col * 256 - originX) * scale, top = (row * 256 - originY) * scale;
                 // +0.5 overlap and aliased edges rule out hairline seams between neighbours.
                 var rect = native
                     ? new Rect(Math.Round(left), Math.Round(top), 256, 256)

@@ -100,12 +100,12 @@ public static class Ui
             Padding = new Thickness(8),
         };
         // The tooltip is also the accessible name, because the content is only a glyph.
-        AutomationProperties(b, tooltip);
+        SetAccessibleName(b, tooltip);
         b.Click += (_, _) => onClick();
         return b;
     }
 
-    private static void AutomationProperties(DependencyObject d, string name)
+    private static void SetAccessibleName(DependencyObject d, string name)
         => System.Windows.Automation.AutomationProperties.SetName(d, name);
 
     public static TextBox Field(string placeholder, string text = "", bool multiline = false, Action? onEnter = null)
@@ -113,7 +113,7 @@ public static class Ui
         // The placeholder is stored in Tag and is also the accessible name, since the field has no
         // separate label.
         TextBox t = new() { Style = Res<Style>("GlassTextBox"), Tag = placeholder, Text = text };
-        AutomationProperties(t, placeholder);
+        SetAccessibleName(t, placeholder);
         if (multiline) { t.AcceptsReturn = true; t.TextWrapping = TextWrapping.Wrap; t.MinHeight = 90; t.VerticalContentAlignment = VerticalAlignment.Top; }
         // Marking the key handled stops Enter from going on to parent elements after onEnter runs.
         if (onEnter != null)
@@ -196,7 +196,7 @@ public static class Ui
         // by the title.
         if (onClick == null) return grid;
         Button b = new() { Style = Res<Style>("RowButton"), Content = grid };
-        AutomationProperties(b, title);
+        SetAccessibleName(b, title);
         b.Click += (_, _) => onClick();
         return b;
     }
@@ -204,7 +204,7 @@ public static class Ui
     public static CheckBox Switch(bool on, Action<bool> changed, string name)
     {
         CheckBox c = new() { Style = Res<Style>("Switch"), IsChecked = on };
-        AutomationProperties(c, name);
+        SetAccessibleName(c, name);
         // IsChecked is set in the initializer before these handlers are attached, so the starting
         // value never calls changed.
         c.Checked += (_, _) => changed(true);
@@ -334,7 +334,7 @@ public static class Ui
         };
         // The accessible name uses the real count, not the capped text, so 150 shows "99+" but
         // reads as "150 new".
-        AutomationProperties(badge, label ?? $"{count} new");
+        SetAccessibleName(badge, label ?? $"{count} new");
         return badge;
     }
 }
