@@ -214,8 +214,7 @@ public static class MediaPrep
             {
                 // a rotated video (a phone's, shot standing up) reports Width/Height
                 // sideways; swap them so the tile is drawn upright
-                var orientation = properties.Orientation;
-                if (orientation is VideoOrientation.Rotate90 or VideoOrientation.Rotate270)
+                if (properties.Orientation is VideoOrientation.Rotate90 or VideoOrientation.Rotate270)
                     (width, height) = ((int)properties.Height, (int)properties.Width);
                 else
                     (width, height) = ((int)properties.Width, (int)properties.Height);

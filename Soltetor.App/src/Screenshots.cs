@@ -110,10 +110,9 @@ public static class Screenshots
         }
 
         // The shared folder's seen marker is set on record.
-        var seen = Settings.Open(dataDir);
         // Every new Set call replaces the whole "folderSeen" map; 0 is the seen marker for the one
         // seeded folder.
-        seen.Set("folderSeen", new Dictionary<string, int>
+        Settings.Open(dataDir).Set("folderSeen", new Dictionary<string, int>
         {
             [folderGroup.GroupId] = 0,
         });
