@@ -24,7 +24,7 @@ public static class GroupPhotoMaker
                 var scaled = MediaPrep.Scaled(source, width, height);
                 foreach (int quality in (int[])[85, 75, 60, 45, 30]) {
                     var bytes = MediaPrep.Jpeg(scaled, quality);
-                    if (bytes.Length <= 200 * 1024) { picture = bytes; break; }
+                    if (bytes.Length <= Core.Group.GroupPhoto.MaxBytes) { picture = bytes; break; }
                 }
                 if (picture != null) break;
             }
@@ -51,7 +51,7 @@ public static class GroupPhotoMaker
             var scaled = MediaPrep.Scaled(picture, width, height);
             foreach (int quality in (int[])[60, 45, 30, 20, 10]) {
                 var bytes = MediaPrep.Jpeg(scaled, quality);
-                if (bytes.Length <= 1024) return bytes;
+                if (bytes.Length <= Core.Group.GroupPhoto.MaxThumbnailBytes) return bytes;
             }
         }
         return null;

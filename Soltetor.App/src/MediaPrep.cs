@@ -36,7 +36,7 @@ public static class MediaPrep
             // Thumb reuses WIC/WPF bitmaps, so it also runs on the STA thread even for a video
             // frame.
             var thumb = frame == null ? null
-                : await Sta.Run(() => Thumb(frame, maxBytes: 4096));
+                : await Sta.Run(() => Thumb(frame, maxBytes: MediaInfo.MaxThumbBytes));
             return new PreparedMedia(path, name, mime,
                 new MediaInfo(cap, w, h, thumb, dur).Cleaned(mime));
         }
@@ -72,7 +72,7 @@ public static class MediaPrep
             // Size is taken from the oriented bitmap, so a sideways phone photo is shrunk in its
             // upright shape.
             var (w, h) = MediaRules.StandardSize(original.PixelWidth, original.PixelHeight);
-            var bytes = Jpeg(Scaled(original, w, h), 80);
+            var bytes = Jpeg(Scaled(original, w, h), MediaRules.StandardJpegQuality);
             var dir = Path.Combine(Path.GetTempPath(), "soltetor-send");
             Directory.CreateDirectory(dir);
             // A fresh GUID name per send, so two pictures with the same name, or the same file
@@ -177,7 +177,7 @@ public static class MediaPrep
 
     /// <summary>A picture's preview within <paramref name="maxBytes"/>, as base64 JPEG.
     /// Best-effort: null on any failure — the send is untouched either way.</summary>
-    public static string? Thumb(BitmapSource picture, int maxBytes = 4096)
+    public static string? Thumb(BitmapSource picture, int maxBytes = MediaInfo.MaxThumbBytes)
     {
         try
         {
@@ -251,7 +251,7 @@ public static class MediaPrep
                 // is often black.
                 var frame = await VideoFrames.FrameAsync(path, 480, TimeSpan.FromSeconds(1));
                 var thumb = frame == null ? null
-                    : await Sta.Run(() => Thumb(frame, maxBytes: 1800));
+                    : await Sta.Run(() => Thumb(frame, maxBytes: Core.Group.FolderOp.MaxAddThumbBytes));
                 return new MediaInfo(null, w, h, thumb, dur).Cleaned(mime);
             }
 
@@ -274,7 +274,7 @@ public static class MediaPrep
             {
                 var picture = LoadOriented(path);
                 return new MediaInfo(null, picture.PixelWidth, picture.PixelHeight,
-                    Thumb(picture, maxBytes: 1800)).Cleaned(mime);
+                    Thumb(picture, maxBytes: Core.Group.FolderOp.MaxAddThumbBytes)).Cleaned(mime);
             });
         }
         catch (Exception ex)
