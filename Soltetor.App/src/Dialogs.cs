@@ -1246,7 +1246,7 @@ public static class Dialogs
         }
 
         // The pin must rest a moment before the name is looked up.
-        var lookupTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) };
+        var lookupTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(MapSearch.PlaceNameDelayMs) };
         lookupTimer.Tick += (_, _) => { lookupTimer.Stop(); lookupAt(); };
         void viewportMoved()
         {
@@ -1387,7 +1387,7 @@ public static class Dialogs
             // A chosen result supersedes any My Location still waiting.
             locateTurn++;
             hideResults();
-            cameraCode(row.Lat, row.Lon, 16);
+            cameraCode(row.Lat, row.Lon, MapSearch.PickedZoom);
             // The row's title becomes the known name. This runs after cameraCode, whose
             // CameraChanged cleared the name and updated namedLat and namedLon, so the send button
             // sees the pin still on the named place.
@@ -1412,7 +1412,7 @@ public static class Dialogs
                     // Enter on an unchanged query picks the first shown result; otherwise it
                     // searches, but only online and with at least two characters.
                     if (shown.Count > 0 && query == shownQuery) jumpTo(shown[0]);
-                    else if (online && query.Length >= 2)
+                    else if (online && query.Length >= MapSearch.MinQueryLength)
                     {
                         // A new search also supersedes a pending My Location.
                         locateTurn++;

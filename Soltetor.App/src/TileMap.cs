@@ -20,9 +20,9 @@ internal sealed class TileMap : FrameworkElement
 
     const double KeyPanPixels = 80;
 
-    public double Lat { get; private set; } = 20;
+    public double Lat { get; private set; } = MapCamera.WideLat;
     public double Lon { get; private set; }
-    public double Zoom { get; private set; } = 2;
+    public double Zoom { get; private set; } = MapCamera.WideZoom;
 
     public bool GestureActive { get; private set; }
 
@@ -62,7 +62,7 @@ internal sealed class TileMap : FrameworkElement
     public void SetCamera(double lat, double lon, double zoom)
     {
         // NaN survives Math.Clamp, so non-finite input falls back to the origin.
-        Lat = Math.Clamp(double.IsFinite(lat) ? lat : 0, -85.05112878, 85.05112878); // the Mercator pole: scaled beyond it, every world-pixel is a non-finite number
+        Lat = Math.Clamp(double.IsFinite(lat) ? lat : 0, -MapCamera.MaxLat, MapCamera.MaxLat); // the Mercator pole: scaled beyond it, every world-pixel is a non-finite number
         Lon = double.IsFinite(lon) ? lon : 0;
         Zoom = MapCamera.ClampZoom(zoom);
         InvalidateVisual();
@@ -121,15 +121,15 @@ internal sealed class TileMap : FrameworkElement
 
         dc.DrawRectangle(Placeholder, null, new Rect(0, 0, width, height));
         var (tz, scale) = MapCamera.TileLevel(Zoom);
-        double rendered = 256 * scale;
+        double rendered = MapTiles.TileSize * scale;
         var (worldX, worldY) = MapTiles.WorldPixel(Lat, Lon, tz);
         int tiles = 1 << tz;
         // Tile-space coordinates of the view's top-left, at level tz, before scaling.
         double originX = worldX - width / 2 / scale, originY = worldY - height / 2 / scale;
-        int first = (int)Math.Floor(originX / 256), last = (int)Math.Floor((originX + width / scale) / 256);
+        int first = (int)Math.Floor(originX / MapTiles.TileSize), last = (int)Math.Floor((originX + width / scale) / MapTiles.TileSize);
         // Rows are clamped to the map because latitude does not wrap; columns are not, since
         // longitude repeats.
-        int firstRow = Math.Max(0, (int)Math.Floor(originY / 256)), lastRow = Math.Min(tiles - 1, (int)Math.Floor((originY + height / scale) / 256));
+        int firstRow = Math.Max(0, (int)Math.Floor(originY / MapTiles.TileSize)), lastRow = Math.Min(tiles - 1, (int)Math.Floor((originY + height / scale) / MapTiles.TileSize));
         bool native = Math.Abs(scale - 1) < 1e-9;
         for (int row = firstRow; row <= lastRow; row++)
         {
@@ -140,10 +140,10 @@ internal sealed class TileMap : FrameworkElement
                 int x = (col % tiles + tiles) % tiles;
                 // At native scale the rect is snapped to whole pixels; scaled tiles overlap by
                 // half a pixel instead.
-                double left = (col * 256 - originX) * scale, top = (row * 256 - originY) * scale;
+                double left = (col * MapTiles.TileSize - originX) * scale, top = (row * MapTiles.TileSize - originY) * scale;
                 // +0.5 overlap and aliased edges rule out hairline seams between neighbours.
                 var rect = native
-                    ? new Rect(Math.Round(left), Math.Round(top), 256, 256)
+                    ? new Rect(Math.Round(left), Math.Round(top), MapTiles.TileSize, MapTiles.TileSize)
                     : new Rect(left, top, rendered + 0.5, rendered + 0.5);
                 var tile = MapSnapshots.Tile(tz, x, row, InvalidateVisual);
                 if (tile is not null) dc.DrawImage(tile, rect);
@@ -158,7 +158,7 @@ internal sealed class TileMap : FrameworkElement
     static bool DrawFromOtherLevel(DrawingContext dc, int z, int x, int y, Rect rect)
     {
         // Looks at most three levels up and never above level 2; the nearest cached ancestor wins.
-        for (int up = 1; up <= 3 && z - up >= 2; up++)
+        for (int up = 1; up <= 3 && z - up >= MapCamera.MinZoom; up++)
         {
             int ancestorZ = z - up, ax = x >> up, ay = y >> up;
             var ancestor = MapSnapshots.CachedTile(ancestorZ, ax, ay);
@@ -174,7 +174,7 @@ internal sealed class TileMap : FrameworkElement
             return true;
         }
         // 19 is taken as the deepest level, so nothing below it is looked up.
-        if (z + 1 > 19) return false;
+        if (z + 1 > MapCamera.MaxZoom) return false;
         bool any = false;
         double half = rect.Width / 2, halfH = rect.Height / 2;
         for (int dy = 0; dy < 2; dy++)
