@@ -30,11 +30,13 @@ public sealed class EventLoop : SynchronizationContext, IDisposable
         }
     }
 
-    public override void Post(SendOrPostCallback d, object? state)
+    public override void Post(SendOrPostCallback d, object? state) => TryAdd(d, state);
+
+    /// <summary>False after Dispose, when Add throws and the work is discarded.</summary>
+    private bool TryAdd(SendOrPostCallback d, object? state)
     {
-        // After Dispose, Add throws. Posts are then silently discarded.
-        try { _queue.Add((d, state)); }
-        catch (InvalidOperationException) { /* not accepting new work */ }
+        try { _queue.Add((d, state)); return true; }
+        catch (InvalidOperationException) { return false; }
     }
 
     public override void Send(SendOrPostCallback d, object? state)
@@ -43,9 +45,7 @@ public sealed class EventLoop : SynchronizationContext, IDisposable
         if (IsCurrent) { d(state); return; }
         using var done = new ManualResetEventSlim();
         // After Dispose the work is discarded and Send returns without waiting.
-        try { _queue.Add((s => { try { d(s); } finally { done.Set(); } }, state)); }
-        catch (InvalidOperationException) { return; }
-        done.Wait();
+        if (TryAdd(s => { try { d(s); } finally { done.Set(); } }, state)) done.Wait();
     }
 
     public void Run(Action action) => Post(_ => action(), null);
@@ -63,8 +63,8 @@ public sealed class EventLoop : SynchronizationContext, IDisposable
     public Task<T> Invoke<T>(Func<T> func)
     {
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        try { _queue.Add((_ => { try { tcs.SetResult(func()); } catch (Exception ex) { tcs.SetException(ex); } }, null)); }
-        catch (InvalidOperationException) { tcs.SetCanceled(); }
+        if (!TryAdd(_ => { try { tcs.SetResult(func()); } catch (Exception ex) { tcs.SetException(ex); } }, null))
+            tcs.SetCanceled();
         return tcs.Task;
     }
 
