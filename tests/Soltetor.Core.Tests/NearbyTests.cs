@@ -137,6 +137,58 @@ public class NearbyTests
         Assert.False(Directory.Exists(bob.Chat.DropFolder));
     }
 
+    [NearbyFact]
+    public async Task AFileDroppedToTwoPeopleIsSentAndCountedForEachOnlyWhenTheyTakeIt()
+    {
+        using var alice = Near("alice");
+        using var bob = Near("bob");
+        using var carol = Near("carol");
+        var bytes = new byte[150_000];
+        Random.Shared.NextBytes(bytes);
+        var shared = Write(alice, "shared.bin", bytes);
+        var removed = Write(alice, "removed.txt", [1, 2, 3]);
+
+        alice.Chat.SendDrop([shared], bob.Id, "bob");
+        await bob.Until(() => bob.Chat.Drops.Any(d => d.State == DropState.Asking));
+        alice.Chat.SendDrop([removed, shared], carol.Id, "carol");
+        await carol.Until(() => carol.Chat.Drops.Any(d => d.State == DropState.Asking));
+        // The first file carol asks for is gone once offered, so her drop stays under way.
+        File.Delete(removed);
+        carol.Chat.AcceptDrop(carol.Chat.Drops.Single().Id);
+        await alice.Until(() => alice.Chat.Drops.Single(d => d.Peer == carol.Id).State == DropState.Moving);
+
+        bob.Chat.AcceptDrop(bob.Chat.Drops.Single().Id);
+        await bob.Until(() => bob.Chat.Drops.Single().State == DropState.Done);
+        await alice.Until(() => alice.Chat.Drops.Single(d => d.Peer == bob.Id).State == DropState.Done);
+        var toCarol = alice.Chat.Drops.Single(d => d.Peer == carol.Id);
+        Assert.Equal((DropState.Moving, 0f), (toCarol.State, toCarol.Progress));
+    }
+
+    [NearbyFact]
+    public async Task ADropCancelledWhileItsFileIsSentStopsSendingIt()
+    {
+        using var alice = Near("alice");
+        using var bob = Near("bob");
+        var bytes = new byte[40_000_000];
+        Random.Shared.NextBytes(bytes);
+        // Alice cancels as soon as the first chunk is out.
+        var cancelled = false;
+        alice.Chat.Changed += () =>
+        {
+            if (cancelled || alice.Chat.Drops.FirstOrDefault() is not { State: DropState.Moving, Progress: > 0 } sending) return;
+            cancelled = true;
+            alice.Chat.RemoveDrop(sending.Id);
+        };
+
+        alice.Chat.SendDrop([Write(alice, "big.bin", bytes)], bob.Id, "bob");
+        await bob.Until(() => bob.Chat.Drops.Any(d => d.State == DropState.Asking));
+        bob.Chat.AcceptDrop(bob.Chat.Drops.Single().Id);
+        await alice.Until(() => alice.Chat.Drops.Single().State == DropState.Failed);
+        // Unstopped, the rest of the file would be there well within this wait.
+        await Task.Delay(3000);
+        Assert.Equal(DropState.Moving, await bob.Loop.Invoke(() => bob.Chat.Drops.Single().State));
+    }
+
     [Fact]
     public async Task AFileThatCannotBeReadIsLeftOutOfADrop()
     {

@@ -209,7 +209,7 @@ public sealed class CallView : Grid
             // compact header both depend on _hasRemoteVideo. It runs once, since the flag is never
             // cleared.
             if (remote) { _remote.Source = target; if (!_hasRemoteVideo) { _hasRemoteVideo = true; Show(_state, _photo, _hidden, _noteText); } }
-            else { _local.Source = target; _localFrame.Visibility = _state.IsVideo && _state.IsCameraOn && _state.Phase is CallPhase.Active or CallPhase.Incoming ? Visibility.Visible : Visibility.Collapsed; }
+            else { _local.Source = target; _localFrame.Visibility = _state.IsVideo && _state.IsCameraOn && _state.Phase is not (CallPhase.Idle or CallPhase.Ended) ? Visibility.Visible : Visibility.Collapsed; }
         });
     }
 }

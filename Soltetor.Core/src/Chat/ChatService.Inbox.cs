@@ -273,7 +273,7 @@ public sealed partial class ChatService : IDisposable
                 return true;
 
             case SessionMessage.DropAnswer answer:
-                if (_outgoingDrops.FirstOrDefault(d => d.Id == answer.Id) is
+                if (_outgoingDrops.FirstOrDefault(d => d.Id == answer.Id && d.Peer == peer) is
                     { State: DropState.Asking or DropState.Waiting } waiting)
                     FinishDrop(waiting, answer.Ok ? DropState.Moving : DropState.Declined);
                 return true;
@@ -283,7 +283,7 @@ public sealed partial class ChatService : IDisposable
                 // other handlers.
                 if (session.Path != SessionPath.Local) return false;
                 // They're starting a file. From a chunk index, after a retry.
-                if (_outgoingDrops.FirstOrDefault(d => d.State == DropState.Moving
+                if (_outgoingDrops.FirstOrDefault(d => d.Peer == peer && d.State == DropState.Moving
                         && d.Files.Any(f => f.Sha256 == fileRequest.Sha256)) is not { } moving)
                     return false;
                 // One stream at a time per file and person; a retry cancels the one it's back for.
@@ -292,7 +292,7 @@ public sealed partial class ChatService : IDisposable
 
             case SessionMessage.FileDone done:
                 // They have a file whole; its stream stops and the drop notes it.
-                var outgoing = _outgoingDrops.FirstOrDefault(d => d.State == DropState.Moving
+                var outgoing = _outgoingDrops.FirstOrDefault(d => d.Peer == peer && d.State == DropState.Moving
                     && d.Files.Any(f => f.Sha256 == done.Sha256));
                 if (outgoing == null) return false;
                 // The stream for this file is cancelled, so no further chunks are sent after the
@@ -387,10 +387,6 @@ public sealed partial class ChatService : IDisposable
                     try { return System.IO.File.ReadAllBytes(path); }
                     catch { return null; }
                 });
-            // This stream's entry is removed once the bytes are loaded, unless a newer stream has
-            // already replaced it. A FileDone arriving later then finds nothing left to cancel.
-            if (_dropStreams.TryGetValue(key, out var running) && ReferenceEquals(running.Item2, cancel))
-                _dropStreams.Remove(key);
             // A file that can't be read, or whose length no longer matches the offer, is not sent
             // at all.
             if (bytes is not { } data || bytes.LongLength != file.Size || cancel.IsCancellationRequested) return;
@@ -408,6 +404,10 @@ public sealed partial class ChatService : IDisposable
                 drop.Sent[file.Sha256] = (long)s * ContentStore.ChunkSize + chunk.Length;
                 PublishDrops();
             }
+            // This stream's entry is removed once its last chunk is sent, unless a newer stream has
+            // already replaced it, so a retry, a FileDone or a cancel can stop it until then.
+            if (_dropStreams.TryGetValue(key, out var running) && ReferenceEquals(running.Item2, cancel))
+                _dropStreams.Remove(key);
         });
     }
 
